@@ -1,0 +1,152 @@
+using DigitalStorageRepository.Index;
+using DigitalStorageRepository.Parameters.Index;
+using DalrirenReferences.DigitalStorageDocStyleService;
+using StorageBaseEntities;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace SQLStorage.Repository.Index
+{
+    public class IndexRepository : DigitalStorageRepository.Index.IndexRepository
+    {
+        string jsonConfig;
+        SQLStorage.Repository.SQLQM.DataContext _dataContext;
+
+        public IndexRepository(string GuidEmpresa = "")
+        {
+            jsonConfig = string.Empty;
+            _dataContext = new Repository.SQLQM.DataContext(); 
+            _dataContext.GuidEmpresa = GuidEmpresa;
+        }
+
+        public override StorageBaseEntities.Index GetResult<TParameter>(TParameter parametros)
+        {
+            StorageBaseEntities.Index result = new StorageBaseEntities.Index();
+            string typeofParameter = parametros.GetType().ToString();
+
+            switch (typeofParameter)
+            {
+                #region caso 1
+                case "DigitalStorageRepository.Parameters.Index.IndexInfoParameter":
+                    {
+                        DataTable Docs = new DataTable();
+                        DataTable rs = new DataTable();
+                        List<IDataParameter> parameters = new List<IDataParameter>();
+
+                        IndexInfoParameter param = parametros as IndexInfoParameter;
+                        string spName = ConfigurationManager.AppSettings["AllCompanyInfo"];
+                        string spNameDocs = ConfigurationManager.AppSettings["IndexInfoDocuments"];
+                        string spNameOwners = ConfigurationManager.AppSettings["GetOwnersByCompany"];
+
+                        parameters.Add(new SqlParameter("@pGuid", param.Index == "" ? (object)null : param.Index));
+
+                        rs = _dataContext.ExecuteStoredProcWithResults(spName, parameters, "DB_Directory");
+                        if (rs.Rows.Count > 0)
+                        {
+                            DataRow row = rs.Rows[0];
+
+                            result.metadata = new DalrirenReferences.DigitalStorageDocStyleService.IndexMetadata();
+                            result.name = row["GuidCompany"].ToString();
+
+                            //Obtiene owner's
+                            List<IDataParameter> parameters2 = new List<IDataParameter>();
+                            parameters2.Add(new SqlParameter("@GuidCompany", result.name));
+                            DataTable rsOwners = _dataContext.ExecuteStoredProcWithResults(spNameOwners, parameters2, "DB_Directory");
+
+                            result.securityMembers = new List<DalrirenReferences.DigitalStorageDocStyleService.IndexSecurityMember>();
+
+                            DalrirenReferences.DigitalStorageDocStyleService.IndexSecurityMember Ise;
+                            foreach (DataRow Row in rsOwners.Rows)
+                            {
+                                Ise = new DalrirenReferences.DigitalStorageDocStyleService.IndexSecurityMember();
+
+                                Ise.index = result.name;
+                                Ise.application = (DalrirenReferences.DigitalStorageDocStyleService.ApplicationType)Enum.Parse(typeof(DalrirenReferences.DigitalStorageDocStyleService.ApplicationType), Row["ApplicationType"].ToString());
+
+                                Ise.member = new DalrirenReferences.DigitalStorageDocStyleService.Member();
+                                Ise.member.guid = Row["GuidOwner"].ToString();
+                                Ise.member.type = (DalrirenReferences.DigitalStorageDocStyleService.MemberType)Enum.Parse(typeof(DalrirenReferences.DigitalStorageDocStyleService.MemberType), Row["MemberType"].ToString());
+                                var mt = new DalrirenReferences.DigitalStorageDocStyleService.MemberTag();
+                                var mt2 = new DalrirenReferences.DigitalStorageDocStyleService.MemberTag();
+                                mt.type = DalrirenReferences.DigitalStorageDocStyleService.MemberTagType.NAME;
+                                mt.text = row["Alias"].ToString();
+                                mt2.type = DalrirenReferences.DigitalStorageDocStyleService.MemberTagType.RFC;
+                                mt2.text = row["RFC"].ToString();
+
+                                Ise.member.MemberTags = new DalrirenReferences.DigitalStorageDocStyleService.MemberTag[2];
+                                Ise.member.MemberTags[0] = mt;
+                                Ise.member.MemberTags[1] = mt2;
+                                Ise.read = Row["Read"].ToString() == "1" ? true : false;
+                                Ise.write = Row["Write"].ToString() == "1" ? true : false;
+
+                                result.securityMembers.Add(Ise);
+                            }
+
+                            result.metadata.accessibility = (DalrirenReferences.DigitalStorageDocStyleService.AccessibilityType)Enum.Parse(typeof(DalrirenReferences.DigitalStorageDocStyleService.AccessibilityType), row["Accesibility"].ToString());
+                            result.metadata.guid = row["GuidCompany"].ToString();
+                            if (row["Syncronized"].ToString() != string.Empty)
+                            {
+                                result.metadata.synchronized = DateTime.Parse(row["Syncronized"].ToString());
+                            }
+                            result.metadata.version = row["Version"].ToString();
+                            if (row["TimeStamp"].ToString() != string.Empty)
+                            {
+                                result.metadata.timeStamp = DateTime.Parse(row["TimeStamp"].ToString());
+                            }
+                            result.metadata.alias = row["Alias"].ToString();
+
+                            //Obtiene la cantidad de Documentos por empresa
+                            if (param.IncludeDocs)
+                            {
+                                List<IDataParameter> parameters3 = new List<IDataParameter>();
+
+                                parameters3.Add(new SqlParameter("@GuidCompany", result.metadata.guid));
+                                DataTable rsDocs = _dataContext.ExecuteStoredProcWithResults(spNameDocs, parameters3, "DB_Directory");
+
+                                if (rsDocs.Rows.Count > 0)
+                                {
+                                    result.numDocs = int.Parse(rsDocs.Rows[0]["DOCUMENT_CONTENT"].ToString());
+                                }
+                            }
+                        }
+
+                    } 
+                    break;
+                #endregion
+                #region caso 2
+                case "System.String":
+            {
+                DataTable rs = new DataTable();
+                List<IDataParameter> parameters = new List<IDataParameter>();
+                string guidEmpresa = parametros as string;
+                string spName = ConfigurationManager.AppSettings["AllCompanyInfo"];
+
+                parameters.Add(new SqlParameter("@pGuid", guidEmpresa == "" ? (object)null : guidEmpresa));
+                parameters.Add(new SqlParameter("@ExistData ", (object)1));
+                rs = _dataContext.ExecuteStoredProcWithResults(spName, parameters, "DB_Directory");
+
+                if (rs.Rows.Count > 0)
+                {
+                    DataRow row = rs.Rows[0];
+                    result.name = row["GuidCompany"].ToString();
+                    result.metadata = new DalrirenReferences.DigitalStorageDocStyleService.IndexMetadata();
+                }
+            }
+            break;
+            #endregion
+        }
+            return result;
+        }
+
+        public override IEnumerable<StorageBaseEntities.Index> GetResults<TParameter>(TParameter parametros)
+        {
+            List<StorageBaseEntities.Index> result = new List<StorageBaseEntities.Index>();
+            string typeofParameter = parametros.GetType().ToString();
+
+            return result;
+        }
+    }
+}
