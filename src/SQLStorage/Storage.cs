@@ -16,12 +16,12 @@ using DSLCommon.Add;
 using DSLCommon.semaphore;
 using DSLCommon.Utilities;
 using Newtonsoft.Json;
-using DalrirenEntities.Security;
-using DalrirenEntities.Sessions.Etc;
-using DalrirenLog;
-using DalrirenReferences.ConfigurationServices;
-using DalrirenReferences.DeliveryServices;
-using DalrirenReferences.SecurityServices;
+using SaciEntities.Security;
+using SaciEntities.Sessions.Etc;
+using SaciLog;
+using SaciReferences.ConfigurationServices;
+using SaciReferences.DeliveryServices;
+using SaciReferences.SecurityServices;
 using SQLStorage.Repository.Certificado;
 using SQLStorage.Repository.Dashboard;
 using SQLStorage.Repository.Document;
@@ -81,11 +81,11 @@ namespace SQLStorage
                 var indexName = "Guid_Exp:" + guidReference;
 
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
-                session.CompanyGuid = session.ControlTagDalriren.GuidDSL;
+                session.CompanyGuid = session.ControlTagSaci.GuidDSL;
 
                 var searchDocumentRefParam = new SearchDocumentRefParameter
                 {
-                    IndexName = session.ControlTagDalriren.GuidDSL,
+                    IndexName = session.ControlTagSaci.GuidDSL,
                     Keyword = indexName,
                     PagingParam = paging,
                     MultipleValuesReturn = true
@@ -94,7 +94,7 @@ namespace SQLStorage
                 var queryviewerrows = new QueryViewerRowsRepository(session.CompanyGuid).GetResult(searchDocumentRefParam);
 
                 if (queryviewerrows.rows.Count > 510)
-                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12209").DalrirenMessage,
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12209").SaciMessage,
                                                      "12209", new Exception("12209"));
 
                 foreach (var row in queryviewerrows.rows)
@@ -219,7 +219,7 @@ namespace SQLStorage
 
                 var searchDocumentParam = new SearchDocumentMultipleValuesParameter
                 {
-                    IndexName = session.ControlTagDalriren.GuidDSL,
+                    IndexName = session.ControlTagSaci.GuidDSL,
                     Keyword = keyword,
                     SortKeyword = sortkeyword,
                     SortReverse = sortAsc,
@@ -227,7 +227,7 @@ namespace SQLStorage
                     PagingParam = new Paging(from, to)
                 };
 
-                _queryViewRowsRepository = new QueryViewerRowsRepository(session.ControlTagDalriren.GuidDSL);
+                _queryViewRowsRepository = new QueryViewerRowsRepository(session.ControlTagSaci.GuidDSL);
                 var qviewerRows = _queryViewRowsRepository.GetResult(searchDocumentParam);
 
                 pVResult.TotalRows = qviewerRows.totalHits;
@@ -376,7 +376,7 @@ namespace SQLStorage
             {
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
 
-                lRet = SearchTotalFieldGetSum(session.ControlTagDalriren.GuidDSL, keyword, sortkeyword, sortAsc, new Paging(from, to), sortFieldType, true);
+                lRet = SearchTotalFieldGetSum(session.ControlTagSaci.GuidDSL, keyword, sortkeyword, sortAsc, new Paging(from, to), sortFieldType, true);
             }
             catch (Exception exc)
             {
@@ -412,7 +412,7 @@ namespace SQLStorage
                     Keyword = keyword,
                 };
 
-                _queryViewRowsRepository = new QueryViewerRowsRepository(session.ControlTagDalriren.GuidDSL);
+                _queryViewRowsRepository = new QueryViewerRowsRepository(session.ControlTagSaci.GuidDSL);
                 var qviewerRows = _queryViewRowsRepository.GetResult(searchDocumentParam);
 
                 lparam = new ViewerProvider(viewType).GetHeaderFromDocuments(qviewerRows.rows);
@@ -525,14 +525,14 @@ namespace SQLStorage
             {
                 var guidCvalidation = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
-                session.CompanyGuid = session.ControlTagDalriren.GuidDSL;
+                session.CompanyGuid = session.ControlTagSaci.GuidDSL;
                 var guidThread = Guid.NewGuid();
 
-                DSLCommon.semaphore.ProviderDictionary.canProcessProviderException(session.ControlTagDalriren.GuidDSL, DSLCommon.semaphore.ProviderProcess.Restore,
+                DSLCommon.semaphore.ProviderDictionary.canProcessProviderException(session.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.Restore,
                     guidThread.ToString(), DSLCommon.semaphore.ProviderADD.NONE, null);
 
                 _storedProcOps = new StoredProcOperations(session.CompanyGuid);
-                _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").DalrirenMessage, "12109", new Exception("12109")); };
+                _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109")); };
 
                 var documentRefParam = new DocumentRefParameter
                 {
@@ -573,22 +573,22 @@ namespace SQLStorage
             try
             {
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
-                session.CompanyGuid = session.ControlTagDalriren.GuidDSL;
+                session.CompanyGuid = session.ControlTagSaci.GuidDSL;
 
-                semaphorekey = session.ControlTagDalriren.GuidDSL;
+                semaphorekey = session.ControlTagSaci.GuidDSL;
                 var guidThread = Guid.NewGuid();
 
                 ProviderDictionary.canProcessProviderException(semaphorekey, ProviderProcess.Restore, guidStr, ProviderADD.NONE, null);
 
                 _storedProcOps = new StoredProcOperations(session.CompanyGuid.ToString());
-                _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").DalrirenMessage, "12109", new Exception("12109")); };
+                _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109")); };
 
                 var documentRefParam = new DocumentRefParameter
                 {
                     GuidPertenece = guidReference,
                     GuidRelacionado = guidReference
                 };
-                _documentRefRepository = new DocumentRefRepository(session.ControlTagDalriren.GuidDSL);
+                _documentRefRepository = new DocumentRefRepository(session.ControlTagSaci.GuidDSL);
                 var mResults = _documentRefRepository.GetResults(documentRefParam).ToList();
                 DocumentRefParameter documentRefParam2 = null;
 
@@ -674,8 +674,8 @@ namespace SQLStorage
             try
             {
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
-                session.CompanyPath = session.ControlTagDalriren.GuidDSL;
-                DeleteFile(session.ControlTagDalriren.GuidDSL, "\"guid:" + guidDocument + "\"", true);
+                session.CompanyPath = session.ControlTagSaci.GuidDSL;
+                DeleteFile(session.ControlTagSaci.GuidDSL, "\"guid:" + guidDocument + "\"", true);
                 Logger.Write(new LogEntry("Se intentó eliminar el CFDI " + guidDocument, "Exception", 1, 1, TraceEventType.Information, "DigitalStorage", null));
             }
             catch (Exception exc)

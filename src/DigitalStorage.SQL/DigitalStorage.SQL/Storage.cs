@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DSLCommon;
-using DalrirenEntities.Security;
+using SaciEntities.Security;
 
 namespace SQLStorage
 {
