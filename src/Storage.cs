@@ -9,6 +9,7 @@ using SaciReferences.ConfigurationServices;
 using SQLStorage.Repository.Index;
 using SQLStorage.Repository.Parameters;
 using SQLStorage.Repository.StoredProc;
+using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
 using StorageBaseEntities;
 using StorageInterface;
 using System;
@@ -24,13 +25,9 @@ using IWCSQLStorage.Repository.Schema;
 using DSLCommon.Reindexer;
 using Semaphore = DSLCommon.semaphore.ProviderProcess;
 using SemaphoreAdd = DSLCommon.semaphore.ProviderADD;
-using SemaphoreHelper = DSLCommon.semaphore.ProviderHelper;
 using SemaphoreDictionary = DSLCommon.semaphore.ProviderDictionary;
 using ErrorHandling = DSLCommon.ErrorHandling;
 using BackupStorage;
-using BackupStorage.Repository;
-using BackupStorage.Repository.Zip;
-using SaciEntities.Enums;
 using System.Threading;
 
 namespace SQLStorage

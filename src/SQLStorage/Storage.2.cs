@@ -8,6 +8,7 @@ using IWCSQLStorage.Repository;
 using RestoreStorage;
 using SaciEntities.Security;
 using SaciReferences.ConfigurationServices;
+using SQLStorage.Repository;
 using SQLStorage.Repository.Index;
 using SQLStorage.Repository.Restore;
 using StorageInterface;

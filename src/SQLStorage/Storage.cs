@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using DigitalStorageRepository.Parameters;
 using DigitalStorageRepository.Parameters.Certificado;
-using DigitalStorageRepository.Parameters.Dashboard;
 using DigitalStorageRepository.Parameters.Document;
 using DigitalStorageRepository.Parameters.Index;
 using DigitalStorageRepository.StoredProc;
@@ -21,12 +20,11 @@ using SaciEntities.Sessions.Etc;
 using SaciLog;
 using SaciReferences.ConfigurationServices;
 using SaciReferences.DeliveryServices;
-using SaciReferences.SecurityServices;
 using SQLStorage.Repository.Certificado;
-using SQLStorage.Repository.Dashboard;
 using SQLStorage.Repository.Document;
 using SQLStorage.Repository.Index;
 using SQLStorage.Repository.StoredProc;
+using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
 using StorageBaseEntities;
 using UtilsExtensions;
 
@@ -529,7 +527,7 @@ namespace SQLStorage
                 var guidThread = Guid.NewGuid();
 
                 DSLCommon.semaphore.ProviderDictionary.canProcessProviderException(session.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.Restore,
-                    guidThread.ToString(), DSLCommon.semaphore.ProviderADD.NONE, null);
+                    guidThread.ToString(), DSLCommon.semaphore.ProviderADD.None, null);
 
                 _storedProcOps = new StoredProcOperations(session.CompanyGuid);
                 _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109")); };
@@ -578,7 +576,7 @@ namespace SQLStorage
                 semaphorekey = session.ControlTagSaci.GuidDSL;
                 var guidThread = Guid.NewGuid();
 
-                ProviderDictionary.canProcessProviderException(semaphorekey, ProviderProcess.Restore, guidStr, ProviderADD.NONE, null);
+                ProviderDictionary.canProcessProviderException(semaphorekey, ProviderProcess.Restore, guidStr, ProviderADD.None, null);
 
                 _storedProcOps = new StoredProcOperations(session.CompanyGuid.ToString());
                 _storedProcOps.OnStoredProcFailEvenHandler += delegate (object s, StoredProcFailEventArgs a) { throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109")); };

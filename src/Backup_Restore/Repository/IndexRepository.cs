@@ -1,6 +1,5 @@
 using DigitalStorageRepository.Index;
 using DigitalStorageRepository.Parameters.Index;
-using SaciReferences.DigitalStorageDocStyleService;
 using StorageBaseEntities;
 using System;
 using System.Collections.Generic;
@@ -48,7 +47,7 @@ namespace SQLStorage.Repository.Index
                         {
                             DataRow row = rs.Rows[0];
 
-                            result.metadata = new SaciReferences.DigitalStorageDocStyleService.IndexMetadata();
+                            result.metadata = new IndexMetadata();
                             result.name = row["GuidCompany"].ToString();
 
                             //Obtiene owner's
@@ -56,27 +55,27 @@ namespace SQLStorage.Repository.Index
                             parameters2.Add(new SqlParameter("@GuidCompany", result.name));
                             DataTable rsOwners = _dataContext.ExecuteStoredProcWithResults(spNameOwners, parameters2, "DB_Directory");
 
-                            result.securityMembers = new List<SaciReferences.DigitalStorageDocStyleService.IndexSecurityMember>();
+                            result.securityMembers = new List<IndexSecurityMember>();
 
-                            SaciReferences.DigitalStorageDocStyleService.IndexSecurityMember Ise;
+                            IndexSecurityMember Ise;
                             foreach (DataRow Row in rsOwners.Rows)
                             {
-                                Ise = new SaciReferences.DigitalStorageDocStyleService.IndexSecurityMember();
+                                Ise = new IndexSecurityMember();
 
                                 Ise.index = result.name;
-                                Ise.application = (SaciReferences.DigitalStorageDocStyleService.ApplicationType)Enum.Parse(typeof(SaciReferences.DigitalStorageDocStyleService.ApplicationType), Row["ApplicationType"].ToString());
+                                Ise.application = (ApplicationType)Enum.Parse(typeof(ApplicationType), Row["ApplicationType"].ToString());
 
-                                Ise.member = new SaciReferences.DigitalStorageDocStyleService.Member();
+                                Ise.member = new Member();
                                 Ise.member.guid = Row["GuidOwner"].ToString();
-                                Ise.member.type = (SaciReferences.DigitalStorageDocStyleService.MemberType)Enum.Parse(typeof(SaciReferences.DigitalStorageDocStyleService.MemberType), Row["MemberType"].ToString());
-                                var mt = new SaciReferences.DigitalStorageDocStyleService.MemberTag();
-                                var mt2 = new SaciReferences.DigitalStorageDocStyleService.MemberTag();
-                                mt.type = SaciReferences.DigitalStorageDocStyleService.MemberTagType.NAME;
+                                Ise.member.type = (MemberType)Enum.Parse(typeof(MemberType), Row["MemberType"].ToString());
+                                var mt = new MemberTag();
+                                var mt2 = new MemberTag();
+                                mt.type = MemberTagType.Name;
                                 mt.text = row["Alias"].ToString();
-                                mt2.type = SaciReferences.DigitalStorageDocStyleService.MemberTagType.RFC;
+                                mt2.type = MemberTagType.RFC;
                                 mt2.text = row["RFC"].ToString();
 
-                                Ise.member.MemberTags = new SaciReferences.DigitalStorageDocStyleService.MemberTag[2];
+                                Ise.member.MemberTags = new MemberTag[2];
                                 Ise.member.MemberTags[0] = mt;
                                 Ise.member.MemberTags[1] = mt2;
                                 Ise.read = Row["Read"].ToString() == "1" ? true : false;
@@ -85,7 +84,7 @@ namespace SQLStorage.Repository.Index
                                 result.securityMembers.Add(Ise);
                             }
 
-                            result.metadata.accessibility = (SaciReferences.DigitalStorageDocStyleService.AccessibilityType)Enum.Parse(typeof(SaciReferences.DigitalStorageDocStyleService.AccessibilityType), row["Accesibility"].ToString());
+                            result.metadata.accessibility = (AccessibilityType)Enum.Parse(typeof(AccessibilityType), row["Accesibility"].ToString());
                             result.metadata.guid = row["GuidCompany"].ToString();
                             if (row["Syncronized"].ToString() != string.Empty)
                             {
@@ -132,7 +131,7 @@ namespace SQLStorage.Repository.Index
                 {
                     DataRow row = rs.Rows[0];
                     result.name = row["GuidCompany"].ToString();
-                    result.metadata = new SaciReferences.DigitalStorageDocStyleService.IndexMetadata();
+                    result.metadata = new IndexMetadata();
                 }
             }
             break;

@@ -57,7 +57,7 @@ namespace SQLStorage.Repository.Index
 
                 MemberTag mtName = new MemberTag()
                 {
-                    type = MemberTagType.NAME,
+                    type = MemberTagType.Name,
                     text = strAlias
                 };
                 if (!strAlias.Equals(String.Empty))
@@ -76,7 +76,7 @@ namespace SQLStorage.Repository.Index
                         {
                             guid = dr["GuidOwner"].ToString(),
                             type = (MemberType)Enum.Parse(typeof(MemberType), dr["MemberType"].ToString()),
-                            MemberTags = lmt
+                            MemberTags = lmt.ToArray()
                         }
                     };
                     retValue.Add(ism);

@@ -15,19 +15,19 @@ namespace SQLStorage.Repository.Document
             _dataContext = new DataContext();
         }
 
-        public override Metadata GetResult<TParameter>(TParameter parametros)
+        public override DSLCommon.Metadata GetResult<TParameter>(TParameter parametros)
         {
 
 
-            Metadata result = new Metadata();
+            DSLCommon.Metadata result = new DSLCommon.Metadata();
             var pname = parametros.GetType().ToString();
             return result;
         }
-        public override IEnumerable<Metadata> GetResults<TParameter>(TParameter parametros)
+        public override IEnumerable<DSLCommon.Metadata> GetResults<TParameter>(TParameter parametros)
         {
 
 
-            IEnumerable<Metadata> result = new List<Metadata>();
+            IEnumerable<DSLCommon.Metadata> result = new List<DSLCommon.Metadata>();
             var pname = parametros.GetType().ToString();
             return result;
         }

@@ -6,7 +6,6 @@ using System.Configuration;
 using SQLStorage.Repository.SQLQM;
 using DSLCommon;
 using StorageBaseEntities;
-using UtilsExtensions.Encryption;
 using DigitalStorageRepository.Parameters.Document;
 
 namespace SQLStorage.Repository.Document

@@ -9,7 +9,6 @@ using DigitalStorageRepository.Index;
 using DigitalStorageRepository.Parameters.Index;
 using DSLCommon;
 using SaciReferences;
-using SaciReferences.DigitalStorageDocStyleService;
 using StorageBaseEntities;
 using SQLStorage.Repository.SQLQM;
 

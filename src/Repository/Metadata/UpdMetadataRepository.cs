@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using DigitalStorageRepository.Parameters.Metadata;
 using SQLStorage.Repository.SQLQM;
+using DSLCommon;
 
 namespace SQLStorage.Repository.Metadata
 {

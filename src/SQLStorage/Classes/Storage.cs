@@ -2,25 +2,9 @@ namespace SQLStorage
 {
     #region Refs
 
-    using DigitalStorage.SQL.QM.Paramerters.AppFoil.ResultRow;
-    using DigitalStorage.SQL.QM.Paramerters.Create;
-    using DigitalStorage.SQL.QM.Paramerters.DocumentCount;
-    using DigitalStorage.SQL.QM.Paramerters.DocumentMetaData;
-    using DigitalStorage.SQL.QM.Paramerters.DocumentQueryRows;
-    using DigitalStorage.SQL.QM.Paramerters.Transaction;
-    using DigitalStorage.SQL.QM.Paramerters.Update;
     using DigitalStorageRepository.Parameters.Metadata;
-    using DigitalStorageRepository.Parameters.Reference;
-    using DigitalStorageRepository.StoredProc;
-    using DigitalStorageRepository.StoredProc.Parameters;
-    using DigitalStorageRepository.StoredProc.SQLQueries;
-    using DigitalStorageRepository.Utilities;
     using DSLCommon;
     using DSLCommon.Entities;
-    using DSLCommon.Entities.IndexQueryForCompany;
-    using DSLCommon.Entities.QueryViewer;
-    using DSLCommon.Entities.QueryViewerTicket;
-    using DSLCommon.Entities.Rows;
     using DSLCommon.Utilities;
     using DSLCommon.semaphore;
     using Newtonsoft.Json;
@@ -30,14 +14,17 @@ namespace SQLStorage
     using SaciEntities.Sessions.Etc;
     using SaciLog;
     using SQLStorage.Entities;
+    using MetadataDocument = SQLStorage.Entities.MetadataDocument;
     using SQLStorage.Repository.Declaracion;
     using SQLStorage.Repository.Index;
     using SQLStorage.Repository.Metadata;
     using SQLStorage.Repository.Parameters;
     using SQLStorage.Repository.StoredProc;
+    using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
     using StorageBaseEntities;
     using StorageInterface;
     using System;
+    using Convert = System.Convert;
     using System.Collections.Generic;
     using System.Data;
     using System.Linq;

@@ -3,7 +3,6 @@ using DSLCommon.SQLStorage;
 using IWCSQLStorage.Repository;
 using SaciEntities.Sessions;
 using SaciEntities.Sessions.Etc;
-using SaciEntities.Administration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

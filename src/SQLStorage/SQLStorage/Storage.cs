@@ -4,19 +4,13 @@ namespace SQLStorage
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
-    using DigitalStorageRepository.Index;
     using SQLStorage.Repository.Index;
     using SQLStorage.Repository.StoredProc;
-    using SQLStorage.Repository.Update;
-    using StorageBaseDef;
+    using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
     using StorageBaseEntities;
     using StorageInterface;
     using DigitalStorageRepository.Parameters.Index;
     using DigitalStorageRepository.StoredProc;
-    using StorageInterface.Query;
-    using DigitalStorageRepository.Query;
-    using DigitalStorageRepository.Query.Parameters;
-    using DigitalStorageRepository.Config;
     using System.Data;
     using SaciReferences.ConfigurationServices;
     using SaciReferences;
@@ -30,7 +24,6 @@ namespace SQLStorage
     using System.Net.NetworkInformation;
     using SaciLog;
     using DSLCommon;
-    using DigitalStorageRepository.Backups;
 
     public partial class Storage : DigitalStorageBase
     {

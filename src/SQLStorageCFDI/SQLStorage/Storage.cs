@@ -1,4 +1,5 @@
 using System;
+using Convert = System.Convert;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -13,7 +14,6 @@ using DigitalStorageRepository.Parameters;
 using DigitalStorageRepository.Parameters.Certificado;
 using DigitalStorageRepository.Parameters.Comprobante;
 using DigitalStorageRepository.Parameters.Index;
-using DigitalStorageRepository.StoredProc;
 using DSLCommon;
 using DSLCommon.CFD;
 using DSLCommon.CFDI;
@@ -21,19 +21,18 @@ using DSLCommon.SQLStorage;
 using DSLCommon.Utilities;
 using IWCSQLStorage.Repository;
 using Newtonsoft.Json;
-using SaciEntities.Log;
 using SaciEntities.Security;
 using SaciEntities.Sessions.Etc;
 using SaciReferences.ConfigurationServices;
 using SQLStorage.Repository.Comprobante;
 using SQLStorage.Repository.Index;
 using SQLStorage.Repository.StoredProc;
+using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
 using StorageBaseEntities;
 using StorageInterface;
 using MetadataAppType = DSLCommon.MetadataAppType;
 using MetadataType = DSLCommon.MetadataType;
 using SQLStorage.Repository.Certificado;
-using SaciEntities.FiscalData.Comprobantes;
 
 namespace SQLStorage
 {

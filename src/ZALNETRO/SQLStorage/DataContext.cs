@@ -179,7 +179,7 @@ namespace SQLStorage.Repository.SQLQM
             DataTable dtDatabases = ExecuteStoredProcWithResults(dbDirectory, paramsUtil, "DB_Directory");
             string dbMetadata = (dtDatabases.Columns.Contains("DB_DocumentsMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_DocumentsMetadata"].ToString() : string.Empty;
             string dbOtherMetadata = (dtDatabases.Columns.Contains("DB_OthersMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_OthersMetadata"].ToString() : string.Empty;
-            string dbConnection = (dbType == DatabaseType.DOCUMENTSMETADATA) ? dbMetadata : dbOtherMetadata;
+            string dbConnection = (dbType == DatabaseType.DOCUMENT) ? dbMetadata : dbOtherMetadata;
             try
             {
                 if (!dbConnection.Equals(string.Empty))
@@ -239,11 +239,11 @@ namespace SQLStorage.Repository.SQLQM
 			string dbOtherMetadata = (dtDatabases.Columns.Contains("DB_OthersMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_OthersMetadata"].ToString() : string.Empty;
 			try
 			{
-				result = ((DatabaseType)Enum.Parse(typeof(DatabaseType), dbType.ToUpper()) == DatabaseType.DOCUMENTSMETADATA) ? dbMetadata : dbOtherMetadata;
+				result = ((DatabaseType)Enum.Parse(typeof(DatabaseType), dbType.ToUpper()) == DatabaseType.DOCUMENT) ? dbMetadata : dbOtherMetadata;
 			}
 			catch (Exception ex)
 			{
-				ErrorHandling.LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+				DSLCommon.ErrorHandling.LoggerMessage<DataContext>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
 			}
 			return result;
 		}

@@ -198,7 +198,7 @@ namespace SQLStorage.Repository.Restore
         private void restoreSemaphore(string guidDSL, string guidIntProcess, string errorMsg = "") {
 
             string msgResult = "0|0|0|||" + errorMsg;
-            DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidDSL, msgResult, DSLCommon.semaphore.ProviderProcess.restore, guidIntProcess);
+            DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidDSL, msgResult, DSLCommon.semaphore.ProviderProcess.Restore, guidIntProcess);
             DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidDSL, msgResult, DSLCommon.semaphore.ProviderProcess.rebuild, guidIntProcess);
             DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidDSL, msgResult, DSLCommon.semaphore.ProviderProcess.reducebygroup, guidIntProcess);
         }

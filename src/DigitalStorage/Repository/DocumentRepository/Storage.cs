@@ -14,15 +14,16 @@ namespace SQLStorage
     using SQLStorage.Repository.StoredProc;
     using System.Threading.Tasks;
     using StorageBaseEntities;
+    using Index = StorageBaseEntities.Index;
     using SaciReferences.ConfigurationServices;
     using DSLCommon;
     using DSLCommon.ErrorHandling;
     using DSLCommon.semaphore;
     using ContentManager;
+    using DocumentType = ContentManager.DocumentType;
     using System.Security.Cryptography;
     using System.Text.RegularExpressions;
     using SaciEntities.Sessions.Etc;
-    using SaciEntities.Search;
     using IWCSQLStorage.Repository;
     using IWCSQLStorage.Repository.Parameters;
     using DigitalStorageRepository.Parameters.Index;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DigitalStorageRepository.Acuse;
-using DigitalStorageRepository.Parameters.Acuse;
 using DSLCommon.CFDI;
 using SQLStorage.Repository.SQLQM;
 using DSLCommon;

@@ -16,58 +16,43 @@ using SaciEntities.Sessions.Etc;
 
 using StorageInterface;
 
-using SaciEntities.Queues.Parameters.Notifications;
 
 using SaciReferences.ConfigurationServices;
-using SaciReferences.QueueServices;
 using SaciReferences.SecurityService;
 using SaciReferences.SessionsServices;
 
 using SQLStorage.Repository.Index;
-using StorageBaseEntities.Index;
-using StorageBaseEntities.Index.CSD;
-using System.ServiceModel;
 
 using SQLStorage.Repository.Metadata;
 
 using IWCSQLStorage.Repository.Parameters;
 using SQLStorage.Repository.Certificado;
 using ContentManager;
+using DocumentType = ContentManager.DocumentType;
 
-using StorageBaseEntities.Parameters.Certificado;
 
 using SQLStorage.Repository;
-using StorageInterface.Notifications;
-using IWCContentManager;
 using System.Net.Sockets;
 using StorageBaseEntities;
-using StorageBaseEntities.Exceptions.DSL;
 using SQLStorage.Repository.Comprobante;
 using SQLStorage.Repository.Acuse;
 
 using SQLStorage.Repository.Document;
-using StorageBaseEntities.Interfaces;
-using System.ServiceModel.Web;
 using ContentManager.Entities;
 
 using System.Runtime.ExceptionServices;
 using System.Transactions;
 
-using SaciEntities.Sessions.Parameters;
-using StorageBaseEntities.Comprobante.CFDI;
-using DigitalStorageRepository.Parameters.Sat.DescargaMasivaCFDI;
-using DigitalStorageRepository.StoredProc.EventArgs;
 using System.Data.SqlClient;
 using DigitalStorageRepository.Parameters.Document;
-using StorageBaseEntities.Descargas;
 
 using Newtonsoft;
 using Newtonsoft.Json;
 
 using SQLStorage.Repository.StoredProc;
+using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
 using UtilsExtensions;
 using SQLStorage.Repository.Declaracion;
-using StorageBaseEntities.Comprobante;
 using DigitalStorageRepository.Parameters.Certificado;
 
 namespace SQLStorage

@@ -1,0 +1,6 @@
+namespace DigitalStorageRepository.Acuse
+{
+    public abstract class AcuseCFDIRepository : RepositoryBase<DSLCommon.CFDI.Acuse>
+    {
+    }
+}

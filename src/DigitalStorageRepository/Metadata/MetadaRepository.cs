@@ -1,0 +1,6 @@
+namespace DigitalStorageRepository.Metadata
+{
+    public abstract class MetadaRepository : RepositoryBase<string>
+    {
+    }
+}

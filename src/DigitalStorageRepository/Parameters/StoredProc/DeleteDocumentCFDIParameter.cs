@@ -1,0 +1,8 @@
+namespace DigitalStorageRepository.Parameters.StoredProc
+{
+    public class DeleteDocumentCFDIParameter
+    {
+        public string GuidDocumento { get; set; }
+        public string UUID { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace IWCSQLStorage.Repository.Parameters
+{
+    public class OutPutParameter
+    {
+        public string Field { get; set; }
+        public object Value { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using IWCSQLStorage.Repository;
+
+namespace IWCSQLStorage
+{
+    public class Storage
+    {
+        public Storage()
+        {
+            new ConnectionRepository().initConnStrSpecial();
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using DSLCommon;
+using StorageBaseEntities;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // The company of session 1111... in src/sessions.json, made anew for each test that asks for it.
+    public static class Company
+    {
+        public const string Session = "11111111-1111-1111-1111-111111111111";
+        public const string Guid = "aaaaaaaa-0000-0000-0000-000000000001";
+
+        public static SQLStorage.Storage Fresh()
+        {
+            var storage = new SQLStorage.Storage();
+            if (storage.IndexExists(Guid))
+                storage.DeleteIndex(Guid);
+            storage.Create(Guid);
+            return storage;
+        }
+    }
+
+    public class ErrorTests
+    {
+        [Fact]
+        public void ErrorCodesAnswerWithTheCatalogueMessages()
+        {
+            string answer = new SQLStorage.Storage().GetErrorMessageFromArray("12401|12109|99999|");
+            Assert.Equal("|" + DSLErrorHandler.DSLErrorConvert("12401").SaciMessage
+                + "|" + DSLErrorHandler.DSLErrorConvert("12109").SaciMessage + "|99999", answer);
+            Assert.NotEmpty(DSLErrorHandler.DSLErrorConvert("12109").SaciMessage);
+        }
+
+        [Fact]
+        public void HostAnswersAnUnknownSessionWithError12401()
+        {
+            string answer = Host.Program.Call(new SQLStorage.Storage(),
+                "GetMetadataIndexSession [\"99999999-9999-9999-9999-999999999999\", \"" + Company.Guid + "\"]");
+            Assert.StartsWith("{\"error\":\"12401\"", answer);
+        }
+
+        [Fact]
+        public void EmptyDocumentStatusHasNoError()
+        {
+            DocumentStatus status = new SQLStorage.Storage().GetDocumentStatusEmpty();
+            Assert.Equal("0", status.iError);
+            Assert.Equal("", status.ErrorMessage);
+        }
+    }
+
+    public class CompanyStorageTests
+    {
+        [Fact]
+        public void CreateSetMetadataAndDeleteACompany()
+        {
+            var storage = Company.Fresh();
+            Assert.True(storage.IndexExists(Company.Guid));
+            Assert.True(storage.IndexExistsSQL(Company.Guid));
+            Assert.False(storage.IndexExists(System.Guid.NewGuid().ToString()));
+
+            storage.SetMetadataIndex(new IndexMetadata { guid = Company.Guid, alias = "Demo uno", version = "1.0.3.0" });
+            Assert.Equal("Demo uno", storage.GetMetadataIndex(Company.Guid).alias);
+            Assert.Equal("Demo uno", storage.GetMetadataIndexSession(Company.Session, Company.Guid).alias);
+            Assert.Equal(Company.Guid, storage.GetIndexInfo(Company.Guid).name);
+            Assert.Contains(storage.GetIndexInfos().ListIndexDirectory, i => i.name == Company.Guid);
+            Assert.Contains(storage.GetListStorageInfo(Company.Session), i => i.guidIndex == Company.Guid);
+            Assert.Equal(1030, storage.GetIndexVersion(Company.Guid));
+
+            Assert.True(storage.DeleteIndex(Company.Guid));
+            Assert.False(storage.IndexExists(Company.Guid));
+        }
+
+        [Fact]
+        public void OwnersAreSetListedAndRemoved()
+        {
+            var storage = Company.Fresh();
+            var owner = new IndexSecurityMember
+            {
+                index = Company.Guid,
+                read = true,
+                write = true,
+                member = new Member
+                {
+                    guid = System.Guid.NewGuid().ToString(),
+                    type = MemberType.company,
+                    MemberTags = new[] { new MemberTag { type = MemberTagType.Name, text = "Dueño" }, new MemberTag { type = MemberTagType.RFC, text = "CDU010101AB1" } }
+                }
+            };
+            storage.SetSecurityIndex(owner);
+            Assert.Contains(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid);
+            Assert.False(storage.DeleteIndex(Company.Guid));
+
+            storage.DelSecurityIndex(owner);
+            Assert.DoesNotContain(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid);
+        }
+    }
+}
