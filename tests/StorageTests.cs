@@ -14,12 +14,12 @@ namespace Tests
         public const string Session = "11111111-1111-1111-1111-111111111111";
         public const string Guid = "aaaaaaaa-0000-0000-0000-000000000001";
 
-        public static SQLStorage.Storage Fresh()
+        public static SQLStorage.Storage Fresh(string guid = Guid)
         {
             var storage = new SQLStorage.Storage();
-            if (storage.IndexExists(Guid))
-                storage.DeleteIndex(Guid);
-            storage.Create(Guid);
+            if (storage.IndexExists(guid))
+                storage.DeleteIndex(guid);
+            storage.Create(guid);
             return storage;
         }
     }
@@ -39,7 +39,7 @@ namespace Tests
         public void HostAnswersAnUnknownSessionWithError12401()
         {
             string answer = Host.Program.Call(new SQLStorage.Storage(),
-                "GetMetadataIndexSession [\"99999999-9999-9999-9999-999999999999\", \"" + Company.Guid + "\"]");
+                "GetMetadataIndexSession [\"12345678-0000-0000-0000-000000000000\", \"" + Company.Guid + "\"]");
             Assert.StartsWith("{\"error\":\"12401\"", answer);
         }
 
