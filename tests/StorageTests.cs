@@ -55,6 +55,19 @@ namespace Tests
     public class CompanyStorageTests
     {
         [Fact]
+        public void AnOldVersionIsUpdatedInTheBackground()
+        {
+            var storage = Company.Fresh();
+            storage.SetMetadataIndex(new IndexMetadata { guid = Company.Guid, alias = "Demo uno", version = "1.0.2.0" });
+            Assert.True(storage.NeedsIndexUpdateVersion(Company.Guid));
+
+            storage.IndexUpdateVersion(Company.Guid);
+            for (int i = 0; i < 50 && storage.NeedsIndexUpdateVersion(Company.Guid); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(1030, storage.GetIndexVersion(Company.Guid));
+        }
+
+        [Fact]
         public void CreateSetMetadataAndDeleteACompany()
         {
             var storage = Company.Fresh();
@@ -69,6 +82,13 @@ namespace Tests
             Assert.Contains(storage.GetIndexInfos().ListIndexDirectory, i => i.name == Company.Guid);
             Assert.Contains(storage.GetListStorageInfo(Company.Session), i => i.guidIndex == Company.Guid);
             Assert.Equal(1030, storage.GetIndexVersion(Company.Guid));
+            Assert.False(storage.NeedsIndexUpdateVersion(Company.Guid));
+
+            string lockFile = System.IO.Path.Combine(System.Configuration.ConfigurationManager.AppSettings["indexLocationPath"], Company.Guid, IndexLock.FileName);
+            storage.Locked(Company.Guid);
+            Assert.True(System.IO.File.Exists(lockFile));
+            storage.UnLocked(Company.Guid);
+            Assert.False(System.IO.File.Exists(lockFile));
 
             Assert.True(storage.DeleteIndex(Company.Guid));
             Assert.False(storage.IndexExists(Company.Guid));

@@ -486,7 +486,7 @@ namespace SQLStorage
         {
             object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string directory = Path.Combine(pat.ToString(), indexName);
-            dynamic index = null;
+            dynamic index = new IndexLock();
             index.UnLocked(directory);
         }
 
@@ -499,7 +499,7 @@ namespace SQLStorage
         {
             object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string directory = Path.Combine(pat.ToString(), indexName);
-            dynamic index = null;
+            dynamic index = new IndexLock();
             index.Locked(directory);
         }
 
