@@ -197,7 +197,7 @@ namespace SQLStorage
                     Keyword = query,
                     SortKeyword = null,
                     SortReverse = false,
-                    PagingParam = new Paging(0, 0),
+                    PagingParam = new Paging(0, Int32.MaxValue),
                 };
                 _queryViewRowsRepository = new QueryViewerRowsRepository(loSession.ControlTagSaci.GuidDSL);
 

@@ -12,19 +12,22 @@ namespace DSLCommon
         Retenciones,
         Acuse,
         File,
-        Binary
+        Binary,
+        ValidationResult
     }
 
     public enum DocumentType
     {
         XML,
         Excel,
-        Word
+        Word,
+        PDF
     }
 
     public enum MetadataEstatus
     {
-        NONE
+        NONE,
+        Recibido
     }
 
     public enum MetadataAppType
@@ -61,6 +64,7 @@ namespace DSLCommon
         public string MetadataApp { get; set; }
         public string Reference { get; set; }
         public DateTime TimeStamp { get; set; }
+        [XmlAnyElement("Document")]
         public XmlElement Document { get; set; }
     }
 

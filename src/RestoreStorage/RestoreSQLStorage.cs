@@ -30,6 +30,12 @@ namespace RestoreStorage
                 DBCompany dbCompany = ConnectionRepository.GetDatabases(guidCompany);
                 if (dbCompany == null)
                 {
+                    // A deleted storage is created again before its backup is brought back
+                    new SQLStorage.Repository.Index.CreateIndexRepository(guidCompany).GetResult(new DigitalStorageRepository.Parameters.Index.CreateIndexParameter { Guid = guidCompany });
+                    dbCompany = ConnectionRepository.GetDatabases(guidCompany);
+                }
+                if (dbCompany == null)
+                {
                     throw new Exception("No existe el almacenamiento " + guidCompany);
                 }
 

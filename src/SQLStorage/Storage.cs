@@ -170,6 +170,7 @@ namespace SQLStorage
                     PagingParam = paging
 
                 };
+                _queryViewRowsRepository = new QueryViewerRowsRepository(indexName);
                 queryViewerRows = _queryViewRowsRepository.GetResult(searchDocumentPagingParam);
             }
             catch (Exception exc)
@@ -622,7 +623,7 @@ namespace SQLStorage
         {
             string jsonFilterPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
-            return new QueryViewerRows();
+            return SearchDocument(indexName, keyword);
         }
 
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
@@ -639,7 +640,7 @@ namespace SQLStorage
                 var srlzer = new FileUtils("", objectPath);
                 udocuments = srlzer.ReadBinaryFile<List<UploadDocument>>();
 
-                _storedProcOps = new StoredProcOperations("");
+                _storedProcOps = new StoredProcOperations(session.ControlTagSaci.GuidDSL);
 
                 _storedProcOps.OnStoredProcFailEvenHandler +=
                     delegate (object sender, StoredProcFailEventArgs args)
@@ -654,7 +655,7 @@ namespace SQLStorage
                     if (string.IsNullOrEmpty(item.guidDocument))
                         item.guidDocument = Guid.NewGuid().ToString();
 
-                    _storedProcOps.Create(item.fileName);
+                    _storedProcOps.Create(item.fileDecompressed);
                 }
 
             }

@@ -375,7 +375,10 @@ RETURNS TABLE ("Percentage" integer, "Description" text, "StatusProcess" text, "
 LANGUAGE sql STABLE SET search_path FROM CURRENT AS $$
     SELECT p."Percentage", p."ProcessDescription", p."StatusProcess", p."ID_Process", p."TimeStamp"
     FROM "ProcessControl" p WHERE p."GuidControl" = $1
-    ORDER BY p."TimeStamp" DESC;
+    UNION ALL -- a merge's progress (SPUpdProgress, spMerge*)
+    SELECT m."Progress", m."StatusProc", m."Step", NULL, m."TimeStamp"
+    FROM "MergeProcess" m WHERE m."GuidProcess" = $1
+    ORDER BY 5 DESC;
 $$;
 
 -- Backup and restore of a company schema: one row per table, its rows as a JSON array
@@ -454,7 +457,7 @@ BEGIN
         GET DIAGNOSTICS n = ROW_COUNT;
         total := total + n;
     END LOOP;
-    RETURN QUERY SELECT total;
+    RETURN QUERY SELECT 1; -- 1 on success, as its callers read it
 END $$;
 
 -- Merge of one company's documents into another (IndexMerger): one row per process in "MergeProcess"

@@ -77,7 +77,8 @@ namespace DSLCommon.semaphore
         {
             lock (_processes)
             {
-                return string.Join(";", _processes.Select(p => p.Index + ":" + p.Guid + "|" + p.Value)) + ";";
+                // Latest first: a company's current process before its earlier ones
+                return string.Join(";", _processes.AsEnumerable().Reverse().Select(p => p.Index + ":" + p.Guid + "|" + p.Value)) + ";";
             }
         }
 

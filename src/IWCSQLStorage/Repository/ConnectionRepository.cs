@@ -18,6 +18,10 @@ namespace IWCSQLStorage.Repository
             {
                 _companies[guidCompany] = dbCompany;
             }
+            else
+            {
+                _companies.TryRemove(guidCompany, out dbCompany);
+            }
         }
 
         public void initConnStrSpecial()

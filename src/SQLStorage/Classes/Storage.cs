@@ -75,13 +75,13 @@ namespace SQLStorage
                         {
                             switch (prop.Name)
                             {
-                                case "FechaInicialPago":
-                                    long tickST = Convert.ToInt64(prop.Value);
+                                case "StartPeriodDate":
+                                    long tickST = Convert.ToInt64(prop.Value == "" ? "0" : prop.Value);
                                     DateTime st = new DateTime(tickST);
                                     additionalNominas.StartPeriodDate = st;
                                     break;
-                                case "FechaFinalPago":
-                                    var tickFI = Convert.ToInt64(prop.Value);
+                                case "EndPeriodDate":
+                                    var tickFI = Convert.ToInt64(prop.Value == "" ? "0" : prop.Value);
                                     DateTime fI = new DateTime(tickFI);
                                     additionalNominas.EndPeriodDate = fI;
                                     break;

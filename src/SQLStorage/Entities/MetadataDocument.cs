@@ -78,7 +78,7 @@ namespace SQLStorage.Entities
             }
             SaciEntities.Sessions.Etc.TimeZone timeZone = new SaciEntities.Sessions.Etc.TimeZone();
             
-            if (doctoType.Equals(ContentManager.DocumentType.CFDI.ToString().ToLower()))
+            if (doctoType.Equals(ContentManager.DocumentType.CFDI.ToString().ToLower()) || doctoType.Equals(ContentManager.DocumentType.BINARY.ToString().ToLower()))
             {
                 String extension = System.IO.Path.GetExtension(docsCnt.FirstOrDefault().filename);
 

@@ -388,15 +388,17 @@ namespace SQLStorage
 					SortKeyword = string.Empty, 
 					SortReverse = sortReverse
 				};
+				_queryViewRowsRepository = new QueryViewerRowsRepository(sesion.ControlTagSaci.GuidDSL);
 				var queryViewRows = _queryViewRowsRepository.GetResult(param);
 				if (queryViewRows.rows.Count() > 0)
 				{
 					indexpath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 					foreach (var  r in queryViewRows.rows)
 					{
-						xmlIndex = r.ToString();
-						filename = Path.Combine(indexpath, xmlIndex);
-						xmlDoc.Load(filename);
+						// the row is the document's index terms; its metadata is rebuilt from the stored XML, as the host sent it
+						xmlIndex = JsonConvert.DeserializeObject<List<IndexTerm>>(r.ToString()).First(t => t.Name == "GuidDocument").Value;
+						xmlDoc.LoadXml(GetXMLDocument(guidSession, xmlIndex));
+						xmlDoc.LoadXml("<Metadata><Document><Document>" + xmlDoc.DocumentElement.OuterXml + "</Document></Document></Metadata>");
 						foreach (XmlNode parent in xmlDoc.ChildNodes)
 						{
 							if (parent.Name == "Metadata")
@@ -597,7 +599,8 @@ namespace SQLStorage
 			var certs = new List<CertificateInfo>();
 			try
 			{
-				certs = _certificadoInfoRepository.GetResults("").ToList();
+				var sesion = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
+				certs = _certificadoInfoRepository.GetResults(sesion.ControlTagSaci.GuidDSL).ToList();
 			}
 			catch (Exception e)
 			{

@@ -349,7 +349,7 @@ BEGIN
         NULLIF("Document.InsUpd"."IdTipoDocumento", ''),
         coalesce(NULLIF("Document.InsUpd"."Path", ''), "fnXmlValue"(m, root, ARRAY['Path'])),
         coalesce(NULLIF("Document.InsUpd"."Hash", ''), "fnXmlValue"(m, root, ARRAY['Hash'])),
-        coalesce("fnTimestamp"("Document.InsUpd"."TimeStamp"), "fnTimestamp"("fnXmlValue"(m, root, ARRAY['TimeStamp'])), now()),
+        coalesce(NULLIF("fnTimestamp"("Document.InsUpd"."TimeStamp"), '0001-01-01'), NULLIF("fnTimestamp"("fnXmlValue"(m, root, ARRAY['TimeStamp'])), '0001-01-01'), now()),
         coalesce(NULLIF("Document.InsUpd"."SourceFile", ''), "fnXmlValue"(m, root, ARRAY['SourceFile', 'FileName'])),
         NULLIF("Document.InsUpd"."ApplicationType", ''),
         NULLIF("Document.InsUpd"."AggregationType", ''),
@@ -498,6 +498,13 @@ BEGIN
     RETURN QUERY SELECT v_guid;
 END $$;
 
+-- A date as .NET ticks (text), the form in which GetMetadataAppNominas reads the payroll period dates
+CREATE FUNCTION "fnTicks"(value text) RETURNS text
+LANGUAGE sql IMMUTABLE AS $$
+    SELECT CASE WHEN trim($1) ~ '^[0-9]+$' THEN trim($1)
+        ELSE (extract(epoch FROM "fnTimestamp"($1)) * 10000000 + 621355968000000000)::bigint::text END;
+$$;
+
 -- Updates the application and payroll fields of a document; a field left out keeps its value
 CREATE FUNCTION "Document.Update"(
     "GuidDocument" text,
@@ -532,7 +539,7 @@ BEGIN
     GET DIAGNOSTICS n = ROW_COUNT;
     IF n > 0 AND coalesce($9, $10, $11, $12, $13) IS NOT NULL THEN
         INSERT INTO "Nomina" AS p ("GuidDocument", "StartPeriodDate", "EndPeriodDate", "Period", "Year", "TotalPayRoll")
-        VALUES (v_guid, $9, $10, $11, $12, $13)
+        VALUES (v_guid, "fnTicks"($9), "fnTicks"($10), $11, $12, $13)
         ON CONFLICT ("GuidDocument") DO UPDATE SET
             "StartPeriodDate" = coalesce(EXCLUDED."StartPeriodDate", p."StartPeriodDate"),
             "EndPeriodDate" = coalesce(EXCLUDED."EndPeriodDate", p."EndPeriodDate"),
@@ -582,14 +589,15 @@ LANGUAGE sql STABLE SET search_path FROM CURRENT AS $$
     SELECT s.* FROM "DocumentStatus" s WHERE s."GuidDocument" = lower($1);
 $$;
 
+-- A status left out (an error saved alone) keeps the status saved before, or 0
 CREATE FUNCTION "spAddDocumentStatus"("GuidDocument" text, "IdError" text DEFAULT NULL,
     "ErrorDescription" text DEFAULT NULL, "Status" integer DEFAULT NULL)
 RETURNS SETOF "DocumentStatus"
 LANGUAGE sql SET search_path FROM CURRENT AS $$
     INSERT INTO "DocumentStatus" AS s ("GuidDocument", "Status", "IdError", "ErrorDescription", "TimeStamp")
-    VALUES (lower($1), $4, $2, $3, now())
+    VALUES (lower($1), coalesce($4, 0), $2, $3, now())
     ON CONFLICT ("GuidDocument") DO UPDATE SET
-        "Status" = EXCLUDED."Status", "IdError" = EXCLUDED."IdError",
+        "Status" = coalesce($4, s."Status"), "IdError" = EXCLUDED."IdError",
         "ErrorDescription" = EXCLUDED."ErrorDescription", "TimeStamp" = now()
     RETURNING s.*;
 $$;

@@ -3,15 +3,30 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
 
 namespace SaciReferences.DeliveryServices
 {
     public class DeliveryClient
     {
+        // Delivers the documents' XML as one .zip (an entry <guid>.xml each), read from the storage service
+        // (the provider SQLStorage.Storage, as the platform's delivery service asks the digital storage for them).
         public string ExportDocuments(string guidSession, string[] guidDocuments)
         {
-            string fileName = Path.Combine(SessionFolder(guidSession, ""), Guid.NewGuid() + ".txt");
-            File.WriteAllLines(fileName, guidDocuments);
+            string fileName = Path.Combine(SessionFolder(guidSession, ""), Guid.NewGuid() + ".zip");
+            object storage = Activator.CreateInstance(Type.GetType("SQLStorage.Storage, SQLStorage", true));
+            MethodInfo getXml = storage.GetType().GetMethod("GetXMLDocument", new[] { typeof(string), typeof(string) });
+            using (ZipArchive zip = ZipFile.Open(fileName, ZipArchiveMode.Create))
+            {
+                foreach (string guid in guidDocuments)
+                {
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(guid + ".xml").Open()))
+                    {
+                        writer.Write((string)getXml.Invoke(storage, new object[] { guidSession, guid }));
+                    }
+                }
+            }
             return fileName;
         }
 

@@ -47,7 +47,7 @@ namespace SQLStorage
                     string[] key = keyword.Split(':');
                     if (key[1] != null)
                     {
-                        guidDocument = key[1];
+                        guidDocument = key[1].Trim('"');
 
                         ConnectionRepository connectionRepository = new ConnectionRepository();
                         connectionRepository.initConnStrCompany(indexName);

@@ -330,7 +330,7 @@ namespace SQLStorage
            StorageBaseEntities.DocumentStatus status;
             status = new StorageBaseEntities.DocumentStatus();
             status.DocumentGuid = Guid.Parse(GuidDocument);
-            status = new DocumentStatusRepository(GuidCompany).GetResult<StorageBaseEntities.DocumentStatus>(status);
+            status = new DocumentStatusRepository(GuidCompany).GetResult(new DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter { GuidDoc = status.DocumentGuid });
             return status;
         }
         public override StorageBaseEntities.DocumentStatus GetDocumentStatusEmpty()

@@ -51,6 +51,7 @@ namespace SQLStorage.Repository.Certificado
         public override IEnumerable<CertificateInfo> GetResults<TParameter>(TParameter parametros)
         {
             List<CertificateInfo> certInfoList = new List<CertificateInfo>();
+            _dataContext.GuidEmpresa = Convert.ToString(parametros);
             jsonConfig = @"{'ATTR':['GuidCertificate','NumSerieCert','Fecha_InicialCert','Fecha_FinalCert','EstadoCert',
                                   'EsCertificadoPrueba','LlavePublica','LlavePrivada','SubjectName','IssuerName'],
                                   'COND':[]}";

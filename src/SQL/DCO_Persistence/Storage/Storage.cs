@@ -745,7 +745,7 @@ namespace SQLStorage
                     GuidPertenece = guidReference,
                     GuidRelacionado = guidReference
                 };
-
+                _documentRefRepository = new DocumentRefRepository(SessionLoad(guidSession, MethodInfo.GetCurrentMethod()).ControlTagSaci.GuidDSL);
                 documentRef = _documentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.DocumentRefParameter>(Param).ToList();
             }
             catch (Exception ex)

@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Threading;
+using DSLCommon;
+using DSLCommon.semaphore;
+using Xunit;
+
+namespace Tests
+{
+    // Jobs 14 (backup, restore, merge) and 15 (processes), on companies 8 and 9.
+    public class BackupTests
+    {
+        const string S8 = "88888888-8888-8888-8888-888888888888", C8 = "aaaaaaaa-0000-0000-0000-000000000008";
+        const string S9 = "99999999-9999-9999-9999-999999999999", C9 = "aaaaaaaa-0000-0000-0000-000000000009";
+
+        static void WaitCompleted(SQLStorage.Storage storage, string session, string guidProcess)
+        {
+            for (int i = 0; i < 100 && storage.GetBackupRestoreStatus(session, guidProcess, 0) != ProcessStatus.Completed; i++)
+                Thread.Sleep(100);
+            Assert.Equal(ProcessStatus.Completed, storage.GetBackupRestoreStatus(session, guidProcess, 0));
+        }
+
+        [Fact]
+        public void BackupDeleteAndRestoreBringsTheDocumentsBack()
+        {
+            var storage = Company.Fresh(C8);
+            string guid = Samples.StoreCfdi(storage, C8, "AAA010101AAA", new DateTime(2024, 1, 5), 100m);
+            string xml = storage.GetXMLDocument(S8, guid);
+            string dir = Path.Combine(Path.GetTempPath(), "backup-tests-" + Guid.NewGuid());
+
+            string backup = storage.BackupIndex(S8, dir, true, "");
+            WaitCompleted(storage, S8, backup);
+            string zip = Path.Combine(dir, backup + ".zip");
+            Assert.True(File.Exists(zip));
+            Assert.Equal("sql", storage.getBackupType(S8, zip));
+            Assert.True(Guid.TryParse(storage.ExtractZip(S8, zip, dir), out _));
+
+            storage.DeleteIndex(C8);
+            Assert.Throws<ExceptionDSL>(() => storage.GetXMLDocument(S8, guid));
+            string restore = storage.RestoreIndex(S8, zip);
+            WaitCompleted(storage, S8, restore);
+            Assert.Equal(xml, storage.GetXMLDocument(S8, guid));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ALuceneBackupOfMetadataFilesIsMigratedIn()
+        {
+            var storage = Company.Fresh(C8);
+            string guid = Guid.NewGuid().ToString(), uuid = Guid.NewGuid().ToString().ToUpper();
+            string metadata = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Samples.Metadata("CFDI", guid,
+                Samples.Cfdi("CCC010101CCC", "XAXX010101000", new DateTime(2024, 3, 5), 300m, uuid))));
+            string zip = Path.Combine(Path.GetTempPath(), "lucene-" + guid + ".zip");
+            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry(guid + ".xml").Open()))
+                writer.Write(metadata);
+
+            Assert.Equal("lucene", storage.getBackupType(S8, zip));
+            WaitCompleted(storage, S8, storage.RestoreIndex(S8, zip));
+            Assert.Contains(uuid, storage.GetXMLDocument(S8, guid));
+            File.Delete(zip);
+        }
+
+        [Fact]
+        public void MergeLeavesTheDestinationWithBothSets()
+        {
+            var storage = Company.Fresh(C8);
+            Company.Fresh(C9);
+            string mine = Samples.StoreCfdi(storage, C8, "AAA010101AAA", new DateTime(2024, 1, 5), 100m);
+            string theirs = Samples.StoreCfdi(storage, C9, "BBB010101BBB", new DateTime(2024, 2, 5), 200m);
+
+            string merge = storage.IndexMerger(S8, C9, C8, true);
+            Assert.Contains(merge, storage.GetProcessStatus(C9));
+            Assert.True(storage.IndexMerger_worker(new System.Collections.Generic.Dictionary<string, object>
+                { { "indexSource", C9 }, { "indexDestination", C8 }, { "includeMetadata", true } }));
+            for (int i = 0; i < 100 && (storage.IndexMerger_out(merge) != "true" || storage.GetProcessStatus(C9) != ""); i++)
+                Thread.Sleep(100);
+            Assert.Equal("true", storage.IndexMerger_out(merge));
+            Assert.True(storage.isMergeOnSQL(merge));
+            WaitCompleted(storage, S8, merge);
+
+            Assert.Equal(storage.GetXMLDocument(S9, theirs), storage.GetXMLDocument(S8, theirs));
+            Assert.Contains("AAA010101AAA", storage.GetXMLDocument(S8, mine));
+            Assert.Contains("BBB010101BBB", storage.GetXMLDocument(S9, theirs));
+        }
+
+        [Fact]
+        public void ARunningProcessBlocksTheCompanyUntilItEnds()
+        {
+            var storage = new SQLStorage.Storage();
+            string running = Guid.NewGuid().ToString();
+            // What RestoreIndex registers while its restore runs
+            ProviderDictionary.canProcessProviderException(C8, ProviderProcess.RestoreIndex, running, ProviderADD.Normal);
+
+            Assert.Contains(running, storage.GetProcessStatus(C8));
+            Assert.Equal("12207", Assert.Throws<ExceptionDSL>(() => storage.canProcessIndex(C8, 1)).CodeError);
+            Assert.Equal("12207", Assert.Throws<ExceptionDSL>(() => storage.BackupIndex(S8, Path.GetTempPath(), true, "")).CodeError);
+            Assert.True(storage.canProcessIndex(C9, 1));
+
+            ProviderDictionary.setValueDictionaryProcess(C8, "0|0|0|||", ProviderProcess.RestoreIndex, running);
+            Assert.Equal("", storage.GetProcessStatus(C8));
+            Assert.True(storage.canProcessIndex(C8, 1));
+
+            Assert.True(storage.Reindex(C8));
+            Assert.Contains(C8 + "|0|0|0|||;", storage.getReindexStatus());
+        }
+
+        [Fact]
+        public void AMissingBackupOrAFailedMergeAnswersWithItsError()
+        {
+            var storage = new SQLStorage.Storage();
+            string missing = Path.Combine(Path.GetTempPath(), "no-such-dir-" + Guid.NewGuid(), "backup.zip");
+            Assert.Equal("", storage.getBackupType(S8, missing));
+            string restore = storage.RestoreIndex(S8, missing);
+            var error = Assert.Throws<ExceptionDSL>(() => storage.GetBackupRestoreStatus(S8, restore, 0));
+            Assert.Equal("12206", error.CodeError);
+            Assert.Contains("no-such-dir", error.Message);
+
+            Assert.Contains("ruta del respaldo", Assert.Throws<ExceptionDSL>(() => storage.BackupIndex(S8, "", true, "")).Message);
+
+            // A destination that does not exist: spMergeNew refuses and the merge ends as failed
+            string merge = storage.IndexMerger(S9, C9, Guid.NewGuid().ToString(), false);
+            for (int i = 0; i < 100 && storage.IndexMerger_out(merge) != "false"; i++)
+                Thread.Sleep(100);
+            Assert.Equal("false", storage.IndexMerger_out(merge));
+        }
+    }
+}
