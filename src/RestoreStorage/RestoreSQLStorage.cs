@@ -100,14 +100,7 @@ namespace RestoreStorage
 
         private void updateProgress(string guidCompany, string guidProcess, int progress, string description)
         {
-            List<IDataParameter> parameters = new List<IDataParameter>();
-            parameters.Add(new SqlParameter("@GuidCompany", guidCompany));
-            parameters.Add(new SqlParameter("@GuidControl", guidProcess));
-            parameters.Add(new SqlParameter("@Percentage", progress));
-            parameters.Add(new SqlParameter("@ID_Process", 2));
-            parameters.Add(new SqlParameter("@ProcessDescription", description));
-            parameters.Add(new SqlParameter("@StatusProcess", "Restore"));
-            _dataContext.ExecuteStoredProc("spProcessMonitor", parameters, "DB_Directory");
+            new StoredProcOperations(guidCompany).SetProcessMonitor(guidCompany, guidProcess, progress, 2, description, "Restore");
         }
     }
 }

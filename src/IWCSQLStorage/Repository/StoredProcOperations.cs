@@ -64,6 +64,18 @@ namespace IWCSQLStorage.Repository
             return properties != null ? properties.ContainsKey(name) : obj.GetType().GetProperty(name) != null;
         }
 
+        public void SetProcessMonitor(string guidCompany, string guidProcess, int progress, int idProcess, string description, string status)
+        {
+            List<IDataParameter> parameters = new List<IDataParameter>();
+            parameters.Add(new SqlParameter("@GuidCompany", guidCompany));
+            parameters.Add(new SqlParameter("@GuidControl", guidProcess));
+            parameters.Add(new SqlParameter("@Percentage", progress));
+            parameters.Add(new SqlParameter("@ID_Process", idProcess));
+            parameters.Add(new SqlParameter("@ProcessDescription", description));
+            parameters.Add(new SqlParameter("@StatusProcess", status));
+            _dataContext.ExecuteStoredProc("spProcessMonitor", parameters, "DB_Directory");
+        }
+
         private DataTable getProcessMonitorRows(string guidProcess)
         {
             List<IDataParameter> parameters = new List<IDataParameter>();
