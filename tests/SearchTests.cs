@@ -69,6 +69,10 @@ namespace Tests
             Assert.Equal(new[] { d.B2, d.B1 }, Dsl("\"DocumentReferences:" + d.A1 + "\""));
             Assert.Equal(new[] { d.Other }, Dsl("type:Other \"timeStamp:" + Range(new DateTime(2024, 5, 1), new DateTime(2024, 5, 3)) + "\"",
                 sort: "timeStamp", view: ViewType.PolizaTxt));
+            // special terms alone: the parser's raw "column:value" remainder is left out; an unknown field alone selects nothing
+            Assert.Equal(new[] { d.Other }, Dsl("type:Other", sort: "timeStamp", view: ViewType.PolizaTxt));
+            Assert.Equal(new[] { d.B1 }, Dsl("\"appStatus:Recibido\" \"ClaveDescripcion:NOT [0 TO z{]*\" \"formadepagop:NOT [0 TO z{]*\""));
+            Assert.Empty(Dsl("foo:bar"));
 
             // ordered by total, two per page, with the total count; the other way round on request
             var page = storage.SearchDocumentDSL(Session, "\"type:CFDI*\"", 2, 4, "total", true, IndexSortDataType.Guid, ViewType.HeaderAlmacenados);

@@ -90,8 +90,14 @@ namespace Tests
             storage.UnLocked(Company.Guid);
             Assert.False(System.IO.File.Exists(lockFile));
 
-            Assert.True(storage.DeleteIndex(Company.Guid));
+            Assert.True(storage.DeleteStorage(Company.Guid, Company.Session));
             Assert.False(storage.IndexExists(Company.Guid));
+            Assert.True(storage.DeleteIndex(Company.Guid)); // a company without a directory row has no owners
+
+            storage.CreateIndex(Company.Session, Company.Guid, "");
+            Assert.True(storage.IndexExistsSQL(Company.Guid) && storage.localIndexExists(Company.Guid));
+            storage.SetMetadataIndexSession(Company.Session, new IndexMetadata { guid = Company.Guid, alias = "Por sesión", version = "1.0.3.0" });
+            Assert.Equal("Por sesión", storage.GetIndexInfosNumber(false).ListIndexDirectory.Single(i => i.name == Company.Guid).alias);
         }
 
         [Fact]
@@ -116,6 +122,11 @@ namespace Tests
 
             storage.DelSecurityIndex(owner);
             Assert.DoesNotContain(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid);
+
+            storage.SetSecurityIndexMetadata(Company.Session, owner);
+            Assert.Contains(storage.GetSecurityIndexSession(Company.Session, Company.Guid), o => o.member.guid == owner.member.guid);
+            storage.DelSecurityIndexMetadata(Company.Session, owner);
+            Assert.Empty(storage.GetSecurityIndexSession(Company.Session, Company.Guid));
         }
     }
 }

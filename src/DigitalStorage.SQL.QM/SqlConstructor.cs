@@ -59,7 +59,10 @@ namespace DigitalStorage.SQL.QM
             string select = string.Join(", ", attributes.Select(columnSql));
 
             List<string> conditions = new List<string>();
-            foreach (SqlQueryCondition condition in _query.COND)
+            // A condition on an attribute this database lacks (the parser's raw "column:value" remainder of a keyword
+            // made only of special terms) is left out beside known ones, as unknown attributes are; alone it selects nothing.
+            List<SqlQueryCondition> known = _query.COND.Where(c => dictionary.Resolve(c.C, drivingTable) != null).ToList();
+            foreach (SqlQueryCondition condition in known.Count > 0 ? known : _query.COND)
             {
                 QueryColumn column = dictionary.Resolve(condition.C, drivingTable);
                 if (column == null)

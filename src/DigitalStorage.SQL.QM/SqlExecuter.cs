@@ -75,7 +75,9 @@ namespace DigitalStorage.SQL.QM.Execution
                 string schema = new NpgsqlConnectionStringBuilder(connection.ConnectionString).SearchPath;
                 string function = string.IsNullOrEmpty(schema) ? Quote(storedProcName) : Quote(schema.Trim().Trim('"').Replace("\"\"", "\"")) + "." + Quote(storedProcName);
                 command.CommandText = "select * from " + function + "(" + string.Join(", ", arguments) + ")";
-                return Read(command);
+                // No row gives no result set, as a SQL Server procedure whose SELECT did not run (callers test Columns.Contains, e.g. spGetCompanyInfo of an unknown company)
+                DataTable table = Read(command);
+                return table.Rows.Count > 0 ? table : new DataTable();
             }
         }
 
