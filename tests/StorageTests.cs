@@ -89,6 +89,10 @@ namespace Tests
             Assert.True(System.IO.File.Exists(lockFile));
             storage.UnLocked(Company.Guid);
             Assert.False(System.IO.File.Exists(lockFile));
+            storage.LockedBySession(Company.Session);
+            Assert.True(System.IO.File.Exists(lockFile));
+            storage.UnLockedBySession(Company.Session);
+            Assert.False(System.IO.File.Exists(lockFile));
 
             Assert.True(storage.DeleteStorage(Company.Guid, Company.Session));
             Assert.False(storage.IndexExists(Company.Guid));
@@ -103,25 +107,39 @@ namespace Tests
         [Fact]
         public void OwnersAreSetListedAndRemoved()
         {
+            const string other = "aaaaaaaa-0000-0000-0000-000000000002";
+            Company.Fresh(other);
             var storage = Company.Fresh();
-            var owner = new IndexSecurityMember
+            IndexSecurityMember Owner(string index, string guid, bool write) => new IndexSecurityMember
             {
-                index = Company.Guid,
+                index = index,
                 read = true,
-                write = true,
+                write = write,
                 member = new Member
                 {
-                    guid = System.Guid.NewGuid().ToString(),
+                    guid = guid,
                     type = MemberType.company,
                     MemberTags = new[] { new MemberTag { type = MemberTagType.Name, text = "Dueño" }, new MemberTag { type = MemberTagType.RFC, text = "CDU010101AB1" } }
                 }
             };
+            var owner = Owner(Company.Guid, System.Guid.NewGuid().ToString(), true);
+            var reader = Owner(Company.Guid, System.Guid.NewGuid().ToString(), false);
             storage.SetSecurityIndex(owner);
-            Assert.Contains(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid);
+            storage.SetSecurityIndex(reader);
+            storage.SetSecurityIndex(Owner(other, owner.member.guid, true));
+            Assert.Contains(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid && o.write);
+            foreach (var info in new[] { storage.GetIndexInfo(Company.Guid), storage.GetIndexInfos().ListIndexDirectory.Single(i => i.name == Company.Guid),
+                storage.GetIndexInfosNumber(false).ListIndexDirectory.Single(i => i.name == Company.Guid) })
+            {
+                Assert.Contains(info.securityMembers, o => o.member.guid == owner.member.guid && o.read && o.write);
+                Assert.Contains(info.securityMembers, o => o.member.guid == reader.member.guid && o.read && !o.write);
+            }
             Assert.False(storage.DeleteIndex(Company.Guid));
 
             storage.DelSecurityIndex(owner);
             Assert.DoesNotContain(storage.GetSecurityIndex(Company.Guid), o => o.member.guid == owner.member.guid);
+            Assert.Contains(storage.GetSecurityIndex(other), o => o.member.guid == owner.member.guid);
+            storage.DelSecurityIndex(reader);
 
             storage.SetSecurityIndexMetadata(Company.Session, owner);
             Assert.Contains(storage.GetSecurityIndexSession(Company.Session, Company.Guid), o => o.member.guid == owner.member.guid);

@@ -281,9 +281,9 @@ END $$;
 -- Owners
 
 CREATE FUNCTION "spGetOwnersByCompany"("GuidCompany" text)
-RETURNS TABLE ("GuidOwner" text, "ApplicationType" text, "MemberType" text, "Read" boolean, "Write" boolean)
+RETURNS TABLE ("GuidOwner" text, "ApplicationType" text, "MemberType" text, "Read" integer, "Write" integer)
 LANGUAGE sql STABLE SET search_path FROM CURRENT AS $$
-    SELECT m."GuidOwner", m."ApplicationType", m."MemberType", m."Read", m."Write"
+    SELECT m."GuidOwner", m."ApplicationType", m."MemberType", m."Read"::int, m."Write"::int
     FROM "SecurityMember" m
     WHERE lower(m."GuidCompany") = lower($1)
     ORDER BY m."GuidOwner", m."ApplicationType";
@@ -308,12 +308,12 @@ BEGIN
     RETURN QUERY SELECT 1;
 END $$;
 
-CREATE FUNCTION "SecurityMember.Delete"("GuidOwner" text, "GuidCompany" text DEFAULT NULL)
+CREATE FUNCTION "SecurityMember.Delete"("GuidOwner" text, "GuidCompany" text)
 RETURNS TABLE ("Result" integer)
 LANGUAGE sql SET search_path FROM CURRENT AS $$
     WITH d AS (
         DELETE FROM "SecurityMember" m
-        WHERE m."GuidOwner" = $1 AND ($2 IS NULL OR lower(m."GuidCompany") = lower($2))
+        WHERE m."GuidOwner" = $1 AND lower(m."GuidCompany") = lower($2)
         RETURNING 1)
     SELECT count(*)::int FROM d;
 $$;

@@ -70,8 +70,8 @@ namespace SQLStorage.Repository.Index
                     {
                         index = this._guidCompany,
                         application = (ApplicationType)Enum.Parse(typeof(ApplicationType), dr["ApplicationType"].ToString()),
-                        read = Convert.ToBoolean(dr["Read"].ToString()),
-                        write = Convert.ToBoolean(dr["Write"].ToString()),
+                        read = Convert.ToBoolean(dr["Read"]),
+                        write = Convert.ToBoolean(dr["Write"]),
                         member = new Member()
                         {
                             guid = dr["GuidOwner"].ToString(),

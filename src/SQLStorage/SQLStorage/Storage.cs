@@ -224,6 +224,7 @@ namespace SQLStorage
         {
             try
             {
+                UnLocked(SessionLoad(guidSession, MethodBase.GetCurrentMethod()).ControlTagSaci.GuidDSL);
             }
             catch (Exception ex)
             {
@@ -237,6 +238,7 @@ namespace SQLStorage
         {
             try
             {
+                Locked(SessionLoad(guidSession, MethodBase.GetCurrentMethod()).ControlTagSaci.GuidDSL);
             }
             catch (Exception ex)
             {

@@ -329,6 +329,7 @@ namespace SQLStorage.Repository.StoredProc
                         StorageBaseEntities.IndexSecurityMember _parameterDeleteSecurityMember = parameter as StorageBaseEntities.IndexSecurityMember;
 
                         _parameters.Add(new SqlParameter("@GuidOwner", _parameterDeleteSecurityMember.member.guid));
+                        _parameters.Add(new SqlParameter("@GuidCompany", _parameterDeleteSecurityMember.index));
 
                         _dataBaseTypeString = "DB_Directory";
 
