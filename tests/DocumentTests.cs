@@ -51,10 +51,10 @@ namespace Tests
             storage.IndexDocument(Guid, b + ".xml");
             Assert.True(Found(storage, b));
 
-            // IndexDirectory queues the folder; its result runs the worker, which stores metadata and content of every *.XML below.
+            // IndexDirectory queues the folder; its result runs the worker, which stores metadata and content of every *.XML below, of any case.
             string folder = Path.Combine(Path.GetTempPath(), "docs-" + NewGuid()), c = NewGuid(), d = NewGuid(), cfdiC = Cfdi("CCC010101CCC", 20m);
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllText(Path.Combine(folder, "c.XML"), Xml(Samples.Metadata("CFDI", c, cfdiC)));
+            File.WriteAllText(Path.Combine(folder, "c.xml"), Xml(Samples.Metadata("CFDI", c, cfdiC)));
             File.WriteAllText(Path.Combine(folder, "sub", "d.XML"), Xml(Samples.Metadata("Binary", d, Convert.ToBase64String(Encoding.UTF8.GetBytes("pdf data")))));
             string process = storage.IndexDirectory(Guid, folder);
             Assert.Equal("False", storage.IndexDirectory_out(process));

@@ -72,10 +72,16 @@ namespace Tests
             storage.RemoveAllReferencesByGuid(Session, new List<string> { b });
             Assert.Empty(Rels(storage, d));
 
-            storage.SetReference(Session, a, Ref(b, MetadataDocumentRefApplicationType.Contabilidad));
+            // only the application's own rows go, from the documents of both metadata databases
+            string pdf = System.Guid.NewGuid().ToString();
+            storage.IndexFile(Guid, pdf + ".pdf", Samples.Metadata("Binary", pdf, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("pdf"))));
             storage.SetReference(Session, a, Ref(d, MetadataDocumentRefApplicationType.Bancos));
-            storage.RemoveAllReferencesByApplication(Session, MetadataDocumentRefApplicationType.Contabilidad);
-            Assert.Equal(new[] { d }, Rels(storage, a));
+            storage.SetReference(Session, a, Ref(d, MetadataDocumentRefApplicationType.Contabilidad));
+            storage.SetReference(Session, pdf, Ref(b, MetadataDocumentRefApplicationType.Bancos));
+            storage.SetReference(Session, d, Ref(b, MetadataDocumentRefApplicationType.Bancos));
+            storage.RemoveAllReferencesByApplication(Session, MetadataDocumentRefApplicationType.Bancos);
+            Assert.Equal(MetadataDocumentRefApplicationType.Contabilidad, storage.GetDocumentRefs(Session, a).Single(r => r.Guid == d).ApplicationType);
+            Assert.Equal(0, storage.GetAssociatedDocumentsCount(Session, b));
         }
 
         [Fact]

@@ -623,7 +623,7 @@ namespace SQLStorage
         {
             string jsonFilterPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
-            return SearchDocument(indexName, keyword);
+            return new QueryViewerRowsRepository(indexName, true).GetResult(new SearchDocumentParameter { IndexName = indexName, Keyword = keyword });
         }
 
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]

@@ -42,13 +42,7 @@ namespace StorageBaseEntities
 
         public void GetMetadata(string document)
         {
-            guidDocument = document;
-            if (document.TrimStart().StartsWith("["))
-            {
-                guidDocument = JsonConvert.DeserializeObject<List<IndexTerm>>(document)
-                    .Where(t => t.Name == "GuidDocument" || t.Name.ToLower() == "guid")
-                    .Select(t => t.Value).FirstOrDefault();
-            }
+            guidDocument = JsonConvert.DeserializeObject<List<IndexTerm>>(document).First(t => t.Name == "GuidDocument").Value;
             references = new MetadataDocumentRefRepository(indexName)
                 .GetResults(new MetadataDocumentRefParameter { GuidDocumento = guidDocument }).ToList();
             removed.Clear();
@@ -69,7 +63,8 @@ namespace StorageBaseEntities
                 storedProcOps.Delete(new DocumentRefParameter
                 {
                     GuidDocumento = reference.Guid,
-                    GuidPertenece = guidDocument
+                    GuidPertenece = guidDocument,
+                    ApplicationType = reference.ApplicationType.ToString()
                 });
             }
             removed.Clear();

@@ -16,11 +16,12 @@ namespace SQLStorage.Repository.Index
         string jsonConfig;
         SQLStorage.Repository.SQLQM.DataContext _dataContext;
 
-        public QueryViewerRowsRepository(string GuidEmpresa = "")
+        public QueryViewerRowsRepository(string GuidEmpresa = "", bool allDatabases = false)
         {
             jsonConfig = string.Empty;
             _dataContext = new Repository.SQLQM.DataContext();
             _dataContext.GuidEmpresa = GuidEmpresa;
+            _dataContext.AllDatabases = allDatabases;
         }
 
         public override QueryViewerRows GetResult<TParameter>(TParameter parametros)

@@ -654,8 +654,9 @@ BEGIN
 END $$;
 
 -- Removes the references to pGuidDocument (Guid_Rel) from the documents listed in RelatedGuidDocuments
--- (Guid_Exp, comma separated), or from every document when none is listed; in both metadata schemas
-CREATE FUNCTION "Reference.Delete"("pGuidDocument" text, "RelatedGuidDocuments" text DEFAULT NULL)
+-- (Guid_Exp, comma separated), or from every document when none is listed, of ApplicationType only when
+-- one is given; in both metadata schemas
+CREATE FUNCTION "Reference.Delete"("pGuidDocument" text, "RelatedGuidDocuments" text DEFAULT NULL, "ApplicationType" text DEFAULT NULL)
 RETURNS TABLE ("Result" integer)
 LANGUAGE plpgsql SET search_path FROM CURRENT AS $$
 #variable_conflict use_column
@@ -668,8 +669,9 @@ BEGIN
     SELECT array_agg(lower(trim(both ' ''' FROM x))) INTO v_list
     FROM unnest(string_to_array(coalesce($2, ''), ',')) x WHERE trim(both ' ''' FROM x) <> '';
     FOREACH s IN ARRAY "fnMetadataSchemas"() LOOP
-        EXECUTE format('DELETE FROM %I."Expediente" e WHERE e."Guid_Rel" = lower($1) AND ($2 IS NULL OR e."Guid_Exp" = ANY ($2))', s)
-            USING $1, v_list;
+        EXECUTE format('DELETE FROM %I."Expediente" e WHERE e."Guid_Rel" = lower($1) AND ($2 IS NULL OR e."Guid_Exp" = ANY ($2))
+            AND ($3 IS NULL OR e."ApplicationType_Exp" = $3)', s)
+            USING $1, v_list, $3;
         GET DIAGNOSTICS n = ROW_COUNT;
         IF s = current_schema() THEN
             total := n;

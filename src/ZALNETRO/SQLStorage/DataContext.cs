@@ -45,6 +45,9 @@ namespace SQLStorage.Repository.SQLQM
 			get { return _guidEmpresa; }
 			set { _guidEmpresa = value; }
 		}
+
+		// GetDataQuery answers the rows of every metadata database, not only of the first that has some
+		public bool AllDatabases { get; set; }
 		#endregion
 
 		#region Private Methods
@@ -99,7 +102,9 @@ namespace SQLStorage.Repository.SQLQM
 				    {
 				        _dataSource.DbConnection = _sqlExecuter.CreateConnectionString(db);
 				        DictionaryMapContext.Instance.ConfigDictionary(_dataSource);
-				        result = _sqlExecuter.GetDataReader(sqlQuery.FirstOrDefault());
+				        DataTable rows = _sqlExecuter.GetDataReader(sqlQuery.FirstOrDefault());
+				        if (AllDatabases) { result.Merge(rows); continue; }
+				        result = rows;
 
 				        if (result.Rows.Count>0)
 				        {

@@ -317,7 +317,7 @@ namespace SQLStorage
             string directoryPath = (string)paramaters["directoryPath"];
             string indexName = (string)paramaters["indexName"];
 
-            string[] list = Directory.GetFiles(directoryPath, "*.XML", SearchOption.AllDirectories);
+            string[] list = Directory.GetFiles(directoryPath, "*.XML", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true });
 
             string type = "";
             List<string> docs = new List<string>();

@@ -8,6 +8,7 @@ namespace DigitalStorageRepository.Parameters.Document
         public string GuidDocumento { get; set; }
         public string GuidPertenece { get; set; }
         public string GuidRelacionado { get; set; }
+        public string ApplicationType { get; set; }
     }
 
     public class MetadataDocumentRefParameter

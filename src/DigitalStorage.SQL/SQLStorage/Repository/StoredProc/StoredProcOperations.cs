@@ -312,6 +312,7 @@ namespace SQLStorage.Repository.StoredProc
                         DocumentRefParameter _referenceParameter = parameter as DocumentRefParameter;
                         _parameters.Add(new SqlParameter("@pGuidDocument", _referenceParameter.GuidDocumento));
                         _parameters.Add(new SqlParameter("@RelatedGuidDocuments", _referenceParameter.GuidPertenece));
+                        _parameters.Add(new SqlParameter("@ApplicationType", _referenceParameter.ApplicationType));
 
                         break;
 
