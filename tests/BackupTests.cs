@@ -26,21 +26,21 @@ namespace Tests
             var storage = Company.Fresh(C8);
             string guid = Samples.StoreCfdi(storage, C8, "AAA010101AAA", new DateTime(2024, 1, 5), 100m);
             string xml = storage.GetXMLDocument(S8, guid);
-            string dir = Path.Combine(Path.GetTempPath(), "backup-tests-" + Guid.NewGuid());
+            string dir = Path.Combine(System.Configuration.ConfigurationManager.AppSettings["indexLocationPath"], "respaldos");
 
             string backup = storage.BackupIndex(S8, dir, true, "");
             WaitCompleted(storage, S8, backup);
             string zip = Path.Combine(dir, backup + ".zip");
             Assert.True(File.Exists(zip));
-            Assert.Equal("sql", storage.getBackupType(S8, zip));
+            Assert.Equal("sql", storage.getBackupType(S8, backup));
             Assert.True(Guid.TryParse(storage.ExtractZip(S8, zip, dir), out _));
 
             storage.DeleteIndex(C8);
             Assert.Throws<ExceptionDSL>(() => storage.GetXMLDocument(S8, guid));
-            string restore = storage.RestoreIndex(S8, zip);
+            string restore = storage.RestoreIndex(S8, backup); // by its name under indexLocationPath/respaldos
             WaitCompleted(storage, S8, restore);
             Assert.Equal(xml, storage.GetXMLDocument(S8, guid));
-            Directory.Delete(dir, true);
+            File.Delete(zip);
         }
 
         [Fact]
@@ -73,13 +73,15 @@ namespace Tests
             Assert.Contains(merge, storage.GetProcessStatus(C9));
             Assert.True(storage.IndexMerger_worker(new System.Collections.Generic.Dictionary<string, object>
                 { { "indexSource", C9 }, { "indexDestination", C8 }, { "includeMetadata", true } }));
-            for (int i = 0; i < 100 && (storage.IndexMerger_out(merge) != "true" || storage.GetProcessStatus(C9) != ""); i++)
+            // running ("") from the start until the destination holds both sets
+            string answer = "";
+            for (int i = 0; i < 100 && (answer = storage.IndexMerger_out(merge)) == ""; i++)
                 Thread.Sleep(100);
-            Assert.Equal("true", storage.IndexMerger_out(merge));
+            Assert.Equal("true", answer);
+            Assert.Equal(storage.GetXMLDocument(S9, theirs), storage.GetXMLDocument(S8, theirs));
             Assert.True(storage.isMergeOnSQL(merge));
             WaitCompleted(storage, S8, merge);
 
-            Assert.Equal(storage.GetXMLDocument(S9, theirs), storage.GetXMLDocument(S8, theirs));
             Assert.Contains("AAA010101AAA", storage.GetXMLDocument(S8, mine));
             Assert.Contains("BBB010101BBB", storage.GetXMLDocument(S9, theirs));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -39,7 +40,7 @@ namespace RestoreStorage
                     throw new Exception("No existe el almacenamiento " + guidCompany);
                 }
 
-                string zipPath = backupPath.EndsWith(".zip") ? backupPath : backupPath + ".zip";
+                string zipPath = Path.Combine(ConfigurationManager.AppSettings["indexLocationPath"], "respaldos", backupPath.EndsWith(".zip") ? backupPath : backupPath + ".zip");
                 Dictionary<string, string> schemas = new Dictionary<string, string>
                 {
                     { "DocumentMetadata.json", dbCompany.DBDocumentMetadata },

@@ -203,7 +203,7 @@ namespace SQLStorage
             value = Array.Find(ProviderDictionary.getStatusDictionaryProcess().Split(';'), s => s.Contains(guid));
             if (value != null && value.Contains("0|0|0|||"))
                 return "false";
-            if (execMergeSP("spMergeCheckToContinue") == 0)
+            if (value != null || execMergeSP("spMergeCheckToContinue") == 0)
                 resp = "";
 
             return resp;
