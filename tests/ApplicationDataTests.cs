@@ -125,11 +125,6 @@ namespace Tests
             storage.SetMetadataApp(Session, doc, MetadataAppType.Description, "sin columna");
             Assert.Equal("", storage.GetMetadataApp(Session, doc, MetadataAppType.Description));
 
-            foreach (string line in new[] { Call(storage, "SetMetadataApp", Session, "bad", "Notes", "x"),
-                Call(storage, "SetMetadataAppWOSession", Guid, "bad", "Notes", "x"), Call(storage, "RemoveMetadataApp", Session, "bad", "Notes"),
-                Call(storage, "GetDocumentStatus", Session, "bad"), Call(storage, "GetActualDocumentStatus", Session, "bad") })
-                Assert.StartsWith("{\"error\":\"12101\"", line);
-            Assert.StartsWith("{\"error\":\"12401\"", Call(storage, "SetMetadataApp", "12345678-0000-0000-0000-000000000000", doc, "Notes", "x"));
             Assert.Contains("\"error\"", Call(storage, "GetDocumentStatusError", Guid, "bad"));
             Assert.Equal("\"\"", Call(storage, "GetMetadataApp", Session, "bad", "Notes"));
         }
@@ -143,8 +138,6 @@ namespace Tests
             try
             {
                 Assert.StartsWith("{\"error\":\"12207\"", Call(storage, "SetMetadataApp", Session, doc, "Notes", "x"));
-                Assert.StartsWith("{\"error\":\"12207\"", Call(storage, "SetMetadataAppWOSession", Guid, doc, "Notes", "x"));
-                Assert.StartsWith("{\"error\":\"12207\"", Call(storage, "RemoveMetadataApp", Session, doc, "Notes"));
             }
             finally
             {

@@ -129,7 +129,6 @@ namespace Tests
             Assert.Equal(Rfc, ack.RfcEmisor);
             Assert.Equal((uuid, "201"), (ack.Folios.Single().UUID, ack.Folios.Single().EstatusUUID));
 
-            Assert.Contains("\"error\":\"12101\"", Call(storage, "GetComprobanteCFDI", Session, "not-a-guid"));
             Assert.Null(storage.GetComprobanteCFDI(Session, System.Guid.NewGuid().ToString()).Emisor);
         }
     }

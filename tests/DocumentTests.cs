@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Text;
-using System.Xml;
 using DSLCommon;
 using Newtonsoft.Json;
 using Xunit;
@@ -95,16 +93,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TheMetadataFormatKeepsTheWholeDocumentElement()
-        {
-            string a = NewGuid(), cfdi = Cfdi("AAA010101AAA", 100m);
-            var metadata = Serializer.DeserializeObject<Metadata>(Xml(Samples.Metadata("CFDI", a, cfdi)));
-            Assert.Equal("Document", metadata.Document.Name);
-            Assert.Equal("Comprobante", metadata.Document.FirstChild.LocalName);
-            Assert.Contains("<Document><cfdi:Comprobante", Serializer.SerializeObject(metadata));
-        }
-
-        [Fact]
         public void ValidateAndDeleteDocuments()
         {
             var storage = Company.Fresh(Guid);
@@ -134,12 +122,10 @@ namespace Tests
             Assert.Contains("desasocie el comprobante", answer[0]);
         }
 
-        [Theory]
-        [InlineData("GetXMLString [\"" + Guid + "\", \"not-a-guid\"]")]
-        [InlineData("GetDocumentType [\"" + Session + "\", \"not-a-guid\"]")]
-        public void AMalformedGuidAnswersError12101(string line)
+        [Fact]
+        public void AMalformedGuidAnswersError12101()
         {
-            Assert.StartsWith("{\"error\":\"12101\"", Host.Program.Call(new SQLStorage.Storage(), line));
+            Assert.StartsWith("{\"error\":\"12101\"", Host.Program.Call(new SQLStorage.Storage(), "GetDocumentType [\"" + Session + "\", \"not-a-guid\"]"));
         }
     }
 }

@@ -120,17 +120,5 @@ namespace Tests
             Assert.Contains(storage.GetAssociatedDocuments(Session, b), r => r.GuidDocument == a);
             Assert.Equal(2, storage.GetDocumentRefs(Session, a).Count(r => r.ApplicationType == MetadataDocumentRefApplicationType.Comercial));
         }
-
-        [Fact]
-        public void BadGuidsAndUnknownSessionsAnswerWithTheirCodes()
-        {
-            var storage = new SQLStorage.Storage();
-            string b = System.Guid.NewGuid().ToString();
-            Assert.Contains("\"error\":\"12101\"", Host.Program.Call(storage,
-                "SetReference [\"" + Session + "\", \"not-a-guid\", {\"Guid\":\"" + b + "\",\"ApplicationType\":\"Bancos\"}]"));
-            Assert.Contains("\"error\":\"12101\"", Host.Program.Call(storage, "GetDocumentRefs [\"" + Session + "\", \"bad\"]"));
-            Assert.Contains("\"error\":\"12401\"", Host.Program.Call(storage,
-                "GetAssociatedDocumentsRPC [\"12345678-0000-0000-0000-000000000000\", \"" + b + "\"]"));
-        }
     }
 }

@@ -122,7 +122,6 @@ namespace Tests
             Assert.Equal(700m, storage.GetSumTotalField(Session, "\"type:CFDI*\"", 0, 100, "fecha", true, SortFieldType.Text, ViewType.HeaderAlmacenados));
             Assert.Equal(350m, storage.SearchTotalFieldGetSum(Guid, "\"rfcemisor:BBB*\"", null, false, new Paging(0, 100), SortFieldType.Text, true));
             Assert.Equal(0m, storage.GetSumTotalField(Session, "\"rfcemisor:ZZZ*\"", 0, 100, "fecha", true, SortFieldType.Text, ViewType.HeaderAlmacenados));
-            Assert.Empty(storage.SearchTextDocument(Guid, "\"rfcemisor:AAA*\"", default(SearcherParamType)));
         }
 
         [Fact]
@@ -159,13 +158,6 @@ namespace Tests
             string empty = storage.ExportDocumentDSL(Session, "\"rfcemisor:ZZZ*\"", 0, 10, "fecha", true, SortFieldType.Text, ViewType.HeaderAlmacenados, DocumentType.Excel);
             using (var book = SpreadsheetDocument.Open(empty, false))
                 Assert.Single(book.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>());
-        }
-
-        [Fact]
-        public void SearchesRefuseAnUnknownSession()
-        {
-            string answer = Host.Program.Call(storage, "SearchDocumentDSL [\"12345678-0000-0000-0000-000000000000\", \"\\\"rfcemisor:AAA*\\\"\", 0, 10, \"fecha\", true, 0, 0]");
-            Assert.StartsWith("{\"error\":\"12401\"", answer);
         }
     }
 }

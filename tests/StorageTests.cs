@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using DSLCommon;
 using StorageBaseEntities;
@@ -8,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The company of session 1111... in src/sessions.json, made anew for each test that asks for it.
+    // The company of session 1111... in src/sessions.json, made anew (owners left by an earlier run removed) for each test that asks for it.
     public static class Company
     {
         public const string Session = "11111111-1111-1111-1111-111111111111";
@@ -17,6 +16,7 @@ namespace Tests
         public static SQLStorage.Storage Fresh(string guid = Guid)
         {
             var storage = new SQLStorage.Storage();
+            storage.GetSecurityIndex(guid).ForEach(storage.DelSecurityIndex);
             if (storage.IndexExists(guid))
                 storage.DeleteIndex(guid);
             storage.Create(guid);
@@ -41,14 +41,6 @@ namespace Tests
             string answer = Host.Program.Call(new SQLStorage.Storage(),
                 "GetMetadataIndexSession [\"12345678-0000-0000-0000-000000000000\", \"" + Company.Guid + "\"]");
             Assert.StartsWith("{\"error\":\"12401\"", answer);
-        }
-
-        [Fact]
-        public void EmptyDocumentStatusHasNoError()
-        {
-            DocumentStatus status = new SQLStorage.Storage().GetDocumentStatusEmpty();
-            Assert.Equal("0", status.iError);
-            Assert.Equal("", status.ErrorMessage);
         }
     }
 

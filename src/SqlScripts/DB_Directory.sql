@@ -629,29 +629,10 @@ BEGIN
     RETURN QUERY SELECT 1;
 END $$;
 
--- Applies a script (a company template's text) to a schema, creating it when missing
-CREATE FUNCTION "spApplyScript"("SchemaName" text, "Script" text)
-RETURNS TABLE ("Result" integer)
-LANGUAGE plpgsql AS $$
-DECLARE
-    v_path text := current_setting('search_path');
-BEGIN
-    PERFORM set_config('client_min_messages', 'warning', true);
-    EXECUTE format('CREATE SCHEMA IF NOT EXISTS %I', $1);
-    PERFORM set_config('search_path', quote_ident($1), true);
-    EXECUTE $2;
-    PERFORM set_config('search_path', v_path, true);
-    RETURN QUERY SELECT 1;
-END $$;
-
 CREATE FUNCTION "spDropSchema"("SchemaName" text)
 RETURNS TABLE ("Result" integer)
 LANGUAGE plpgsql AS $$
 BEGIN
-    IF $1 IS NULL OR $1 IN ('DB_Directory', 'MASTER', 'public') THEN
-        RETURN QUERY SELECT 0;
-        RETURN;
-    END IF;
     PERFORM set_config('client_min_messages', 'warning', true);
     EXECUTE format('DROP SCHEMA IF EXISTS %I CASCADE', $1);
     RETURN QUERY SELECT 1;

@@ -1,5 +1,5 @@
 // Replaces the SACI platform's logging (SaciLog): Logger.Write appends each entry to SaciLog.log in the folder that
-// AppSettings "LogPath" names (the temp folder when unset).
+// AppSettings "LogPath" names.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -38,12 +38,7 @@ namespace SaciLog
 
         public static void Write(LogEntry entry)
         {
-            string folder = ConfigurationManager.AppSettings["LogPath"];
-            if (string.IsNullOrEmpty(folder))
-            {
-                folder = Path.GetTempPath();
-            }
-            folder = Path.Combine(AppContext.BaseDirectory, folder);
+            string folder = Path.Combine(AppContext.BaseDirectory, ConfigurationManager.AppSettings["LogPath"]);
             lock (_lock)
             {
                 Directory.CreateDirectory(folder);

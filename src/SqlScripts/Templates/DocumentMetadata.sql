@@ -550,13 +550,6 @@ BEGIN
     RETURN QUERY SELECT n;
 END $$;
 
--- The type of a stored document (read before it is deleted)
-CREATE FUNCTION "spGetDocumentType"("GuidDocument" text)
-RETURNS TABLE ("Type" text, "Type_Otro" text, "UUID" text, "Hash" text)
-LANGUAGE sql STABLE SET search_path FROM CURRENT AS $$
-    SELECT d."Type", d."Type_Otro", d."UUID", d."Hash" FROM "Document" d WHERE d."GuidDocument" = lower($1);
-$$;
-
 -- Removes a document's metadata, its status, payroll, payment, retention and declaration rows and its references
 CREATE FUNCTION "DocumentoCFDI.Delete"("puGuidDocument" text, "pbDeleteDocument" boolean DEFAULT true)
 RETURNS TABLE ("Result" integer)

@@ -1,5 +1,5 @@
 // Replaces the SACI platform's delivery service client (SaciReferences.DeliveryServices): delivers files into a folder per session
-// under AppSettings "DeliveryPath" (the temp folder's "delivery" when unset) and answers the delivered file's path.
+// under AppSettings "DeliveryPath" and answers the delivered file's path.
 using System;
 using System.Configuration;
 using System.IO;
@@ -39,12 +39,7 @@ namespace SaciReferences.DeliveryServices
 
         private static string SessionFolder(string guidSession, string folder)
         {
-            string root = ConfigurationManager.AppSettings["DeliveryPath"];
-            if (string.IsNullOrEmpty(root))
-            {
-                root = Path.Combine(Path.GetTempPath(), "delivery");
-            }
-            string path = Path.Combine(AppContext.BaseDirectory, root, guidSession, folder);
+            string path = Path.Combine(AppContext.BaseDirectory, ConfigurationManager.AppSettings["DeliveryPath"], guidSession, folder);
             Directory.CreateDirectory(path);
             return path;
         }

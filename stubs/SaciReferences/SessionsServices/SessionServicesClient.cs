@@ -38,12 +38,7 @@ namespace SaciReferences.SessionsServices
     {
         public static JObject Find(string guidSession)
         {
-            string path = ConfigurationManager.AppSettings["SessionsFile"];
-            if (string.IsNullOrEmpty(path))
-            {
-                throw new Exception("AppSettings SessionsFile is not set");
-            }
-            path = Path.Combine(AppContext.BaseDirectory, path);
+            string path = Path.Combine(AppContext.BaseDirectory, ConfigurationManager.AppSettings["SessionsFile"]);
             JObject session = JArray.Parse(File.ReadAllText(path)).OfType<JObject>()
                 .FirstOrDefault(s => string.Equals((string)s["guid"], guidSession, StringComparison.OrdinalIgnoreCase));
             if (session == null)
