@@ -23,19 +23,19 @@ namespace Host
 
         public static string Call(object target, string line)
         {
-            int space = line.IndexOf(' ');
-            string name = space < 0 ? line : line.Substring(0, space);
-            JArray args = space < 0 ? new JArray() : JArray.Parse(line.Substring(space + 1));
-            var method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                .Where(m => m.Name == name)
-                .FirstOrDefault(m => m.GetParameters().Length >= args.Count
-                    && m.GetParameters().Skip(args.Count).All(p => p.IsOptional));
-            if (method == null)
-                return JsonConvert.SerializeObject(new { error = "", message = "No method " + name + " takes " + args.Count + " arguments" });
-            var parameters = method.GetParameters();
-            object[] values = parameters.Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType) : p.DefaultValue).ToArray();
             try
             {
+                int space = line.IndexOf(' ');
+                string name = space < 0 ? line : line.Substring(0, space);
+                JArray args = space < 0 ? new JArray() : JArray.Parse(line.Substring(space + 1));
+                var method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                    .Where(m => m.Name == name)
+                    .FirstOrDefault(m => m.GetParameters().Length >= args.Count
+                        && m.GetParameters().Skip(args.Count).All(p => p.IsOptional));
+                if (method == null)
+                    return JsonConvert.SerializeObject(new { error = "", message = "No method " + name + " takes " + args.Count + " arguments" });
+                var parameters = method.GetParameters();
+                object[] values = parameters.Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType) : p.DefaultValue).ToArray();
                 object result = method.Invoke(target, values);
                 return method.ReturnType == typeof(void) ? "null" : JsonConvert.SerializeObject(result);
             }
@@ -44,6 +44,10 @@ namespace Host
                 var error = ex.InnerException;
                 string code = error is DSLCommon.ExceptionDSL dsl ? dsl.CodeError : "";
                 return JsonConvert.SerializeObject(new { error = code, message = error.Message });
+            }
+            catch (Exception ex)
+            {
+                return JsonConvert.SerializeObject(new { error = "", message = ex.Message });
             }
         }
     }

@@ -41,6 +41,7 @@ namespace Tests
             string answer = Host.Program.Call(new SQLStorage.Storage(),
                 "GetMetadataIndexSession [\"12345678-0000-0000-0000-000000000000\", \"" + Company.Guid + "\"]");
             Assert.StartsWith("{\"error\":\"12401\"", answer);
+            Assert.StartsWith("{\"error\":\"\"", Host.Program.Call(new SQLStorage.Storage(), "GetIndexVersion [bad"));
         }
     }
 
