@@ -55,7 +55,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "c.xml"), Xml(Samples.Metadata("CFDI", c, cfdiC)));
             File.WriteAllText(Path.Combine(folder, "sub", "d.XML"), Xml(Samples.Metadata("Binary", d, Convert.ToBase64String(Encoding.UTF8.GetBytes("pdf data")))));
             string process = storage.IndexDirectory(Guid, folder);
-            Assert.Equal("False", storage.IndexDirectory_out(process));
+            Assert.Equal("True", storage.IndexDirectory_out(process));
             Assert.Equal(Stored(cfdiC), storage.GetXMLDocumentWOSession(Guid, c));
             Assert.Equal("pdf data", storage.GetXMLString(Guid, d));
 
@@ -65,7 +65,7 @@ namespace Tests
             using (var z = new GZipStream(gz, CompressionMode.Compress))
                 z.Write(Encoding.UTF8.GetBytes(Xml(Samples.Metadata("CFDI", e, Cfdi("EEE010101EEE", 30m)))));
             File.WriteAllText(upload, JsonConvert.SerializeObject(new[] { new { guidDocument = e, fileName = e + ".xml", fileCompressed = gz.ToArray() } }));
-            storage.SetDocuments(Session, upload);
+            Assert.Equal(new List<string> { e }, storage.SetDocuments(Session, upload));
             Assert.True(Found(storage, e));
             Directory.Delete(folder, true);
         }
@@ -102,7 +102,7 @@ namespace Tests
             Assert.Equal(new List<string> { a, b, c, "" }, storage.ValidateDeleteDocumentsCFDI(Session, new List<string> { a, b, c }));
             storage.DeleteDocumentCFDI(Session, a);
             Assert.Equal("Los documentos han sido eliminados.", storage.DeleteDocumentsCFDI(Session, new List<string> { b, c }));
-            storage.DeleteFile(Guid, "guid:" + bin, true);
+            Assert.True(storage.DeleteFile(Guid, "guid:" + bin, true));
 
             foreach (string guid in new[] { a, b, c })
                 Assert.StartsWith("{\"error\":\"12107\"", Host.Program.Call(storage, "GetXMLDocument [\"" + Session + "\", \"" + guid + "\"]"));
@@ -119,7 +119,14 @@ namespace Tests
 
             List<string> answer = storage.ValidateDeleteDocumentsCFDI(Session, new List<string> { b });
             Assert.Single(answer);
+            Assert.Contains("Serie: A Folio: 1 UUID:", answer[0]);
             Assert.Contains("desasocie el comprobante", answer[0]);
+
+            // a CFDI whose only association is its acuse may go
+            string c = Samples.StoreCfdi(storage, Guid, "CCC010101CCC", Fecha, 30m), acuse = NewGuid();
+            storage.IndexFile(Guid, acuse + ".xml", Samples.Metadata("Acuse", acuse, "<Acuse Fecha=\"2024-01-15T10:00:00\"/>"));
+            storage.SetReference(Session, acuse, new MetadataDocumentRef { Guid = c, Comment = "acuse" });
+            Assert.Equal(new List<string> { c, "" }, storage.ValidateDeleteDocumentsCFDI(Session, new List<string> { c }));
         }
 
         [Fact]

@@ -67,6 +67,7 @@ namespace Tests
             Assert.Equal(new[] { d.B1 }, Dsl("\"appStatus:Recibido\" \"ClaveDescripcion:NOT [0 TO z{]*\" \"formadepagop:NOT [0 TO z{]*\" \"fecha:"
                 + Range(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)) + "\""));
             Assert.Equal(new[] { d.B2, d.B1 }, Dsl("\"DocumentReferences:" + d.A1 + "\""));
+            Assert.Empty(Dsl("\"DocumentReferences:" + d.A2 + "\""));
             Assert.Equal(new[] { d.Other }, Dsl("type:Other \"timeStamp:" + Range(new DateTime(2024, 5, 1), new DateTime(2024, 5, 3)) + "\"",
                 sort: "timeStamp", view: ViewType.PolizaTxt));
             // special terms alone: the parser's raw "column:value" remainder is left out; an unknown field alone selects nothing

@@ -206,7 +206,7 @@ namespace SQLStorage
                             foreach (var item in guiRefList)
                                 keywordFormatted += "'" + item.Guid + "', ";
 
-                            keywordFormatted = keywordFormatted.Remove((keywordFormatted.Length - 2), 2) + "\" ";
+                            keywordFormatted = (guiRefList.Count > 0 ? keywordFormatted.Remove((keywordFormatted.Length - 2), 2) : keywordFormatted + "''") + "\" ";
                         }
                         else
                         {
@@ -357,7 +357,7 @@ namespace SQLStorage
 
             return new ListHeadersPublicCert
             {
-                TotalRows = resultHeaders.Count,
+                TotalRows = from + resultHeaders.Count,
                 FromRow = from,
                 ToRow = from + resultHeaders.Count,
                 HeadersPublicCert = resultHeaders.ToArray()
@@ -656,6 +656,7 @@ namespace SQLStorage
                         item.guidDocument = Guid.NewGuid().ToString();
 
                     _storedProcOps.Create(item.fileDecompressed);
+                    lRet.Add(item.guidDocument);
                 }
 
             }

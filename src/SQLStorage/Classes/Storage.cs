@@ -626,6 +626,8 @@ namespace SQLStorage
                                 };
 
                                 var documentIndexedData = _queryViewRowsRepository.GetResult<SearchDocumentMultiReturnParameter>(searchParams);
+                                if (documentIndexedData.rows.Count == 0)
+                                    throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12102").SaciMessage, "12102", new Exception("12102"));
                                 foreach (string row in documentIndexedData.rows)
                                 {
 

@@ -56,7 +56,9 @@ namespace SQLStorage
 				SessionLoad(guidSession, MethodBase.GetCurrentMethod());
 				listado.ForEach(guidDocument =>
 				{
+					totalDocs++;
 					DeleteDocumentCFDI(guidSession, guidDocument);
+					deletedDocs++;
 					if (totalDocs - deletedDocs > 5)
 					{
 						msg += " y otros más";
@@ -109,6 +111,9 @@ namespace SQLStorage
 				{
 					totalDocs++;
 					canDelete = true;
+					hasPdf = false;
+					folio = serie = uuid = sourceFile = string.Empty;
+					docType = MetadataType.File;
 					var keywordfilter = "\"guid:" + guidDocument + "\"";
 					var param = new SearchDocumentParameter
 					{
@@ -124,15 +129,15 @@ namespace SQLStorage
 						{
 							foreach (var term in terms)
 							{
-								if (term.Name == "folio")
+								if (term.Name == "Folio")
 								{
 									folio = term.Value;
 								}
-								if (term.Name == "serie")
+								if (term.Name == "Serie")
 								{
 									serie = term.Value;
 								}
-								if (term.Name == "uuid" && !string.IsNullOrEmpty(term.Value))
+								if (term.Name == "UUID" && !string.IsNullOrEmpty(term.Value))
 								{
 									uuid = term.Value.Substring(0, Math.Min(term.Value.Length, 8)) + "...";
 								}
@@ -140,7 +145,7 @@ namespace SQLStorage
 								{
 									sourceFile = term.Value;
 								}
-								if (term.Name == "type")
+								if (term.Name == "Type_Ext")
 								{
 									docType = (MetadataType)Enum.Parse(typeof(MetadataType), term.Value);
 								}
@@ -177,7 +182,7 @@ namespace SQLStorage
 									{
 										foreach (var fileTerm in fileTerms)
 										{
-											if (fileTerm.Name == "archivo origen" && string.Compare(sourceFile, Path.GetFileNameWithoutExtension(fileTerm.Value)) >= 0)
+											if (fileTerm.Name == "archivo origen" && string.Compare(sourceFile, Path.GetFileNameWithoutExtension(fileTerm.Value)) == 0)
 											{
 												hasPdf = true;
 												break;
@@ -228,7 +233,7 @@ namespace SQLStorage
 									{
 										foreach (var fileTerm in fileTerms)
 										{
-											if (fileTerm.Name == "archivo origen" && string.Compare(sourceFile, Path.GetFileNameWithoutExtension(fileTerm.Value)) >= 0)
+											if (fileTerm.Name == "archivo origen" && string.Compare(sourceFile, Path.GetFileNameWithoutExtension(fileTerm.Value)) == 0)
 											{
 												hasPdf = true;
 												break;
@@ -249,7 +254,7 @@ namespace SQLStorage
 					{
 						canDelete = false;
 					}
-					if (docType != MetadataType.File)
+					if (docType != MetadataType.File && associated.Count() > 2)
 					{
 						canDelete = false;
 					}
@@ -283,7 +288,7 @@ namespace SQLStorage
 				{
 					msg += "<br> desasocie el comprobante e intente de nuevo.";
 				}
-				if (deletableDocs > 0)
+				if (deletableDocs == totalDocs)
 				{
 					msg = "";
 				}

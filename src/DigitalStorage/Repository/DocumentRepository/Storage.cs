@@ -45,7 +45,7 @@ namespace SQLStorage
                 if (keyword != null && keyword != "")
                 {
                     string[] key = keyword.Split(':');
-                    if (key[1] != null)
+                    if (key.Length > 1)
                     {
                         guidDocument = key[1].Trim('"');
 
@@ -75,7 +75,7 @@ namespace SQLStorage
 
                         Logger.Write(new LogEntry("Se eliminaron archivos del indice " + indexName + " con la siguiente búsqueda: " + keyword, "Exception", 1, 1, TraceEventType.Information, "DigitalStorage", null));
 
-                        return false;
+                        return true;
                     }
                 }
                 return false;
@@ -137,7 +137,11 @@ namespace SQLStorage
 
             try
             {
-                string document = File.ReadAllText(Path.Combine(pat.ToString(), fileToIndex));
+                string folder = Path.GetFullPath(pat.ToString()) + Path.DirectorySeparatorChar;
+                string path = Path.GetFullPath(Path.Combine(folder, fileToIndex));
+                if (!path.StartsWith(folder))
+                    throw new UnauthorizedAccessException("El archivo " + fileToIndex + " no está en " + pat);
+                string document = File.ReadAllText(path);
 
                 _crudIndexRepository = new CRUDIndexRepository(indexName);
                 _crudIndexRepository.Create(fileToIndex, document);
@@ -386,7 +390,7 @@ namespace SQLStorage
                 _contentManager.writeContentDoc(indexName, metadata.GuidDocument, fileName, memStream, typeDoc.ToString(), dtNow);
                 docs.RemoveAt(0);
             }
-            bool ret = false;
+            bool ret = true;
             Console.WriteLine("Execute IndexDirectory_worker=" + ret);
             return ret;
         }

@@ -80,6 +80,8 @@ namespace SQLStorage
                                 };
 
                                 var view = _queryViewRowsRepository.GetResult<SearchDocumentMultiReturnParameter>(searchParameters);
+                                if (view.rows.Count == 0)
+                                    throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12102").SaciMessage, "12102", new Exception("12102"));
 
                                 foreach (string doc in view.rows)
                                 {
@@ -150,7 +152,7 @@ namespace SQLStorage
             catch (Exception e)
             {
 
-                string key = obSession.ControlTagSaci.GuidDSL + ":" + processGuid.ToString();
+                string key = obSession.ControlTagSaci.GuidDSL + ":" + processGuid;
 
 
                 string info1 = e.Message;
