@@ -195,7 +195,7 @@ namespace SQLStorage.Repository.Parameters
                             string itemValue = a[1];
                             if (itemValue.Contains("[0 TO z{]*"))
                             {
-                                _otrConditions.Add("{'C':'UserResponsibleApp','V':[''],'O':0,'I':" + ((key.Contains("NOT")) ? "1}" : "0}"));
+                                _otrConditions.Add("{'C':'UserResponsibleApp','V':[''],'O':0,'I':" + ((key.Contains("NOT")) ? "0}" : "1}"));
                             } else
                             {
                                 _otrConditions.Add("{'C':'UserResponsibleApp','V':['" + EscapeValue(itemValue.Remove(itemValue.Length - 2)) + "'],'O':1,'I':" + ((key.Contains("NOT")) ? "1}" : "0}"));
@@ -530,15 +530,12 @@ namespace SQLStorage.Repository.Parameters
                 }
             }
 
-            _otrConditions.ForEach(x =>
-            {
-                metadata += (x == _otrConditions.Last()) ? x : x + ",";
-            });
+            metadata += string.Join(",", _otrConditions);
 
             if (mc.Count == 0)
             {
                 string[] k = sourceKeyword.Split(':');
-                metadata += "{'C':'" + EscapeValue(k[0]) + "','V':['" + EscapeValue(k[1]) + "'],'O':0}";
+                metadata += "{'C':'" + EscapeValue(k[0]) + "','V':['" + EscapeValue(k.Length > 1 ? k[1] : string.Empty) + "'],'O':0}";
             }
             #endregion
 
