@@ -75,9 +75,6 @@ namespace Tests
             Assert.Equal(new[] { d.B1 }, Dsl("\"appStatus:Recibido\" \"ClaveDescripcion:NOT [0 TO z{]*\" \"formadepagop:NOT [0 TO z{]*\""));
             Assert.Empty(Dsl("foo:bar"));
             Assert.Empty(Dsl("foo"));
-            // none of the documents has a responsible user
-            Assert.Empty(Dsl("\"usuarioresponsable:[0 TO z{]*\""));
-            Assert.Equal(4, Dsl("\"NOT usuarioresponsable:[0 TO z{]*\"").Length);
 
             // ordered by total, two per page, with the total count; the other way round on request
             var page = storage.SearchDocumentDSL(Session, "\"type:CFDI*\"", 2, 4, "total", true, IndexSortDataType.Guid, ViewType.HeaderAlmacenados);

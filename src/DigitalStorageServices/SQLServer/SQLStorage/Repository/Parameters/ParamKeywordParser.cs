@@ -195,7 +195,7 @@ namespace SQLStorage.Repository.Parameters
                             string itemValue = a[1];
                             if (itemValue.Contains("[0 TO z{]*"))
                             {
-                                _otrConditions.Add("{'C':'UserResponsibleApp','V':[''],'O':0,'I':" + ((key.Contains("NOT")) ? "0}" : "1}"));
+                                _otrConditions.Add("{'C':'UserResponsibleApp','V':[''],'O':0,'I':" + ((key.Contains("NOT")) ? "1}" : "0}"));
                             } else
                             {
                                 _otrConditions.Add("{'C':'UserResponsibleApp','V':['" + EscapeValue(itemValue.Remove(itemValue.Length - 2)) + "'],'O':1,'I':" + ((key.Contains("NOT")) ? "1}" : "0}"));
