@@ -139,15 +139,15 @@ namespace SQLStorage.Repository.Metadata
                 switch (metaParameters.MetadataType)
                 {
                     case MetadataAppType.DeclaracionInformativa:
-                        Atributo = @"FileName, EmisionDate, PdfAcknowledgmentGuid, XmlAcknowledgmentGuid, PeriodDesc";
+                        Atributo = @"'FileNameDeclaracion','EmisionDateDec','PdfAcknowledgementGuidDeclaracion','XmlAcknowledgementGuidDeclaracion','PeriodDescDeclaracion'";
                         break;
                 }
 
-                jsonConfig = @"{'ATTR':['" + Atributo + @"'],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(((MetadataAppParameter)metaParameters).GuidDocument, '\'') + @"],'O':0}]}";
+                jsonConfig = @"{'ATTR':[" + Atributo + @"],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(((MetadataAppParameter)metaParameters).GuidDocument, '\'') + @"],'O':0}]}";
 
                 var result = _dataContext.GetDataQuery(jsonConfig, "");
 
-                if (result.Rows.Count > 1)
+                if (result.Rows.Count > 0)
                 {
                     foreach (DataColumn column in result.Columns)
                     {

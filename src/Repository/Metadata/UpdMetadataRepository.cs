@@ -141,7 +141,8 @@ namespace SQLStorage.Repository.Metadata
                 if (string.IsNullOrEmpty(metaParameters.Value))
                     metaParameters.Value = " ";
 
-                _params.Add(new SqlParameter("@" + Atributo, string.Format("{0}", metaParameters.Value)));
+                if (Atributo != string.Empty)
+                    _params.Add(new SqlParameter("@" + Atributo, string.Format("{0}", metaParameters.Value)));
 
 
                 _dataContext.ExecuteStoredProc(spName, _params, "");
