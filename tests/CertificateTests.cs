@@ -92,6 +92,8 @@ namespace Tests
             Assert.Equal(serial, validated.CertificadoPublico.CertificateInf.SerialNumber);
             Assert.Equal(csd.cer, storage.SearchPublicCertificateBySerie(serial).LlavePublica);
             Assert.Contains(storage.SearchPublicCertificateDSL(Session, "", 0, 1000, "", true, 0).HeadersPublicCert, h => h.SerialNumber == serial);
+            Assert.Equal(serial, storage.SearchPublicCertificateDSL(Session, "NumSerieCert:" + serial, 0, 1000, "", true, 0).HeadersPublicCert.Single().SerialNumber);
+            Assert.Empty(storage.SearchPublicCertificateDSL(Session, "NumSerieCert:0000", 0, 1000, "", true, 0).HeadersPublicCert);
             RecordCSDStatus status = storage.GetFullCSDStatus(serial);
             Assert.Equal(CertificateInfoActualCSDStatus.Active, status.ActualCSDStatus);
             Assert.True(status.NotAfter > DateTime.Now);

@@ -4,6 +4,7 @@ using System.Collections;
 using DigitalStorageRepository.Certificado;
 using DigitalStorageRepository.Parameters.Certificado;
 using DSLCommon;
+using Newtonsoft.Json;
 using SQLStorage.Repository.SQLQM;
 
 namespace SQLStorage.Repository.Certificado
@@ -37,7 +38,7 @@ namespace SQLStorage.Repository.Certificado
 
                     jsonConfig = @"{'ATTR':['NumSerieCert','Fecha_InicialCert','Fecha_FinalCert',
                                   'EsCertificadoPrueba','LlavePublica','SubjectName','IssuerName'],
-                                  'COND':[]}";
+                                  'COND':[" + (algorithmRowKey.Length > 1 ? "{'C':" + JsonConvert.ToString(algorithmRowKey[0], '\'') + ",'V':[" + JsonConvert.ToString(algorithmRowKey[1], '\'') + "],'O':0}" : "") + "]}";
                     System.Data.DataTable res = _dataContext.GetDataQuery(jsonConfig, "DB_Directory");
                     if (res.Rows.Count > 0)
                     {
