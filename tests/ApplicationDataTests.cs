@@ -82,6 +82,10 @@ namespace Tests
             var dec = Serializer.DeserializeObject<AdditionalDoctoDigital>(storage.GetMetadataApp(Session, doc, MetadataAppType.DeclaracionInformativa));
             Assert.Equal(new DateTime(2024, 6, 1), DateTime.Parse(dec.EmisionDate));
             Assert.Equal(("", "acuse-xml", "Mayo", "declaracion.xml"), (dec.PdfAcknowledgmentGuid ?? "", dec.XmlAcknowledgmentGuid, dec.PeriodDesc, dec.FileName));
+            string undated = Store(storage);
+            storage.setDoctoDigitalAditional(Guid, undated, new AdditionalDoctoDigital { EmisionDate = "", FileName = "sin fecha.xml" });
+            dec = Serializer.DeserializeObject<AdditionalDoctoDigital>(storage.GetMetadataApp(Session, undated, MetadataAppType.DeclaracionInformativa));
+            Assert.Equal(("", "sin fecha.xml"), (dec.EmisionDate ?? "", dec.FileName));
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace SQLStorage.Repository.Declaracion
             List<IDataParameter>Parameters=new List<IDataParameter>();
             Parameters.Add(new SqlParameter("@GuidDocument", data.guidDocument));
             Parameters.Add(new SqlParameter("@EmisionDateDeclaracion",
-                !string.IsNullOrWhiteSpace(data.EmisionDateDeclaracion) ? Convert.ToDateTime(data.EmisionDateDeclaracion): new DateTime())); 
+                !string.IsNullOrWhiteSpace(data.EmisionDateDeclaracion) ? (object)Convert.ToDateTime(data.EmisionDateDeclaracion) : DBNull.Value)); 
             Parameters.Add(new SqlParameter("@OperationNum", data.operacionNum));
             Parameters.Add(new SqlParameter("@PdfAcknowledgmentGuid", data.pdfAcknowledgmentGuid));
             Parameters.Add(new SqlParameter("@XmlAcknowledgmentGuid", data.xmlAcknowledgmentGuid));
