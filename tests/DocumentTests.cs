@@ -67,6 +67,11 @@ namespace Tests
             File.WriteAllText(upload, JsonConvert.SerializeObject(new[] { new { guidDocument = e, fileName = e + ".xml", fileCompressed = gz.ToArray() } }));
             Assert.Equal(new List<string> { e }, storage.SetDocuments(Session, upload));
             Assert.True(Found(storage, e));
+            var bad = new MemoryStream();
+            using (var z = new GZipStream(bad, CompressionMode.Compress))
+                z.Write(Encoding.UTF8.GetBytes("not xml"));
+            File.WriteAllText(upload, JsonConvert.SerializeObject(new[] { new { guidDocument = NewGuid(), fileName = "x.xml", fileCompressed = bad.ToArray() } }));
+            Assert.ThrowsAny<Exception>(() => storage.SetDocuments(Session, upload));
             Directory.Delete(folder, true);
         }
 

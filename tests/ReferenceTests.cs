@@ -40,6 +40,7 @@ namespace Tests
             storage.SetReference(Session, a, Ref(b, MetadataDocumentRefApplicationType.Contabilidad, "c1"));
             storage.SetReferenceWOSession(Guid, d, Ref(b, MetadataDocumentRefApplicationType.Bancos));
             storage.SetReferenceWOSession(Guid, a, Ref(d, MetadataDocumentRefApplicationType.Comercial), 1);
+            Assert.ThrowsAny<ExceptionDSL>(() => storage.SetReference(Session, System.Guid.NewGuid().ToString(), Ref(b, MetadataDocumentRefApplicationType.Bancos)));
 
             // a's own references (Guid_Exp = a) point at b and d
             var refs = storage.GetDocumentRefs(Session, a);

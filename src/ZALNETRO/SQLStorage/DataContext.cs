@@ -168,6 +168,7 @@ namespace SQLStorage.Repository.SQLQM
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -194,6 +195,7 @@ namespace SQLStorage.Repository.SQLQM
             }
             catch (Exception)
             {
+                throw;
             }
             return result;
         }
