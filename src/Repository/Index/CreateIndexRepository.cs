@@ -73,7 +73,7 @@ namespace SQLStorage.Repository.Index
                             existsDatabases += (int)item.ItemArray[1];
                         }
                     }
-                    catch { }
+                    catch { throw; }
 
                     if (existsDatabases == 0)
                     {
