@@ -94,7 +94,7 @@ namespace SQLStorage.Repository.StoredProc
                         _parameters.Add(new SqlParameter("@Status", _metadataParameter.Status));
                         _parameters.Add(new SqlParameter("@ApplicationType", _metadataParameter.MetadataApp));
                         _parameters.Add(new SqlParameter("@MetadataEstatusApp", ""));
-                        _parameters.Add(new SqlParameter("@UserResponsibleApp", _metadataParameter.MetadataApp));
+                        _parameters.Add(new SqlParameter("@UserResponsibleApp", ""));
                         _parameters.Add(new SqlParameter("@ReferenceApp", _metadataParameter.Reference));
                         _parameters.Add(new SqlParameter("@NotesApp", ""));
                         _parameters.Add(new SqlParameter("@TimeStamp", _metadataParameter.TimeStamp));
