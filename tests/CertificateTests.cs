@@ -91,7 +91,9 @@ namespace Tests
             Assert.True(validated.isInDSLPublicCertificate);
             Assert.Equal(serial, validated.CertificadoPublico.CertificateInf.SerialNumber);
             Assert.Equal(csd.cer, storage.SearchPublicCertificateBySerie(serial).LlavePublica);
-            Assert.Contains(storage.SearchPublicCertificateDSL(Session, "", 0, 1000, "", true, 0).HeadersPublicCert, h => h.SerialNumber == serial);
+            var all = storage.SearchPublicCertificateDSL(Session, "", 0, 1000, "", true, 0);
+            Assert.Contains(all.HeadersPublicCert, h => h.SerialNumber == serial);
+            Assert.Equal(all.TotalRows, storage.SearchPublicCertificateDSL(Session, "", 1, 2, "", true, 0).TotalRows);
             Assert.Equal(serial, storage.SearchPublicCertificateDSL(Session, "NumSerieCert:" + serial, 0, 1000, "", true, 0).HeadersPublicCert.Single().SerialNumber);
             Assert.Empty(storage.SearchPublicCertificateDSL(Session, "NumSerieCert:0000", 0, 1000, "", true, 0).HeadersPublicCert);
             RecordCSDStatus status = storage.GetFullCSDStatus(serial);
