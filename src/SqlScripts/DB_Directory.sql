@@ -102,12 +102,12 @@ ON CONFLICT DO NOTHING;
 
 -- Company rows
 
-CREATE FUNCTION "spGetCompanyInfo"("pGuid" text DEFAULT NULL, "GuidCompany" text DEFAULT NULL)
+CREATE FUNCTION "spGetCompanyInfo"("pGuid" text)
 RETURNS SETOF "Company"
 LANGUAGE sql STABLE SET search_path FROM CURRENT AS $$
     SELECT c.*
     FROM "Company" c
-    WHERE lower(c."GuidCompany") = lower(coalesce($1, $2));
+    WHERE lower(c."GuidCompany") = lower($1);
 $$;
 
 CREATE FUNCTION "spGetAllCompanyInfo"("pGuid" text DEFAULT NULL, "ExistData" integer DEFAULT NULL)

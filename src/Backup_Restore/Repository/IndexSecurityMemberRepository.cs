@@ -42,12 +42,14 @@ namespace SQLStorage.Repository.Index
                 DataTable dtResAccesses = _dataContext.ExecuteStoredProcWithResults(spName, dp, "DB_Directory");
 
                 spName = ConfigurationManager.AppSettings["CompanyInfo"];
+                dp = new List<IDataParameter>();
+                dp.Add(new SqlParameter("@pGuid", this._guidCompany));
                 DataTable res = _dataContext.ExecuteStoredProcWithResults(spName, dp, "DB_Directory");
 
                 //Set the MemberTags's company
                 List<MemberTag> lmt = new List<MemberTag>();
-                string strRFC = res.Columns.Contains("RFC") ? res.Rows[0]["RFC"].ToString() : string.Empty;
-                string strAlias = res.Columns.Contains("Alias") ? res.Rows[0]["Alias"].ToString() : string.Empty;
+                string strRFC = res.Columns.Contains("RFC") && res.Rows.Count > 0 ? res.Rows[0]["RFC"].ToString() : string.Empty;
+                string strAlias = res.Columns.Contains("Alias") && res.Rows.Count > 0 ? res.Rows[0]["Alias"].ToString() : string.Empty;
                 MemberTag mtRFC = new MemberTag()
                 {
                     type = MemberTagType.RFC,
