@@ -575,6 +575,7 @@ namespace SQLStorage
                 } catch (Exception exc) {
                     ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message, this);
                     SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message, Semaphore.MERGE, result);
+                    return result;
                 }
 
                 // Control para ejecución de spMergeCheckToContinue (para evitar dos procesos simultáneos)
@@ -586,6 +587,7 @@ namespace SQLStorage
                     // Marcar como error el proceso
                     SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "No se permite más de un proceso de merge a la vez. Existe uno en ejecución",
                        Semaphore.MERGE, result);
+                    return result;
                 }
 
                 // Get IndexLocationPath
@@ -616,6 +618,7 @@ namespace SQLStorage
                             , this);
                         SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message,
                        Semaphore.BACKUPSTORAGE, result);
+                        return;
                     }
 
                     // Verifica si el proceso de migración incluye los metadatos en la base de datos
@@ -641,7 +644,7 @@ namespace SQLStorage
 
                                     SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "Error en el el proceso de migración",
                                     Semaphore.MERGE, result);
-                                    break;
+                                    return;
                                 }
                             }
                             // Procedimiento almacenado para actualizar progreso ejecutado al final
@@ -656,6 +659,7 @@ namespace SQLStorage
                                 , this);
                             SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message,
                         Semaphore.SCHEMAS, result);
+                            return;
                         }
 
                     }
@@ -668,6 +672,7 @@ namespace SQLStorage
                             "La base de datos destino no contiene los últimos esquemas de base de datos", this);
                         SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "La base de datos destino no contiene los últimos esquemas de base de datos",
                             Semaphore.MERGE, result);
+                        return;
                     }
 
                     //Se valida si existen nuevos esquemas para actualizar en la base de datos fuente y se actualiza el check
@@ -692,6 +697,7 @@ namespace SQLStorage
                             ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message, this);
                             SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message, 
                                                                             Semaphore.SCHEMAS, result);
+                            return;
                         }
                     }
 
@@ -746,6 +752,8 @@ namespace SQLStorage
                             this);
                         SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "Error al mover los documentos del fuente al destino",
                             Semaphore.MERGE, result);
+                        execMergeSP(result, "SPUpdProgress", -1, "Error");
+                        return;
                     }
                     // PASO 4
                     // Este paso deja el proceso con la fuente con la info migrada y listo, ya prácticamente limpio
@@ -756,6 +764,12 @@ namespace SQLStorage
                     SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||",
                         Semaphore.MERGE, result);
                 });
+                MergeProcess.ContinueWith(t =>
+                {
+                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + t.Exception.InnerException.Message,
+                        Semaphore.MERGE, result);
+                    execMergeSP(result, "SPUpdProgress", -1, "Error");
+                }, TaskContinuationOptions.OnlyOnFaulted);
                 MergeProcess.Start();;
             }
             catch (Exception exc)

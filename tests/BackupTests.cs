@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using DSLCommon;
 using DSLCommon.semaphore;
+using DigitalStorageRepository.Parameters.Index;
 using Xunit;
 
 namespace Tests
@@ -84,6 +85,26 @@ namespace Tests
 
             Assert.Contains("AAA010101AAA", storage.GetXMLDocument(S8, mine));
             Assert.Contains("BBB010101BBB", storage.GetXMLDocument(S9, theirs));
+
+            // A busy source, a merge already running or a failed migration ends the merge as failed
+            string busy = Guid.NewGuid().ToString();
+            ProviderDictionary.canProcessProviderException(C9, ProviderProcess.RestoreIndex, busy, ProviderADD.Normal);
+            merge = storage.IndexMerger(S8, C9, C8, false);
+            ProviderDictionary.setValueDictionaryProcess(C9, "0|0|0|||", ProviderProcess.RestoreIndex, busy);
+            Assert.Equal("false", storage.IndexMerger_out(merge));
+            var merges = new SQLStorage.Repository.Index.IndexMergeRepository();
+            merges.GetResult(new IndexMergeRepositoryParameter { SPName = "spMergeNew", GuidProcess = busy, GuidSource = C9, GuidDestination = C8 });
+            merge = storage.IndexMerger(S8, C9, C8, false);
+            merges.GetResult(new IndexMergeRepositoryParameter { SPName = "spMergeEnd", GuidProcess = busy });
+            Assert.Equal("false", storage.IndexMerger_out(merge));
+            string stray = Path.Combine(System.Configuration.ConfigurationManager.AppSettings["indexLocationPath"], C9, "stray.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(stray));
+            File.WriteAllText(stray, "<a/>"); // not a metadata file
+            merge = storage.IndexMerger(S8, C9, C8, true);
+            for (int i = 0; i < 20 && storage.IndexMerger_out(merge) != "true"; i++)
+                Thread.Sleep(100);
+            File.Delete(stray);
+            Assert.Equal("false", storage.IndexMerger_out(merge));
         }
 
         [Fact]
@@ -125,6 +146,8 @@ namespace Tests
             for (int i = 0; i < 100 && storage.IndexMerger_out(merge) != "false"; i++)
                 Thread.Sleep(100);
             Assert.Equal("false", storage.IndexMerger_out(merge));
+            // with the error of the destination's backup, after which nothing more runs
+            Assert.Contains("No existe el almacenamiento", Assert.Throws<ExceptionDSL>(() => storage.GetBackupRestoreStatus(S9, merge, 0)).Message);
         }
     }
 }

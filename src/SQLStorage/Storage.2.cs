@@ -35,7 +35,7 @@ namespace SQLStorage
                 CompanyRepository ct = new CompanyRepository(guidCompany);
                 MigrateRepository mt = new MigrateRepository(guidCompany);
 
-                String zipPath = sourceIndexPath.EndsWith(".zip") ? sourceIndexPath : sourceIndexPath + ".zip";
+                String zipPath = guidProcess + ".zip";
 
                 String typeDB = String.Empty;
                 try
@@ -44,6 +44,7 @@ namespace SQLStorage
                 }
                 catch (Exception ex1)
                 {
+                    throw;
                 }
 
                 string nameControlFile = string.Format("tmp_{0}", guidCompany);
@@ -57,7 +58,7 @@ namespace SQLStorage
                         LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia el servicio para restaurar SQL", this);
                         var restoresql = new RestoreSQLStorage();
                         ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.migrate, guidProcess.ToString(), ProviderADD.R_Failed);
-                        restoresql.restoreSQL(guidProcess.ToString(), guidCompany, sourceIndexPath, true);
+                        restoresql.restoreSQL(guidProcess.ToString(), guidCompany, zipPath, true);
                         LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para restaurar SQL", this);
                     break;
 
@@ -107,7 +108,7 @@ namespace SQLStorage
             }
             catch (Exception ex)
             {
-                nRows = 0;
+                throw;
             }
             return nRows;
 
