@@ -74,7 +74,7 @@ namespace SQLStorage
                     }
                     if (fieldList != null && documentInfo != null)
                     {
-                        string type = documentInfo.Find(t => t.Name == "Type_Otro").Value;
+                        string type = documentInfo.Find(t => t.Name == "Type_Otro")?.Value;
                         foreach (var field in fieldList)
                         {
                             string value = "";
@@ -411,6 +411,7 @@ namespace SQLStorage
                         }
                     });
                     taskUpdateVersion.Start();
+                    taskUpdateVersion.Wait();
 
                 } catch (Exception exc)
                 {

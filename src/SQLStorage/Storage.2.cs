@@ -174,6 +174,7 @@ namespace SQLStorage
             }
             catch (Exception ex)
             {
+                LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
 
             return res;
