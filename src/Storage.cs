@@ -1,790 +1,821 @@
-using DigitalStorageRepository.Parameters.Index;
-using DSLCommon;
-using MergeContentManager;
-using Newtonsoft.Json;
-using SaciEntities.Security;
-using SaciEntities.Sessions.Etc;
-using SaciLog;
-using SaciReferences.ConfigurationServices;
-using SQLStorage.Repository.Index;
-using SQLStorage.Repository.Parameters;
-using SQLStorage.Repository.StoredProc;
-using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
-using StorageBaseEntities;
-using StorageInterface;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+
 using System.Reflection;
-using System.Threading.Tasks;
-using IWCSQLStorage;
+
+using DSLCommon;
+
 using IWCSQLStorage.Repository;
-using IWCSQLStorage.Repository.Schema;
-using DSLCommon.Reindexer;
-using Semaphore = DSLCommon.semaphore.ProviderProcess;
-using SemaphoreAdd = DSLCommon.semaphore.ProviderADD;
-using SemaphoreDictionary = DSLCommon.semaphore.ProviderDictionary;
-using ErrorHandling = DSLCommon.ErrorHandling;
-using BackupStorage;
-using System.Threading;
+
+using SaciEntities.Security;
+using SaciEntities.Sessions;
+using SaciEntities.Sessions.Etc;
+
+using StorageInterface;
+
+
+using SaciReferences.ConfigurationServices;
+using SaciReferences.SecurityService;
+using SaciReferences.SessionsServices;
+
+using SQLStorage.Repository.Index;
+
+using SQLStorage.Repository.Metadata;
+
+using IWCSQLStorage.Repository.Parameters;
+using SQLStorage.Repository.Certificado;
+using ContentManager;
+using DocumentType = ContentManager.DocumentType;
+
+
+using SQLStorage.Repository;
+using System.Net.Sockets;
+using StorageBaseEntities;
+using SQLStorage.Repository.Comprobante;
+using SQLStorage.Repository.Acuse;
+
+using SQLStorage.Repository.Document;
+using ContentManager.Entities;
+
+using System.Runtime.ExceptionServices;
+using System.Transactions;
+
+using System.Data.SqlClient;
+using DigitalStorageRepository.Parameters.Document;
+
+using Newtonsoft;
+using Newtonsoft.Json;
+
+using SQLStorage.Repository.StoredProc;
+using StoredProcOperations = SQLStorage.Repository.StoredProc.StoredProcOperations;
+using UtilsExtensions;
+using SQLStorage.Repository.Declaracion;
+using DigitalStorageRepository.Parameters.Certificado;
 
 namespace SQLStorage
 {
-
     public partial class Storage : DigitalStorageBase
     {
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override List<List<string>> GetDocumentFieldValues(string guidSession, string keyField, List<string> keyValueList, List<string> fieldList)
-        {
-            var result = new List<List<string>>();
-            List<IndexTerm> documentInfo = null;
+        private ConfigurationClient _config;
+        private ISessionServices _sessionService;
+        private ConnectionRepository _connRepo;
+        private string _guidEmpresa;
 
+        private const int INDEXVERSION_UPDATED_1030 = 1030;
+        private const string INDEXVERSION_UPDATED_STR_1030 = "1.0.3.0";
+
+        private QueryViewerRowsRepository _queryViewRowsRepository;
+        private TextDocumentRepository _textDocumentRepository;
+        private MetadaRepository _metadataRepository;
+        private CertificadoPublicoRepository _certificadoPublicoRepository;
+        private CertificadoInfoRepository _certificadoInfoRepository;
+        private CertificadoRepository _certificadoRepository;
+        private CreateIndexRepository _createIndexRepository;
+        private ReIndexRepository _reIndexRepository;
+        private IndexMetadataRepository _indexMetadataRepository;
+        private IndexRepository _indexRepository;
+        private LockDocumentCertificateRepository _lockDocumentCertificateRepository;
+        private Repository.Documento.Documento _DocumentoRepository;
+        private DocumentStatusRepository _documentStatusRepository;
+        private DocumentCFDIRepository _documentCFDIRepository;
+        private DocumentCFDRepository _documentCFDRepository;
+        private AcuseCFDIRepository _acuseCFDRepository;
+        private DocumentActualStatusRepository _documentActualStatusRepository;
+        private IndexInfoRepository _indexInfoRepository;
+        private IndexTagRepository _indexTagRepository;
+        private IndexDocumentAssociatedRepository _indexDocumentAssocietedRepository;
+        private IndexDocumentRefRepository _indexDocumentRefRepository;
+        private CRUDIndexRepository _crudIndexRepository;
+        private DocumentRefRepository _documentRefRepository;
+        private MetadataDocumentRefRepository _metadataDocumentRefRepository;
+        private DocumentStringRepository _documentObjRepository;
+        private HeaderPublicCertRepository _hedaderPublicCertRepository;
+
+        private StoredProcOperations _storedProcOps;
+        private DeclaracionRepository _declaracionRepository;
+
+        #region Multi-Tenancy
+        /// <summary>
+        /// Carga la session basandose en el Guid de la session recibido
+        /// </summary>
+        /// <param name="guidSession">Guid de la session existente</param>
+        /// <returns>ObjSession</returns>
+        /// 
+        private ObSession SessionLoad(string guidSession, MethodBase currentMethod)
+        {
+            var session = new ObSession();
             try
             {
-                ObSession Session = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-
-                foreach (var keyValue in keyValueList)
-                {
-                    var item = new List<string>();
-
-                    string keyword = string.Format("\"{0}:{1}\"", keyField, keyValue);
-
-                    var searchParam = new SearchDocumentMultiReturnParameter()
-                    {
-                        IndexName = Session.ControlTagSaci.GuidDSL,
-                        Keyword = keyword,
-                        SortKeyword = null,
-                        SortReverse = false
-                    };
-
-                    Session.CompanyGuid = Session.ControlTagSaci.GuidDSL;
-                    var rows = new QueryViewerRowsRepository(Session.CompanyGuid).GetResult<SearchDocumentMultiReturnParameter>(searchParam);
-                    var keywordParser = new ParamKeywordParser();
-                    if (rows.rows.Count == 0)
-                    {
-                        item.Add("0");
-                        documentInfo = null;
-                    }
-                    else
-                    {
-                        item.Add("1");
-                        documentInfo = JsonConvert.DeserializeObject<List<IndexTerm>>(rows.rows[0].ToString());
-                    }
-                    if (fieldList != null && documentInfo != null)
-                    {
-                        string type = documentInfo.Find(t => t.Name == "Type_Otro")?.Value;
-                        foreach (var field in fieldList)
-                        {
-                            string value = "";
-                            if (documentInfo != null && documentInfo.Count >= 1)
-                            {
-                                var fieldInfo = documentInfo.Find(t => t.Name == keywordParser.parserField(field, type));
-                                if (fieldInfo != null && fieldInfo.Value != null)
-                                {
-                                    value = fieldInfo.Value;
-                                }
-                            }
-                            item.Add(value);
-                        }
-                    }
-
-                    result.Add(item);
-                }
-            }
-            catch (Exception exc)
-            {
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-            }
-
-            return result;
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override List<string> GetDocFieldsInPeriod(string guidSession, string fieldName, string query, int fromDoc, int toDoc )
-        {
-            var result = new List<string>();
-
-            QueryViewerRows queryDocResult = null;
-
-            try
-            {
-                var loSession = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                _queryViewRowsRepository = new QueryViewerRowsRepository(loSession.ControlTagSaci.GuidDSL);
-
-                if (fromDoc < 0 || toDoc < 0) {
-                    var searchParam = new SearchDocumentMultipleValuesParameter()
-                    {
-                        IndexName = loSession.ControlTagSaci.GuidDSL,
-                        Keyword = query,
-                        SortKeyword = "",
-                        SortReverse = true,
-                        PagingParam = new Paging(0, 0),
-                        IndexSortDataTypeParam = SortFieldType.Text,   // Ordenamiento Alfabético
-                        MultipleValuesReturn = true
-                    };
-                    queryDocResult = _queryViewRowsRepository.GetResult<SearchDocumentMultipleValuesParameter>(searchParam);
-                    result.Add(queryDocResult.totalHits.ToString());
-                    return result;
-                } else { 
-                var searchParam = new SearchDocumentMultipleValuesParameter()
-                {
-                    IndexName = loSession.ControlTagSaci.GuidDSL,
-                    Keyword = query,
-                    SortKeyword = null,
-                    SortReverse = false,
-                    PagingParam = new Paging(fromDoc, (toDoc < Int32.MaxValue ? toDoc + 1 : toDoc)),
-                    IndexSortDataTypeParam = SortFieldType.Text,   // Ordenamiento Alfabético
-                    MultipleValuesReturn = true
-                };
-
-                queryDocResult = _queryViewRowsRepository.GetResult<SearchDocumentMultipleValuesParameter>(searchParam);
-                    if (queryDocResult.rows.Count == 0) {
-                        return result;
-                    } else {
-                        if (fieldName == "usuarioresponsable")
-                            fieldName = "UserResponsibleApp";
-                        foreach (var row in queryDocResult.rows) {
-                            List<IndexTerm> documentInfo =
-                                                 JsonConvert.DeserializeObject<List<IndexTerm>>(row);
-
-                            if (documentInfo != null && documentInfo.Count >= 1) {
-                                var fieldInfo = documentInfo.Find(t => t.Name == fieldName);
-                                if (fieldInfo != null && fieldInfo.Value != null && fieldInfo.Value.Trim() != "") {
-                                    bool exists = false;
-                                    foreach (string lValue in result) {
-                                        if (string.Compare(lValue, fieldInfo.Value, 
-                                               CultureInfo.CurrentCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace ) == 0) {
-                                            exists = true;
-                                            break;
-                                        }
-                                    }
-                                    if (! exists)
-                                        result.Add(fieldInfo.Value);
-                                }
-                            }
-                        }
-                    }
-                }
-            }
-            catch (Exception exc)
-            {
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-            }
-
-            return result;
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override List<MetadataField> GetDocFieldsUniqueInPeriod(string guidSession, string[] fieldList , string query )
-        {
-            var result = new List<MetadataField>();
-            foreach(string lField in fieldList) {
-                string llField = lField ;
-                if (llField == "usuarioresponsable")
-                    llField = "UserResponsibleApp";
-                result.Add (new MetadataField { FieldName = llField, FieldValue = null });
-            }
-
-            try
-            {
-                ObSession loSession = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-
-                SearchDocumentMultiReturnParameter searchParam = new SearchDocumentMultipleValuesParameter()
-                {
-                    IndexName = loSession.ControlTagSaci.GuidDSL,
-                    Keyword = query,
-                    SortKeyword = null,
-                    SortReverse = false,
-                    PagingParam = new Paging(0, Int32.MaxValue),
-                };
-                _queryViewRowsRepository = new QueryViewerRowsRepository(loSession.ControlTagSaci.GuidDSL);
-
-                var queryDocResult = _queryViewRowsRepository.GetResult<SearchDocumentMultiReturnParameter>(searchParam);
-                if (queryDocResult.rows.Count == 0)
-                {
-                    foreach (var row in result)
-                        row.FieldValue = "";
-                    return result;
-                }
-
-                foreach (var row in queryDocResult.rows)
-                {
-                    List<IndexTerm> documentInfo =
-                         JsonConvert.DeserializeObject<List<IndexTerm>>(row);
-                    if (documentInfo != null && documentInfo.Count >= 1)
-                    {
-
-                        foreach (MetadataField lSearchField in result)
-                        {
-                            var fieldInfo = documentInfo.Find(t => t.Name == lSearchField.FieldName);
-                            if (fieldInfo != null && fieldInfo.Value != null && fieldInfo.Value.Trim() != "")
-                            {
-                                if (lSearchField.FieldValue == null)
-                                {
-                                    if (fieldInfo.Value != null && fieldInfo.Value != "")
-                                        lSearchField.FieldValue = fieldInfo.Value;
-                                }
-                                else if (lSearchField.FieldValue != "" &&
-                                    string.Compare(lSearchField.FieldValue, fieldInfo.Value,
-                                    CultureInfo.CurrentCulture,
-                                    CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) != 0) {
-                                    lSearchField.FieldValue = "";
-                                }
-
-                            }
-                        }
-                    }
-                }
-            }
-            catch (Exception exc)
-            {
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-            }
-
-            // GEN00037715 - Dev 4.0.0.14 Si al terminar el ciclo el valor es null colocar ""
-            foreach (var row in result)
-                if (row.FieldValue == null)
-                    row.FieldValue = "";
-
-
-            return result;
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override List<string> SearchTextDocument(string indexName, string keyword, 
-            SearcherParamType searcherParamType)
-        {
-            var result = new List<string>();
-            string indexLocation = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-
-            var searchParam = new SearchInsideDocumentParameter()
-            {
-                PathIndex = indexLocation,
-                IndexName = indexName,   
-            };
-
-            try
-            {
-               result = _textDocumentRepository.GetResults<SearchInsideDocumentParameter>(searchParam).ToList();
-
-            }
-            catch (Exception exc)
-            {
-                throw CustomSoapException.RaiseException(exc.Source, exc.Message, CustomSoapException.FaultCode.Server, exc);
-            }
-
-            return result;
-        }
-
-        // GEN00033098
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override void Create(string guid)
-        {
-            try
-            {
-                var param = new CreateIndexParameter()
-                {
-                    Guid = guid
-                };
-
-                Logger.Write(new LogEntry("Create " + guid, "General", 1, 1, TraceEventType.Information, "DigitalStorage"));
-
-                _createIndexRepository.GetResult<CreateIndexParameter>(param);
-
-                Logger.Write(new LogEntry("Se creo el index " + guid, "General", 1, 1, TraceEventType.Information, "DigitalStorage"));
+                session = new DSLCommon.Utilities.SessionHandler().GetSession(_sessionService.GetValueObSession(new Session { guid = guidSession }, "ObSession"));
+                string   guidFeature = GuidFeatureAttribute.Get(currentMethod.GetCustomAttributes(typeof(FeatureAttribute), true));
+                new SecurityServicesClient().Authorize(guidSession, new Guid(guidFeature));
             }
             catch (Exception ex)
             {
-                DSLErrorHandler.WriteError(ex, MethodInfo.GetCurrentMethod().Name);
-                throw ex;
+                throw new DSLCommon.ExceptionDSL(string.Format("{0} : {1}",
+                       DSLCommon.DSLErrorHandler.DSLErrorConvert("12401").SaciMessage, ex.Message)
+                       , "12401", new Exception("12401 : " + ex.Message));
             }
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override void CreateIndex(string guidSession, string guid,
-            string optionalDestinyDirectory)
-        {
-            try
-            {
-                var loSession = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                string indexLocation = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-
-                var param = new CreateIndexParameter()
-                {
-                    Guid = guid
-                };
-                Logger.Write(new LogEntry("CreateIndex", "General", 1, 1, TraceEventType.Information, "DigitalStorage"));
-
-                _createIndexRepository = new CreateIndexRepository(loSession.ControlTagSaci.GuidDSL);
-                _createIndexRepository.GetResult<CreateIndexParameter>(param);
-
-                Logger.Write(new LogEntry("Se creo el index " + guid + " (CreateIndex)", "Exception", 1, 1, TraceEventType.Information, "DigitalStorage"));
-
-            }
-            catch (Exception exc)
-            {
-                Console.WriteLine("Ocurrió un error al crear el indice {0}", guid);
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-            }
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override void ReindexInTask(string index)
-        {
-        }
-
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override int GetIndexVersion(string index)
-        {
-            _guidEmpresa = index;
-            try
-            {
-                var param = new MetadataIndexParameter()
-                {
-                    Index = index
-                };
-
-                _indexMetadataRepository = new IndexMetadataRepository();
-                var result = _indexMetadataRepository.GetResult<MetadataIndexParameter>(param);
-
-                int intResult = (int.Parse(result.version.Replace(".", "")));
-
-                return intResult;
-            }
-            catch (Exception ex)
-            {
-                return 0;
-            }
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override bool NeedsIndexUpdateVersion(string index)
-        {
-            if ( index != null && index != "" ) {
-                int lVersionInt = 0;
-                lVersionInt = GetIndexVersion(index);
-
-                if (lVersionInt != 0 && lVersionInt < INDEXVERSION_UPDATED_1030) {
-                    return true;
-                }
-
-            }
-            return false;
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override void IndexUpdateVersion(string index)
-        {
-            if ( index != null && index != "" ) {
-                int lVersionInt = 0;
-                IndexMetadata indexMetadata = new IndexMetadata();
-                string indexLocation = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-                lVersionInt = GetIndexVersion(index);
-
-
-                try  {
-                    var taskUpdateVersion = new Task(() => {
-
-                        if (lVersionInt != 0 && lVersionInt < INDEXVERSION_UPDATED_1030 ) {
-
-                            if ( SemaphoreDictionary.validateStatusProcesses(index) == 1 ) {
-                                lVersionInt = INDEXVERSION_UPDATED_1030;
-                                var param = new MetadataIndexParameter();
-                                param.Index = index;
-
-                                indexMetadata.version = lVersionInt.ToString();
-                                indexMetadata.guid = index;
-                                indexMetadata.alias = null;
-                                indexMetadata.synchronized = null;
-                                indexMetadata.timeStamp = null;
-                            
-                                _storedProcOps = new StoredProcOperations("");
-                                _storedProcOps.OnStoredProcFailEvenHandler += new EventHandler<DigitalStorageRepository.StoredProc.StoredProcFailEventArgs>((sender, args) => {
-                                    throw new Exception(args.StoredProcException.Message);
-                                });
-                            
-                                _storedProcOps.Update<IndexMetadata>(indexMetadata);
-                            }
-                        }
-                    });
-                    taskUpdateVersion.Start();
-                    taskUpdateVersion.Wait();
-
-                } catch (Exception exc)
-                {
-                    DSLErrorHandler.WriteError(exc, MethodInfo.GetCurrentMethod().Name);
-                    // Rethrow to allow the calling method to get the exception
-                    throw exc;
-                }
-            }
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override string GetProcessStatus(string index)
-        {
-            string lStatus = "";
-            if (index != null && index != "")
-            {
-                try {
-                    lStatus = Array.Find(
-                        SemaphoreDictionary.getStatusDictionaryProcess().Split(';'),
-                        s => s.Contains(index));
-
-                    // GEN00037715 Si el lStatus viene Vacio o Con valores 0 Devolver Vacio.
-                    if (lStatus == null || lStatus.Contains("|0|0|0|"))
-                        return "";
-                }
-                catch ( Exception ex) {
-                    return index + "|0|0|0|Actualización del Indice|ACTUALIZACION|" + ex.Message + ";";
-                }
-            }
-            return lStatus;
-        }
-
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override string getReindexStatus()
-        {
-            return IndexDiccionary.getStatusDictionaryRegIndex();
-        }
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override bool IndexExists(string index)
-        {
-            try
-            {
-                _indexRepository = new IndexRepository(index);
-
-                var param = new IndexInfoParameter()
-                {
-                    Index = index
-                };
-
-                IndexInfoReturn result = _indexRepository.GetResult<IndexInfoParameter>(param);
-
-                if (result.metadata == null)
-                    return false;
-            }
-            catch (Exception exc)
-            {
-                Console.WriteLine("Ocurrió un error al obtener información del índice");
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-                return false;
-            }
-
-            return true;
+            return session;
         }
 
         /// <summary>
-        /// Verifica la existencia del indice en la base de datos Sql Server
+        /// Carga la session basandose en el guid de la session recibida
         /// </summary>
-        /// <param name="index">GUID de la empresa de la cual se desea el status</param>
-        /// <returns>True cuando existe el indice</returns>
-        public override bool IndexExistsSQL(string index)
+        /// <param name="guidSession">GUID de la session</param>
+        /// <returns>ObjSession</returns>
+        private Session SessionLoaded(string guidSession, MethodBase currentMethod)
         {
+            Session session = null;
             try
             {
-                
-                _indexRepository = new IndexRepository(index);
+                //Llamada al servicio de sesiones.
+                session = _sessionService.GetSession(new Session { guid = guidSession });
+                string guidFeature = GuidFeatureAttribute.Get(currentMethod.GetCustomAttributes(typeof(FeatureAttribute), true));
+                new SecurityServicesClient().Authorize(guidSession, new Guid(guidFeature));
+            }
+            catch (Exception ex)
+            {
+                throw new DSLCommon.ExceptionDSL(string.Format("{0} : {1}",
+                    DSLCommon.DSLErrorHandler.DSLErrorConvert("12401").SaciMessage, ex.Message)
+                    , "12401", new Exception("12401 : " + ex.Message));
+            }
+            return session;
+        }
 
-                Dictionary<string, string> lParams = new Dictionary<string, string>(); ;
-                lParams.Add("indexName", index);
-                lParams.Add("spName", "spGetCurrentStorage");               
+        public string GetErrorMessageFromArray(string listError)
+        {
+            StringBuilder SB = new StringBuilder();
+            try
+            {
+                if (listError != string.Empty)
+                {
+                    List<string> errorsList = listError.Split('|').Where(w=>w != string.Empty).ToList();
 
-                IndexMergeRepository lIndexMergeRepository = new IndexMergeRepository();
+                        foreach (string errorResource in errorsList)                      
+                          {                                                   
 
-                if ( lIndexMergeRepository.GetResult<Dictionary<string, string>>(lParams) == 1)
-               {
-                    return true;
+                            DSLErrorDictionary local = DSLErrorHandler.DSLErrorConvert(errorResource);
+
+                            string res = local.SaciMessage != string.Empty ? local.SaciMessage : errorResource;
+                            SB.Append("|" + res);
+                        }
+                           
+                    }                
+            }
+
+            catch (Exception ex)
+            {
+            }
+
+            return SB.ToString();
+        }
+
+        #endregion
+        public Storage()
+        {
+            _sessionService = new SessionServicesClient();
+            _config = new ConfigurationClient();
+
+            _queryViewRowsRepository = new QueryViewerRowsRepository("");
+            _textDocumentRepository = new TextDocumentRepository();
+            _metadataRepository = new MetadaRepository("");
+            _certificadoPublicoRepository = new CertificadoPublicoRepository("");
+            _lockDocumentCertificateRepository = new LockDocumentCertificateRepository();
+            _documentStatusRepository = new DocumentStatusRepository("");
+            _documentCFDIRepository = new DocumentCFDIRepository("");
+            _documentCFDRepository = new DocumentCFDRepository("");
+            _acuseCFDRepository = new AcuseCFDIRepository();
+            _documentActualStatusRepository = new DocumentActualStatusRepository("");
+            _indexInfoRepository = new IndexInfoRepository("");
+            _indexTagRepository = new IndexTagRepository();
+            _indexDocumentAssocietedRepository = new IndexDocumentAssociatedRepository();
+            _indexDocumentRefRepository = new IndexDocumentRefRepository();
+            _crudIndexRepository = new CRUDIndexRepository("");
+            _documentRefRepository = new DocumentRefRepository("");
+            _metadataDocumentRefRepository = new MetadataDocumentRefRepository("");
+            _documentObjRepository = new DocumentStringRepository("");
+            _hedaderPublicCertRepository = new HeaderPublicCertRepository("");
+            _createIndexRepository = new CreateIndexRepository("");
+            _reIndexRepository = new ReIndexRepository();
+            _indexMetadataRepository = new IndexMetadataRepository();
+            _indexRepository = new IndexRepository("");
+            _storedProcOps = new StoredProcOperations("");
+            _certificadoInfoRepository = new CertificadoInfoRepository();
+            _certificadoRepository = new CertificadoRepository();
+
+            _connRepo = new ConnectionRepository();
+            _connRepo.initConnStrSpecial();
+        }
+
+        #region Document
+
+        /// <summary>
+        /// Permite consultar el estatus actual de un documento
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidDocument">GUID del documento al cual se le consultará el estatus</param>
+        /// <returns>ActualStatus</returns>
+        /// 
+
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override DSLCommon.ActualStatus GetActualDocumentStatus(string guidSession, string guidDocument)
+        {
+            ActualStatus actualStatusDS = new ActualStatus();
+            try
+            {
+                Guid GuidDocument = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                DocumentStatusDS par = new DocumentStatusDS(GuidDocument, Session.ControlTagSaci.GuidDSL);
+                DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter docParms =
+                    new DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter();
+
+                docParms.GuidDoc = GuidDocument;
+                docParms.Session = Session;
+
+                _documentActualStatusRepository = new DocumentActualStatusRepository(Session.ControlTagSaci.GuidDSL);
+                actualStatusDS = _documentActualStatusRepository.GetResult<DocumentStatusDS>(par);
+
+                actualStatusDS.CodeError = DSLErrorHandler.DSLErrorConvert(actualStatusDS.CodeError).AdminPAQCode != null ?
+                    DSLErrorHandler.DSLErrorConvert(actualStatusDS.CodeError).AdminPAQCode : string.Empty;
+                actualStatusDS.Error = actualStatusDS.Error != null ? actualStatusDS.Error : string.Empty;
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return actualStatusDS;
+        }
+
+        /// <summary>
+        /// Permite obtener la referencia a los documentos asociados a un documento
+        /// </summary> 
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidReference">GUID del documento al cual se le obtendran los documentos asociados</param>
+        /// <returns>List<DocumentRef></returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override List<DSLCommon.DocumentRef> GetAssociatedDocuments(string guidSession, string guidReference)
+        {
+            List<DSLCommon.DocumentRef> documentRef = new List<DSLCommon.DocumentRef>();
+            try
+            {
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                documentRef = GetAssociatedDocumentsWOSession(Session.ControlTagSaci.GuidDSL, guidReference);
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return documentRef;
+        }
+
+        /// <summary>
+        /// Permite obtener la referencia a los documentos asociados a un documento sin necesidad de una sesión.
+        /// </summary> 
+        /// <param name="guidDSL">GUID de control de tenencia.</param>
+        /// <param name="guidReference">GUID del documento al cual se le obtendran los documentos asociados.</param>
+        /// <returns>List DocumentRef.</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override List<DSLCommon.DocumentRef> GetAssociatedDocumentsWOSession(string guidDSL, string guidReference)
+        {
+            List<DSLCommon.DocumentRef> documentRef = new List<DSLCommon.DocumentRef>();
+            try
+            {
+                DigitalStorageRepository.Parameters.Document.DocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.DocumentRefParameter
+                {
+                    GuidRelacionado = guidReference
+                };
+
+                _documentRefRepository = new DocumentRefRepository(guidDSL);
+
+                documentRef = _documentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.DocumentRefParameter>(Param).ToList();
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return documentRef;
+        }
+
+        /// <summary>
+        /// Permite obtener el status de un documento
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidDocument">GUID del documento para obtener el status</param>
+        /// <returns>MetadataEstatus</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override MetadataEstatus GetDocumentStatus(string guidSession, string guidDocument)
+        {
+            MetadataEstatus status = MetadataEstatus.NONE;
+            try
+            {
+                Guid guidDoc = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                DocumentStatusRepository _documentStatusRepository = new DocumentStatusRepository(Session.ControlTagSaci.GuidDSL);
+                DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter docParms = new DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter
+                {
+                    GuidDoc = guidDoc,
+                    Session = Session
+                };
+
+                status = (MetadataEstatus)_documentStatusRepository.GetResult(docParms).Status.Value;
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+            return status;
+        }
+
+        /// <summary>
+        /// Permite obtener el estado del documento
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidDocument">GUID de la session</param>
+        /// <returns>string</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override string GetStatusDocument(string guidSession, string guidDocument)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// Permite obtener el XML de un documento deseado
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidDocument">GUID de un documento</param>
+        /// <returns>string</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override string GetXMLDocument(string guidSession, string guidDocument)
+        {
+            string xml = string.Empty;
+            Stream XMLStream = null;
+            try
+            {
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                string guidDSL = Session.ControlTagSaci.GuidDSL;
+
+                ContentManager.ContentManager cm = new ContentManager.ContentManager();
+                List<ContentManager.Entities.DocumentSearch> docSearches = new List<ContentManager.Entities.DocumentSearch>();
+
+                new ConnectionRepository().initConnStrCompany(guidDSL);
+                OutPutParameter docType = new DocumentRepository(guidDSL).GetDocumentType(guidDocument);
+                string strDocType = DSLCommon.SQLStorage.SqlConnector.getBDDocumentType(docType.Value.ToString());
+
+                if (docType.Value != null && !strDocType.Equals(""))
+                {
+                    DBDocumentType dBDocType = (DBDocumentType)Enum.Parse(typeof(DBDocumentType), strDocType, true);
+
+                    docSearches.Add(new ContentManager.Entities.DocumentSearch()
+                    {
+                        guidDocument = guidDocument,
+                        dbDocumentType = dBDocType
+                    });
+
+                    var blobs = cm.getContentDocs(guidDSL, docSearches);
+                    if (blobs.Count() > 0)
+                    {
+                        XMLStream = blobs.FirstOrDefault().content;
+                        XMLStream.Position = 0;
+
+                        using (StreamReader stream = new StreamReader(XMLStream))
+                        {
+                            xml = stream.ReadToEnd();
+                        }
+                    }
+                    else
+                    {
+                        throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                            "12107",
+                            new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                    }
                 }
                 else
-                    return false;
-
+                {
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                    "12107",
+                    new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                }
             }
-            catch (Exception exc)
+            catch (Exception ex)
             {
-                Console.WriteLine("Ocurrió un error al obtener información del índice");
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-                return false;
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+            finally
+            {
+                if (XMLStream != null)
+                    XMLStream.Dispose();
             }
 
+            return xml;
         }
 
-        public bool localIndexExists(string index) {
+        /// <summary>
+        /// Permite obtener el XML de un documento deseado sin necesidad de una sesion.
+        /// </summary>
+        /// <param name="guidDSL">GUID de control de tenencia.</param>
+        /// <param name="guidDocument">GUID de un documento.</param>
+        /// <returns>String.</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override string GetXMLDocumentWOSession(string guidDSL, string guidDocument)
+        {
+            string xml = string.Empty;
+            Stream XMLStream = null;
             try
             {
-                _indexRepository = new IndexRepository(index);
+                string guidDSLL = guidDSL;
 
-                bool result = _indexRepository.GetResult< string>(index).metadata == null ;
+                ContentManager.ContentManager cm = new ContentManager.ContentManager();
+                List<ContentManager.Entities.DocumentSearch> docSearches = new List<ContentManager.Entities.DocumentSearch>();
 
-                if (result)
-                    return false;
+                new ConnectionRepository().initConnStrCompany(guidDSL);
+                OutPutParameter docType = new DocumentRepository(guidDSLL).GetDocumentType(guidDocument);
+                string strDocType = DSLCommon.SQLStorage.SqlConnector.getBDDocumentType(docType.Value.ToString());
+
+                if (docType.Value != null && !strDocType.Equals(""))
+                {
+                    DocumentType documentType = (DocumentType)Enum.Parse(typeof(DocumentType), docType.Value.ToString().ToUpper());
+                    DBDocumentType dBDocType = (DBDocumentType)Enum.Parse(typeof(DBDocumentType), strDocType, true);
+
+                    docSearches.Add(new ContentManager.Entities.DocumentSearch()
+                    {
+                        guidDocument = guidDocument,
+                        dbDocumentType = dBDocType
+                    });
+
+                    var blobs = cm.getContentDocs(guidDSLL, docSearches);
+                    if(blobs.Count() > 0)
+                    {
+                        XMLStream = blobs.FirstOrDefault().content;
+                        XMLStream.Position = 0;
+
+                        using (StreamReader stream = new StreamReader(XMLStream))
+                        {
+                            xml = stream.ReadToEnd();
+                        } 
+                    }
+                    else
+                    {
+                        throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                            "12107",
+                            new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                    }  
+                }
+                else
+                {
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                    "12107",
+                    new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                }
             }
-            catch (Exception exc)
+            catch (Exception ex)
             {
-                Console.WriteLine("Ocurrió un error al obtener información del índice");
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
-                return false;
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+            finally
+            {
+                if (XMLStream != null)
+                    XMLStream.Dispose();
             }
 
-            return true;
+            return xml;
         }
 
+        /// <summary>
+        /// Permite obtener el documento txt
+        /// </summary>
+        /// <param name="guidDSL">GUID de control de tenencia</param>
+        /// <param name="guidDocument">GUID del documento</param>
+        /// <returns>string</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override string GetXMLString(string guidDSL, string guidDocument)
+        {
+            string xml = string.Empty;
+            Stream XMLStream = null;
+            try
+            {
+                Guid guidDoc = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
 
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override bool canProcessIndex(string aIndex, int aTypeProcess) {
-            bool llResult = false;
-            try {
-                string llAux = Convert.ToString(aTypeProcess - 1);
-                Semaphore llMode = (Semaphore)Enum.Parse(typeof(Semaphore), llAux);
-                SemaphoreDictionary.canProcessProviderException(aIndex, llMode, SemaphoreAdd.LESSTHAN);
-                llResult = true;
-            } catch ( Exception llError ) {
-                DSLErrorHandler.HandleError(llError, MethodInfo.GetCurrentMethod().Name);
+                string guidDSLL = guidDSL;
+
+                ContentManager.ContentManager cm = new ContentManager.ContentManager();
+                List<ContentManager.Entities.DocumentSearch> docSearches = new List<ContentManager.Entities.DocumentSearch>();
+
+                new ConnectionRepository().initConnStrCompany(guidDSL);
+                OutPutParameter docType = new DocumentRepository(guidDSLL).GetDocumentType(guidDocument);
+                string strDocType = DSLCommon.SQLStorage.SqlConnector.getBDDocumentType(docType.Value.ToString());
+
+                if (docType.Value != null && !strDocType.Equals(""))
+                {
+                    DBDocumentType dBDocType = (DBDocumentType)Enum.Parse(typeof(DBDocumentType), strDocType, true);
+
+                    docSearches.Add(new ContentManager.Entities.DocumentSearch()
+                    {
+                        guidDocument = guidDocument,
+                        dbDocumentType = dBDocType
+                    });
+
+                    var blobs = cm.getContentDocs(guidDSLL, docSearches);
+                    if (blobs.Count() > 0)
+                    {
+                        XMLStream = blobs.FirstOrDefault().content;
+                        XMLStream.Position = 0;
+
+                        using (StreamReader stream = new StreamReader(XMLStream))
+                        {
+                            xml = stream.ReadToEnd();
+                        }
+                    }
+                    else
+                    {
+                        throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                            "12107",
+                            new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                    }
+                }
+                else
+                {
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage,
+                    "12107",
+                    new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12107").SaciMessage));
+                }
             }
-            return llResult;
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+            finally
+            {
+                if (XMLStream != null)
+                    XMLStream.Dispose();
+            }
+
+            return xml;
         }
 
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override bool Reindex(string index)
-        {
-            IndexDiccionary.setValueDictionaryRegIndex(index, "0|0|0|||");
+        #endregion
 
-            return true   ;
+        #region Certificate
+
+        /// <summary>
+        /// Permite obtener un objeto RecordCSDStatus
+        /// </summary>
+        /// <param name="SerialNumber">Número de serie de un certificado</param>
+        /// <returns>RecordCSDStatus</returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override RecordCSDStatus GetFullCSDStatus(string SerialNumber)
+        {
+            Guid guidMasterDocument = Guid.NewGuid();
+            return StorageBaseEntities.DocumentPublicCertificate.GetFullCSDStatus(SerialNumber);
         }
 
-        [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
-        public override string IndexMerger(string guidSession, string indexSource, 
-            string indexDestination, bool includeMetadata)
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override string SetPublicCertificate(string certificate)
         {
-            string result = string.Empty;
-            string guidMigratiom = string.Empty;
-            string guidUpdateSchema = string.Empty;
+            Guid guidMasterDocument = Guid.NewGuid();
+            StorageBaseEntities.DocumentPublicCertificate indexMasterDocument = null;
+            string serial = string.Empty;
+
+            string recurso = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            try
+            {
+                if (!string.IsNullOrEmpty(certificate))
+                {
+                    CertificadoPublico cpub = new CertificadoPublico()
+                    {
+                        LlavePublica = certificate
+                    };
+
+                    indexMasterDocument = new StorageBaseEntities.DocumentPublicCertificate("PublicCertificate", guidMasterDocument, cpub);
+                    _storedProcOps = new StoredProcOperations("");
+                    _storedProcOps.OnStoredProcFailEvenHandler += (sender, args) =>
+                    {
+                        throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12009").SaciMessage,
+                                "12009",
+                                new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12009").SaciMessage));
+                    };
+
+                    _storedProcOps.OnStoredProcSuccessEventHandler += (sender, args) =>
+                    {
+                        serial = args.ExecutionResult;
+                    };
+
+                    indexMasterDocument.GuidDocument = guidMasterDocument;
+                    _storedProcOps.Create(indexMasterDocument);
+
+                    return serial;
+                }
+                else
+                {
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12009").SaciMessage,
+                                "12009",
+                                new Exception(DSLCommon.DSLErrorHandler.DSLErrorConvert("12009").SaciMessage));
+                }
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return null;
+        }
+        #endregion
+
+        #region Status
+
+        /// <summary>
+        /// Permite obtener el tipo de documento
+        /// </summary>
+        /// <param name="guidSession">Guid de la session</param>
+        /// <param name="guidDocument">Guid del documento a obtener</param>
+        /// <returns>MetadataType</returns>
+        /// 
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override MetadataType GetDocumentType(string guidSession, string guidDocument)
+        {
+            MetadataType type = MetadataType.None;
+            try
+            {
+                Guid GuidDocument = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                DSLCommon.Metadata metadata = GetMetadata(guidSession, GuidDocument.ToString());
+
+                if (metadata != null)
+                {
+                    type = metadata.Type;
+                }
+                else
+                {
+                    throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12102").SaciMessage,
+                    "12102", new Exception("12102"));
+                }
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return type;
+        }
+
+        /// <summary>
+        /// Verifica si hay documentos asociados a un documento en un servicio repositorio
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidReference">GUID del documento para verificar sus asociaciones</param>
+        /// <returns>bool</returns>
+        /// 
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override bool IsAssociated(string guidSession, string guidReference)
+        {
+            bool iAssociated = false;
+            try
+            {
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                 DigitalStorageRepository.Parameters.Document.DocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.DocumentRefParameter
+                 {
+                    GuidPertenece = guidReference,
+                    GuidRelacionado = guidReference
+                };
+
+                _documentRefRepository = new DocumentRefRepository(Session.ControlTagSaci.GuidDSL);
+                if (_documentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.DocumentRefParameter>(Param).Count() > 0)
+                {
+                    iAssociated = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+            return iAssociated;
+        }
+
+        /// <summary>
+        /// Permite obtener la cantidad de referencias que posee un documento
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidReference">GUID del documento al cual se le obtendrá la cantidad de asociaciones</param>
+        /// <returns>int</returns>
+        /// 
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override int GetAssociatedDocumentsCount(string guidSession, string guidReference)
+        {
+            int countAssociated = 0;
+            try
+            {
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                DigitalStorageRepository.Parameters.Document.DocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.DocumentRefParameter
+                {
+                    GuidRelacionado = guidReference
+                };
+
+                _documentRefRepository = new DocumentRefRepository(Session.ControlTagSaci.GuidDSL);
+                countAssociated = _documentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.DocumentRefParameter>(Param).Count();
+              }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return countAssociated;
+        }
+
+        /// <summary>
+        /// Permite obtener el listado de los documentos relacionados
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidReference">GUID del documento el cual se consultará de los documentos relacionados</param>
+        /// <returns>List<DocumentRef></returns>
+        /// 
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override List<DSLCommon.DocumentRef> GetAssociatedDocumentsRPC(string guidSession, string guidReference)
+        {
+            List<DSLCommon.DocumentRef> documentRef = new List<DSLCommon.DocumentRef>();
+            try
+            {
+                DigitalStorageRepository.Parameters.Document.DocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.DocumentRefParameter
+                {
+                    GuidPertenece = guidReference,
+                    GuidRelacionado = guidReference
+                };
+                _documentRefRepository = new DocumentRefRepository(SessionLoad(guidSession, MethodInfo.GetCurrentMethod()).ControlTagSaci.GuidDSL);
+                documentRef = _documentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.DocumentRefParameter>(Param).ToList();
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return documentRef;
+        }
+
+        /// <summary>
+        /// Permite obtener un listado de las referencias que tiene un documento
+        /// </summary>
+        /// <param name="guidSession">GUID de la session</param>
+        /// <param name="guidDocument">GUID del documento al cual se le consultarán las referencias</param>
+        /// <returns>List<MetadataDocumentRef></returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override List<DSLCommon.MetadataDocumentRef> GetDocumentRefs(string guidSession, string guidDocument)
+        {
+            List<DSLCommon.MetadataDocumentRef> docRefs = new List<DSLCommon.MetadataDocumentRef>();
 
             try
             {
-                result = Guid.NewGuid().ToString();
-                // Se crea para poder autenticar cuando se limpia la base de datos destino 
-                guidMigratiom = Guid.NewGuid().ToString();
-                guidUpdateSchema = Guid.NewGuid().ToString();
-
-                // Validar que no se pueda hacer la transferencia en un estado que no corresponda
-                // Validar que el indice no este en el proceso de reindexado
-                try {
-                    SemaphoreDictionary.canProcessProviderException(indexSource, Semaphore.MERGE, result);
-                } catch (Exception exc) {
-                    ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message, this);
-                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message, Semaphore.MERGE, result);
-                    return result;
-                }
-
-                // Control para ejecución de spMergeCheckToContinue (para evitar dos procesos simultáneos)
-                if (execMergeSP("spMergeCheckToContinue") != 1)
+                Guid GuidDocument = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
+                var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
+                DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter
                 {
-                    // Registrar a La Posible Causa
-                    ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, 
-                        "No se permite más de un proceso de merge a la vez. Existe uno en ejecución", this);
-                    // Marcar como error el proceso
-                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "No se permite más de un proceso de merge a la vez. Existe uno en ejecución",
-                       Semaphore.MERGE, result);
-                    return result;
-                }
+                    GuidDocumento = guidDocument
+                };
 
-                // Get IndexLocationPath
-                string indexDirectory = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-
-                // Validar que este logueado para Restaurar el backup
-                var loSession = SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-
-                // Antes de iniciar la operación, se cambia el estatus del indice a SAVE_MIGRATION
-                SemaphoreDictionary.setValueDictionaryProcess(indexSource, "|" + "0" + "|" + "0" + "|" + "1" + "|",
-                    Semaphore.MERGE, result);
-
-
-                Task MergeProcess = new Task(() =>
-                {
-                    try
-                    {
-                        // Hacemos el backup de la DB destino antes de iniciar el proceso
-                        new BackupStorage.BackupStorage().backupProcess(indexDestination,
-                            result,
-                            Path.Combine(indexDirectory, "respaldos"), true, true);
-
-
-                    }
-                    catch (Exception exc)
-                    {
-                        ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message
-                            , this);
-                        SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message,
-                       Semaphore.BACKUPSTORAGE, result);
-                        return;
-                    }
-
-                    // Verifica si el proceso de migración incluye los metadatos en la base de datos
-                    if (includeMetadata)
-                    {
-                        try
-                        {
-                            new IWCSQLStorage.Storage();
-                            ConnectionRepository ConnectionRepo = new ConnectionRepository();
-                            ConnectionRepo.initConnStrCompany(indexSource);
-                            ConnectionRepo.initConnStrCompany(indexDestination);
-
-                            MigrateRepository Migrate = new MigrateRepository(indexSource);
-                            Migrate.startMigrateRestore(indexDirectory, indexSource, guidMigratiom, true);
-
-                            int migrateState = 0;
-                            while ((migrateState = Migrate.getProgressMigrate(guidMigratiom)) < 100)
-                            {
-                                if (migrateState == -1)
-                                {
-                                    ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, "Error en el proceso de migración", 
-                                        this);
-
-                                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "Error en el el proceso de migración",
-                                    Semaphore.MERGE, result);
-                                    return;
-                                }
-                            }
-                            // Procedimiento almacenado para actualizar progreso ejecutado al final
-                            // del proceso de migración.
-
-                            execMergeSP(result, "SPUpdProgress", 20, "Migración por merge") ;
-
-                        }
-                        catch (Exception exc)
-                        {
-                            ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message
-                                , this);
-                            SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message,
-                        Semaphore.SCHEMAS, result);
-                            return;
-                        }
-
-                    }
-
-                    //Validar que en el sistema destino se tengan los últimos esquemas de bases de datos
-                    var lvSchemaDestDB = new SchemaRepository(indexDestination);
-                    if (!lvSchemaDestDB.isLastVersionSchemas(indexDestination))
-                    {
-                        ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name,
-                            "La base de datos destino no contiene los últimos esquemas de base de datos", this);
-                        SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "La base de datos destino no contiene los últimos esquemas de base de datos",
-                            Semaphore.MERGE, result);
-                        return;
-                    }
-
-                    //Se valida si existen nuevos esquemas para actualizar en la base de datos fuente y se actualiza el check
-                    //en caso contrario se debe actualizar la fuente
-                    if (!lvSchemaDestDB.isLastVersionSchemas(indexSource))
-                    {
-                        try
-                        {
-                            if (!lvSchemaDestDB.updateSchemaDB(indexSource, guidUpdateSchema, false))
-                            {
-                                ErrorHandling.LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name,
-                                    "Error al actualizar esquemas de la base de datos fuente", this);
-                                SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "Error al actualizar esquemas de la base de datos fuente",
-                                    Semaphore.SCHEMAS, result);
-                                execMergeSP(result, "SPUpdProgress", -1, "Error") ;
-                                return;
-                            }
-                            // Procedimiento almacenado para actualizar progreso 
-                            execMergeSP(result, "SPUpdProgress", 20, "Actualización de esquemas por merge");
-                        } catch (Exception exc)
-                        {
-                            ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message, this);
-                            SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message, 
-                                                                            Semaphore.SCHEMAS, result);
-                            return;
-                        }
-                    }
-
-
-                    #region Migracion de datos fuente a destino
-
-                    // PASO 1
-                    if (execMergeSP(result, "spMergeNew", guidMigratiom, indexSource, indexDestination) == 0)
-                    {
-                        SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||"
-                            + "Falló la ejecución del Stored Procedure spMergeNew",
-                            Semaphore.MERGE, result);
-                        execMergeSP(result, "SPUpdProgress", -1, "Error");
-                        return;
-                    }
-
-                    // PASO 2
-                    var spList = new List<string>();
-
-                    spList.Add("spMergeGetDocuments");
-                    spList.Add("spMergeApplyBussinesRules");
-                    spList.Add("spMergeAddNewDocs");
-                    spList.Add("spMergeOverWriteDocs");
-                    spList.Add("spMergeAppendExp");
-
-                    foreach (var sp in spList)
-                    {
-
-
-                        if (execMergeSP(indexSource, result, sp) == 0)
-                        {
-                            restoreOnMergeError(indexDestination, indexDirectory, result) ;
-
-                            // Registrar posible Causa de problema
-                            ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name,
-                                "Falló la ejecución del Stored Procedure " + sp, this);
-                            // Status Error
-                            SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||"
-                                + "Falló la ejecución del Stored Procedure " + sp,
-                                Semaphore.MERGE, result);
-                            execMergeSP(result, "SPUpdProgress", -1, "Error");
-                            return;
-                        }
-                    }
-
-                    // PASO 3 - Mover los documentos del directorio fuente den el File system al directorio destino en el File System
-
-                    IMergeContent merge = new MergeContent();
-                    if (!merge.moveContentDoc(indexDestination, indexSource, result, StorageType.SumDirs) )
-                    {
-                        ErrorHandling.LoggerMessage<Storage>.loggerError(MethodBase.GetCurrentMethod().Name, "Error al mover los documentos del fuente al destino",
-                            this);
-                        SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + "Error al mover los documentos del fuente al destino",
-                            Semaphore.MERGE, result);
-                        execMergeSP(result, "SPUpdProgress", -1, "Error");
-                        return;
-                    }
-                    // PASO 4
-                    // Este paso deja el proceso con la fuente con la info migrada y listo, ya prácticamente limpio
-                    execMergeSP(indexSource, result, "spMergeEnd");
-                    #endregion
-                    // PASO FINAL - Terminar el proceso del MERGE
-
-                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||",
-                        Semaphore.MERGE, result);
-                });
-                MergeProcess.ContinueWith(t =>
-                {
-                    SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + t.Exception.InnerException.Message,
-                        Semaphore.MERGE, result);
-                    execMergeSP(result, "SPUpdProgress", -1, "Error");
-                }, TaskContinuationOptions.OnlyOnFaulted);
-                MergeProcess.Start();;
+                _metadataDocumentRefRepository = new MetadataDocumentRefRepository(Session.ControlTagSaci.GuidDSL);
+                docRefs = _metadataDocumentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter>(Param).ToList();
             }
-            catch (Exception exc)
+            catch (Exception ex)
             {
-                ErrorHandling.LoggerMessage<Storage>.loggerCritical(MethodBase.GetCurrentMethod().Name, exc.Message, this);
-                SemaphoreDictionary.setValueDictionaryProcess(indexSource, "0" + "|" + "0" + "|" + "0" + "|||" + exc.Message,
-                    Semaphore.MERGE, result);
-                // Write log to DSLErrorHandler
-                DSLErrorHandler.HandleError(exc, MethodInfo.GetCurrentMethod().Name);
+                DSLErrorHandler.HandleError(ex, System.Reflection.MethodInfo.GetCurrentMethod().Name);
             }
 
-            return result;
+            return docRefs;
         }
 
+        /// <summary>
+        /// Permite obtener un listado de las referencias que tiene un documento sin necesidad de una sesión.
+        /// </summary>
+        /// <param name="indexGuid">GUID de control de tenencia</param>
+        /// <param name="guidDocument">GUID del documento al cual se le consultarán las referencias</param>
+        /// <returns>List<MetadataDocumentRef></returns>
+        [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
+        public override List<DSLCommon.MetadataDocumentRef> GetDocumentRefsWOSession(string indexGuid, string guidDocument)
+        {
+            List<DSLCommon.MetadataDocumentRef> docRefs = new List<DSLCommon.MetadataDocumentRef>();
 
+            try
+            {
+                Guid GuidDocument = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
+                DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter Param = new DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter
+                {
+                    GuidDocumento = guidDocument
+                };
+
+                _metadataDocumentRefRepository = new MetadataDocumentRefRepository(indexGuid);
+                docRefs = _metadataDocumentRefRepository.GetResults<DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter>(Param).ToList();
+            }
+            catch (Exception ex)
+            {
+                DSLErrorHandler.HandleError(ex, System.Reflection.MethodInfo.GetCurrentMethod().Name);
+            }
+
+            return docRefs;
+        }
+        #endregion
     }
 }
