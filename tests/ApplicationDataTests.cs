@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 6, 7 and 8: application data, payroll and declaration data, document status (company of session 4444...).
+    // Application data, payroll and declaration data, document status (company of session 4444...).
     public class ApplicationDataTests
     {
         const string Session = "44444444-4444-4444-4444-444444444444";

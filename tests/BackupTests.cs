@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 14 (backup, restore, merge) and 15 (processes), on companies 8 and 9.
+    // Backup, restore, merge and processes, on companies 8 and 9.
     public class BackupTests
     {
         const string S8 = "88888888-8888-8888-8888-888888888888", C8 = "aaaaaaaa-0000-0000-0000-000000000008";

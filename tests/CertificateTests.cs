@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 12 and 13: certificates and fiscal documents, on the company of session 7777... in src/sessions.json.
+    // Certificates and fiscal documents, on the company of session 7777... in src/sessions.json.
     public class CertificateTests
     {
         const string Session = "77777777-7777-7777-7777-777777777777";

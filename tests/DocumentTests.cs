@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 3, 4 and 5: storing, reading and deleting documents, on the company of session 3333... in src/sessions.json.
+    // Storing, reading and deleting documents, on the company of session 3333... in src/sessions.json.
     public class DocumentTests
     {
         const string Session = "33333333-3333-3333-3333-333333333333";

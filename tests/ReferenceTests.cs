@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 9: references between documents, on the company of session 5555... in src/sessions.json.
+    // References between documents, on the company of session 5555... in src/sessions.json.
     public class ReferenceTests
     {
         const string Session = "55555555-5555-5555-5555-555555555555";

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 10 and 11: searching and exporting, on the company of session 6666... in src/sessions.json.
+    // Searching and exporting, on the company of session 6666... in src/sessions.json.
     // Stored once per run: A1 (AAA, 2024-01-15, 100), A2 (AAA, 2024-02-15, 250), B1 (BBB, 2024-03-15, 400, Recibido),
     // B2 (BBB, 2024-04-15, 50, egreso "E"), one other document (File, 2024-05-02); A1 references B1 and B2.
     public class SearchFixture
