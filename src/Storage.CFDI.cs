@@ -375,7 +375,7 @@ namespace SQLStorage
 		{
 			var comprobante = new DSLCommon.CFDI.Comprobante();
 			var filename = string.Empty;
-			var xmlIndex = string.Empty;
+			var guidDocument = string.Empty;
 			var indexpath = string.Empty;
 			XmlDocument xmlDoc = null;
 
@@ -397,12 +397,12 @@ namespace SQLStorage
 				var queryViewRows = _queryViewRowsRepository.GetResult(param);
 				if (queryViewRows.rows.Count() > 0)
 				{
-					indexpath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+					indexpath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 					foreach (var  r in queryViewRows.rows)
 					{
 						// the row is the document's index terms; its metadata is rebuilt from the stored XML, as the host sent it
-						xmlIndex = JsonConvert.DeserializeObject<List<IndexTerm>>(r.ToString()).First(t => t.Name == "GuidDocument").Value;
-						xmlDoc.LoadXml(GetXMLDocument(guidSession, xmlIndex));
+						guidDocument = JsonConvert.DeserializeObject<List<IndexTerm>>(r.ToString()).First(t => t.Name == "GuidDocument").Value;
+						xmlDoc.LoadXml(GetXMLDocument(guidSession, guidDocument));
 						xmlDoc.LoadXml("<Metadata><Document><Document>" + xmlDoc.DocumentElement.OuterXml + "</Document></Document></Metadata>");
 						foreach (XmlNode parent in xmlDoc.ChildNodes)
 						{
@@ -470,10 +470,10 @@ namespace SQLStorage
 					guidDocument = guiddocument.ToString(),
 					dbDocumentType = documentType
 				});
-				var conguts = new ContentManager.ContentManager().getContentDocs(sesion.ControlTagSaci.GuidDSL, documents);
-				if (conguts.Count() > 0)
+				var contentDocs = new ContentManager.ContentManager().getContentDocs(sesion.ControlTagSaci.GuidDSL, documents);
+				if (contentDocs.Count() > 0)
 				{
-					stream = conguts.Select(x => x.content).FirstOrDefault();
+					stream = contentDocs.Select(x => x.content).FirstOrDefault();
 					stream.Position = 0;
 					using (var reader = new StreamReader(stream))
 					{
@@ -625,8 +625,8 @@ namespace SQLStorage
 		[Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
 		public override string SetCertificate(string guidSession, string cer, string key, string password)
 		{
-			var base64FromPassword = Convert.FromBase64String(password);
-			password = Encoding.Default.GetString(base64FromPassword);
+			var passwordBytes = Convert.FromBase64String(password);
+			password = Encoding.Default.GetString(passwordBytes);
 			return SetCertificateBase(guidSession, cer, key, password);
 
 		}

@@ -53,8 +53,8 @@ namespace SQLStorage
                         connectionRepository.initConnStrCompany(indexName);
 
                         /// Obtiene outpurValues
-                        DocumentRepository document = new DocumentRepository(indexName);
-                        List<OutPutParameter> deletedParameters = document.DeletedOutPutValues(guidDocument);
+                        DocumentRepository documentRepository = new DocumentRepository(indexName);
+                        List<OutPutParameter> deletedParameters = documentRepository.DeletedOutPutValues(guidDocument);
                         string type = string.Empty;
 
                         if (deletedParameters.Any())
@@ -94,7 +94,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override List<string> GetIndexTerms(string index)
         {
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             return null;
         }
 
@@ -106,7 +106,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override List<string> GetIndexTermsValues(string index, string field)
         {
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             return null;
         }
 
@@ -118,7 +118,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override bool Optimize(string index)
         {
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             bool result = false;
 
             return result;
@@ -132,15 +132,15 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override double IndexDocument(string indexName, string fileToIndex)
         {
-            double installationTime = -1;
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            double result = -1;
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
             try
             {
-                string folder = Path.GetFullPath(pat.ToString()) + Path.DirectorySeparatorChar;
+                string folder = Path.GetFullPath(indexLocationPath.ToString()) + Path.DirectorySeparatorChar;
                 string path = Path.GetFullPath(Path.Combine(folder, fileToIndex));
                 if (!path.StartsWith(folder))
-                    throw new UnauthorizedAccessException("El archivo " + fileToIndex + " no está en " + pat);
+                    throw new UnauthorizedAccessException("El archivo " + fileToIndex + " no está en " + indexLocationPath);
                 string document = File.ReadAllText(path);
 
                 _crudIndexRepository = new CRUDIndexRepository(indexName);
@@ -150,7 +150,7 @@ namespace SQLStorage
             {
                 throw CustomSoapException.RaiseException(ex.Message, ex.Message, CustomSoapException.FaultCode.Server, ex);
             }
-            return installationTime;
+            return result;
         }
         /// <summary>
         /// Actualiza un documento en el indice
@@ -164,8 +164,7 @@ namespace SQLStorage
         {
             string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
 
-            string newStringFile = newStreamFileBase64;
-            newStringFile = Util.DecodeFrom64(newStreamFileBase64);
+            string newStringFile = Util.DecodeFrom64(newStreamFileBase64);
 
             var metadata = Serializer.DeserializeObject<Metadata>(newStringFile);
 
@@ -183,14 +182,14 @@ namespace SQLStorage
             MemoryStream memStream = new MemoryStream();
             StreamWriter writer = new StreamWriter(memStream);
 
-            string tipo = metadata.Document.InnerXml;
+            string documentXml = metadata.Document.InnerXml;
 
-            if (!tipo.StartsWith(xml))
+            if (!documentXml.StartsWith(xml))
             {
-                tipo = xml + tipo;
+                documentXml = xml + documentXml;
             }
 
-            writer.Write(tipo);
+            writer.Write(documentXml);
             writer.Flush();
             memStream.Position = 0;
 
@@ -198,15 +197,13 @@ namespace SQLStorage
             Match matchType = typeRegex.Match(type);
             DocumentType typeDoc = (DocumentType)Enum.Parse(typeof(DocumentType), matchType.Value.Trim().ToUpper());
 
-            string fileName = newfileName;
-
             DateTime dt = DateTime.Now.ToUniversalTime();
             string dtNow = dt.ToString("yyyy-MM-dd HH:mm:ss");
 
             IContentManager _contentManager = new ContentManager();
-            _contentManager.writeContentDoc(indexName, metadata.GuidDocument, fileName, memStream, typeDoc.ToString(), dtNow);
+            _contentManager.writeContentDoc(indexName, metadata.GuidDocument, newfileName, memStream, typeDoc.ToString(), dtNow);
 
-            object Path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             _crudIndexRepository = new CRUDIndexRepository(indexName);
             _crudIndexRepository.Create(newfileName, newStringFile);
 
@@ -229,10 +226,10 @@ namespace SQLStorage
 
                 string guid;
 
-                var anio = new Guid();
-                if (Guid.TryParse(Path.GetFileNameWithoutExtension(fileName), out anio))
+                var fileGuid = new Guid();
+                if (Guid.TryParse(Path.GetFileNameWithoutExtension(fileName), out fileGuid))
                 {
-                    guid = anio.ToString();
+                    guid = fileGuid.ToString();
                 }
                 else
                 {
@@ -286,9 +283,9 @@ namespace SQLStorage
                 DocumentType typeDoc = (DocumentType)Enum.Parse(typeof(DocumentType), matchType.Value.Trim().ToUpper());
                 string documentName = typeDoc == DocumentType.BINARY ? fileName : guid + ".xml";
 
-                string _xmlMetaData = Serializer.SerializeObject(metadata);
+                string serializedMetadata = Serializer.SerializeObject(metadata);
                 new ConnectionRepository().initConnStrCompany(indexName);
-                new IWCSQLStorage.Repository.StoredProcOperations("").NewDocument(_xmlMetaData, indexName, typeDoc);
+                new IWCSQLStorage.Repository.StoredProcOperations("").NewDocument(serializedMetadata, indexName, typeDoc);
 
                 contentManager.writeContentDoc(indexName, guid, documentName, memStream, typeDoc.ToString(), dtNow);
             }
@@ -325,8 +322,7 @@ namespace SQLStorage
 
             string type = "";
             List<string> docs = new List<string>();
-            int num = list.Length;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < list.Length; i++)
             {
                 docs.Add(list[i]);
             }
@@ -488,8 +484,8 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override void UnLocked(string indexName)
         {
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-            string directory = Path.Combine(pat.ToString(), indexName);
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string directory = Path.Combine(indexLocationPath.ToString(), indexName);
             dynamic index = new IndexLock();
             index.UnLocked(directory);
         }
@@ -501,8 +497,8 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override void Locked(string indexName)
         {
-            object pat = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
-            string directory = Path.Combine(pat.ToString(), indexName);
+            object indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string directory = Path.Combine(indexLocationPath.ToString(), indexName);
             dynamic index = new IndexLock();
             index.Locked(directory);
         }
@@ -573,7 +569,7 @@ namespace SQLStorage
         {
             Guid guidProcess = Guid.NewGuid();
             string guidCompany = string.Empty;
-            string destinationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string destinationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string pathBackup = Path.Combine(destinationPath, "respaldos");
             string restorePath = string.Empty;
             try
@@ -607,7 +603,7 @@ namespace SQLStorage
                 }
 
                 string companyFolder = String.Format("tmp_{0}", obSession.ControlTagSaci.GuidDSL);
-                string tmpDirectory = Path.Combine(Path.Combine(Path.Combine(destinationPath, obSession.ControlTagSaci.GuidDSL), companyFolder), "controlDocument.json");
+                string controlDocumentPath = Path.Combine(Path.Combine(Path.Combine(destinationPath, obSession.ControlTagSaci.GuidDSL), companyFolder), "controlDocument.json");
 
                 if (sourceIndexPath == null || sourceIndexPath.Equals(""))
                 {
@@ -649,7 +645,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public string getBackupType(string guidSession, string sourceIndexPath)
         {
-            string destinationPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string destinationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             string pathBackup = Path.Combine(destinationPath, "respaldos");
             string backupType = string.Empty;
 

@@ -55,7 +55,7 @@ namespace SQLStorage
                             .Select(j => j)
                             .FirstOrDefault();
                 string[] resultado = st != null ? st.Split(('|')) : new string[] { };
-                if (resultado.Length == 7 && !resultado[6].ToString().Equals(""))
+                if (resultado.Length == 7 && !resultado[6].Equals(""))
                 {
                     string error = resultado[6];
                     throw new DSLCommon.ExceptionDSL(DSLCommon.DSLErrorHandler.DSLErrorConvert("12206").SaciMessage + error, "12206", new Exception("12206"));
@@ -75,7 +75,7 @@ namespace SQLStorage
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override StorageBaseEntities.IndexMetadata GetMetadataIndex(string guid)
         {
-            string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             IndexMetadata result = null;
 
             MetadataIndexParameter parameters = new MetadataIndexParameter
@@ -95,7 +95,7 @@ namespace SQLStorage
         {
             SessionLoaded(guidSession, MethodBase.GetCurrentMethod());
             
-            string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
             IndexMetadata result = null;
 
@@ -176,7 +176,7 @@ namespace SQLStorage
             List<string> results = new List<string>();
             int start = 0, end = 999;
 
-            string dias = (string)_config.GetValue("DigitalStorage", "AppSettings", "DiasBusquedaResponsable");
+            string dias = _config.GetValue("DigitalStorage", "AppSettings", "DiasBusquedaResponsable");
             int numDias = 90;
             if (!Int32.TryParse(dias, out numDias))
             {
@@ -184,9 +184,9 @@ namespace SQLStorage
             }
             try
             {
-                string strExpresionRegular = "\"timeStamp:[{0} TO {1}]\" ";
+                string strFormatoRango = "\"timeStamp:[{0} TO {1}]\" ";
                 string rango = string.Format(
-                    strExpresionRegular
+                    strFormatoRango
                     , DateTime.Today.AddDays(numDias * -1).Ticks
                     , DateTime.Now.Ticks);
 
@@ -254,7 +254,7 @@ namespace SQLStorage
             
             try
             {
-                string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 Logger.Write(new LogEntry("", "General", 1, 1, TraceEventType.Information, "DigitalStorage", null));
 
                 _storedProcOps = new StoredProcOperations("");
@@ -297,7 +297,7 @@ namespace SQLStorage
             {
                 SessionLoad(guidSession, MethodBase.GetCurrentMethod());
 
-                string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
                 Logger.Write(new LogEntry("", "General", 1, 1, TraceEventType.Information, "DigitalStorage", null));
 
                 _storedProcOps = new StoredProcOperations("");
@@ -335,7 +335,7 @@ namespace SQLStorage
         [Feature("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override List<StorageBaseEntities.IndexSecurityMember> GetSecurityIndex(string index)
         {
-            string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
             
             IndexSecurityMemberRepository indexSecurityMemberRepo = new IndexSecurityMemberRepository(index);
 
@@ -347,7 +347,7 @@ namespace SQLStorage
         {
             SessionLoaded(guidSession, MethodBase.GetCurrentMethod());
 
-            string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
             IndexSecurityMemberRepository indexSecurityMemberRepo = new IndexSecurityMemberRepository(index);
 

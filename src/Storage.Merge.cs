@@ -32,41 +32,41 @@ namespace SQLStorage
                 repository.initConnStrCompany(guidCompany);
                 repository.initConnStrCompany(sourceIndexPath);
 
-                CompanyRepository ct = new CompanyRepository(guidCompany);
-                MigrateRepository mt = new MigrateRepository(guidCompany);
+                CompanyRepository companyRepository = new CompanyRepository(guidCompany);
+                MigrateRepository migrateRepository = new MigrateRepository(guidCompany);
 
                 String zipPath = guidProcess + ".zip";
 
-                String typeDB = String.Empty;
+                String backupType = String.Empty;
                 try
                 {
-                    typeDB = ct.getBackupType(path, zipPath);
+                    backupType = companyRepository.getBackupType(path, zipPath);
                 }
                 catch (Exception ex1)
                 {
                     throw;
                 }
 
-                string nameControlFile = string.Format("tmp_{0}", guidCompany);
-                String directoryTmpCF = Path.Combine(Path.Combine(sourceIndexPath, guidCompany), nameControlFile);
+                string companyFolder = string.Format("tmp_{0}", guidCompany);
+                String directoryTmpCF = Path.Combine(Path.Combine(sourceIndexPath, guidCompany), companyFolder);
                 String cdFileJson = Path.Combine(directoryTmpCF, "controlDocument.json");
 
 
-                switch (typeDB.ToLower())
+                switch (backupType.ToLower())
                 {
                     case "sql":
                         LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia el servicio para restaurar SQL", this);
                         var restoresql = new RestoreSQLStorage();
-                        ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.migrate, guidProcess.ToString(), ProviderADD.R_Failed);
-                        restoresql.restoreSQL(guidProcess.ToString(), guidCompany, zipPath, true);
+                        ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.migrate, guidProcess, ProviderADD.R_Failed);
+                        restoresql.restoreSQL(guidProcess, guidCompany, zipPath, true);
                         LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para restaurar SQL", this);
                     break;
 
                     case "lucene":
                         LoggerMessage<Storage>.loggerStart(MethodBase.GetCurrentMethod().Name, "Inicia el servicio para restaurar Lucene", this);
-                        ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.migrate, guidProcess.ToString(), ProviderADD.R_Failed);
-                        RestoreLuceneSQL restorereplication = new RestoreLuceneSQL(guidCompany);
-                        restorereplication.restore(path, zipPath, guidProcess.ToString());
+                        ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.migrate, guidProcess, ProviderADD.R_Failed);
+                        RestoreLuceneSQL restoreLucene = new RestoreLuceneSQL(guidCompany);
+                        restoreLucene.restore(path, zipPath, guidProcess);
                         LoggerMessage<Storage>.loggerStop(MethodBase.GetCurrentMethod().Name, "Finaliza el servicio para restaurar Lucene", this);
                         
                     break;
@@ -74,7 +74,7 @@ namespace SQLStorage
             }
             catch (Exception ex)                                                                                                                                                                         
             {
-                ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.migrate, guidProcess.ToString());
+                ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.migrate, guidProcess);
             }
         }
 
@@ -164,7 +164,7 @@ namespace SQLStorage
             try
             {
                 /** Carga los parametros que el servicio ha mandado **/
-                string path = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+                string path = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
                 string guidSourceCompany = (String)paramaters["indexSource"];
                 string guidDestinationCompany = (String)paramaters["indexDestination"];

@@ -51,12 +51,12 @@ namespace SQLStorage
             try
             {
                 ObSession ob = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                string StringGuid = "\"guid:" + guidDocument.ToString() + "\"";
+                string keywordfilter = "\"guid:" + guidDocument.ToString() + "\"";
 
                 SearchDocumentMultiReturnParameter SearchParams = new SearchDocumentMultipleValuesParameter
                 {
                     IndexName = ob.ControlTagSaci.GuidDSL,
-                    Keyword = StringGuid,
+                    Keyword = keywordfilter,
                     SortKeyword = "",
                     SortReverse = false,
                     PagingParam = new Paging(0, 50)
@@ -81,9 +81,9 @@ namespace SQLStorage
                                     additionalNominas.StartPeriodDate = st;
                                     break;
                                 case "EndPeriodDate":
-                                    var tickFI = Convert.ToInt64(prop.Value == "" ? "0" : prop.Value);
-                                    DateTime fI = new DateTime(tickFI);
-                                    additionalNominas.EndPeriodDate = fI;
+                                    var tickED = Convert.ToInt64(prop.Value == "" ? "0" : prop.Value);
+                                    DateTime ed = new DateTime(tickED);
+                                    additionalNominas.EndPeriodDate = ed;
                                     break;
                                 case "Period":
                                     additionalNominas.Period = Convert.ToInt32(prop.Value == "" ? "0" : prop.Value);
@@ -320,7 +320,7 @@ namespace SQLStorage
         public override void SetMetadataApp(string guidSession, string guidDocument, MetadataAppType type, string value)
         {
             Guid queuingGuid = Guid.NewGuid();
-            string guidConstellation = string.Empty;
+            string guidCompany = string.Empty;
             try
             {
                 if (!string.IsNullOrEmpty(value))
@@ -328,9 +328,9 @@ namespace SQLStorage
                     GuidHandler.GetGuid(guidDocument);
 
                     ObSession obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                    guidConstellation = obSession.ControlTagSaci.GuidDSL;
-                    ProviderDictionary.canProcessProviderException(guidConstellation, ProviderProcess.SetAdditionalData, queuingGuid.ToString(), ProviderADD.None, null);
-                    UpdMetadataRepository updateMetadataRepositoryRepository = new UpdMetadataRepository(obSession.ControlTagSaci.GuidDSL);
+                    guidCompany = obSession.ControlTagSaci.GuidDSL;
+                    ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.SetAdditionalData, queuingGuid.ToString(), ProviderADD.None, null);
+                    UpdMetadataRepository updateMetadataRepository = new UpdMetadataRepository(obSession.ControlTagSaci.GuidDSL);
                     MetadataAppParameter metadataParam = new MetadataAppParameter
                     {
                         GuidDocument = guidDocument,
@@ -339,14 +339,14 @@ namespace SQLStorage
                     };
 
 
-                    updateMetadataRepositoryRepository.GetResult(metadataParam);
+                    updateMetadataRepository.GetResult(metadataParam);
 
-                    ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||", ProviderProcess.SetAdditionalData, queuingGuid.ToString());
+                    ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||", ProviderProcess.SetAdditionalData, queuingGuid.ToString());
                 }
             }
             catch (Exception ex)
             {
-                ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||" + ex.Message, ProviderProcess.SetAdditionalData, queuingGuid.ToString());
+                ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.SetAdditionalData, queuingGuid.ToString());
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
             }
         }
@@ -368,14 +368,14 @@ namespace SQLStorage
                     GuidHandler.GetGuid(guidDocument);
 
                     ProviderDictionary.canProcessProviderException(guidDSL, ProviderProcess.SetAdditionalData, queuingGuid.ToString(), ProviderADD.None, null);
-                    UpdMetadataRepository updateMetadataRepositoryRepository = new UpdMetadataRepository(guidDSL);
+                    UpdMetadataRepository updateMetadataRepository = new UpdMetadataRepository(guidDSL);
                     MetadataAppParameter metadataParam = new MetadataAppParameter
                     {
                         GuidDocument = guidDocument,
                         MetadataType = type,
                         Value = value
                     };
-                    updateMetadataRepositoryRepository.GetResult(metadataParam);
+                    updateMetadataRepository.GetResult(metadataParam);
 
                     ProviderDictionary.setValueDictionaryProcess(guidDSL, "0|0|0|||", ProviderProcess.SetAdditionalData, queuingGuid.ToString());
                 }
@@ -397,14 +397,14 @@ namespace SQLStorage
         public override void SetReferenceWOSession(string guidDSL, string guidDocument, MetadataDocumentRef reference, int forceSetReference = 0)
         {
             string queuingGuid = Guid.NewGuid().ToString();
-            string guidConstellation = string.Empty;
+            string guidCompany = string.Empty;
             try
             {
                 if (!string.IsNullOrEmpty(guidDocument))
                 {
                     Guid guidDoc = GuidHandler.GetGuid(guidDocument);
-                    guidConstellation = guidDSL;
-                    ProviderDictionary.canProcessProviderException(guidConstellation, ProviderProcess.SetReferenceProvider, queuingGuid, ProviderADD.None, null);
+                    guidCompany = guidDSL;
+                    ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.SetReferenceProvider, queuingGuid, ProviderADD.None, null);
 
                     DocumentMetaData documentMetadata = new DocumentMetaData(guidDoc, guidDSL);
                     if (documentMetadata != null)
@@ -446,19 +446,19 @@ namespace SQLStorage
                         };
 
                         _storedProcOps.Create(documentReference);
-                        ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||", ProviderProcess.SetReferenceProvider, queuingGuid);
+                        ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||", ProviderProcess.SetReferenceProvider, queuingGuid);
                     }
                     else
                     {
                         string msg = "0|0|0|||Error - 12109";
-                        ProviderDictionary.setValueDictionaryProcess(guidConstellation, msg, ProviderProcess.SetReferenceProvider, queuingGuid);
+                        ProviderDictionary.setValueDictionaryProcess(guidCompany, msg, ProviderProcess.SetReferenceProvider, queuingGuid);
                         throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109"));
                     }
                 }
             }
             catch (Exception ex)
             {
-                ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid);
+                ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid);
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
             }
         }
@@ -473,15 +473,15 @@ namespace SQLStorage
         public override void SetReference(string guidSession, string guidDocument, MetadataDocumentRef reference)
         {
             string queuingGuid = Guid.NewGuid().ToString();
-            string guidConstellation = string.Empty;
+            string guidCompany = string.Empty;
             try
             {
                 if (!string.IsNullOrEmpty(guidDocument))
                 {
                     Guid guidDoc = GuidHandler.GetGuid(guidDocument);
                     ObSession obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                    guidConstellation = obSession.ControlTagSaci.GuidDSL;
-                    ProviderDictionary.canProcessProviderException(guidConstellation, ProviderProcess.SetReferenceProvider, queuingGuid, ProviderADD.None, null);
+                    guidCompany = obSession.ControlTagSaci.GuidDSL;
+                    ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.SetReferenceProvider, queuingGuid, ProviderADD.None, null);
 
                     DocumentMetaData documentMetadata = new DocumentMetaData(guidDoc, obSession.ControlTagSaci.GuidDSL);
                     if (documentMetadata != null)
@@ -499,19 +499,19 @@ namespace SQLStorage
                             throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109"));
                         };
                         _storedProcOps.Create(documentReference);
-                        ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||", ProviderProcess.SetReferenceProvider, queuingGuid);
+                        ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||", ProviderProcess.SetReferenceProvider, queuingGuid);
                     }
                     else
                     {
                         string msg = "0|0|0|||Error - 12109";
-                        ProviderDictionary.setValueDictionaryProcess(guidConstellation, msg, ProviderProcess.SetReferenceProvider, queuingGuid);
+                        ProviderDictionary.setValueDictionaryProcess(guidCompany, msg, ProviderProcess.SetReferenceProvider, queuingGuid);
                         throw new ExceptionDSL(DSLErrorHandler.DSLErrorConvert("12109").SaciMessage, "12109", new Exception("12109"));
                     }
                 }
             }
             catch (Exception ex)
             {
-                ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid);
+                ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid);
                 DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
             }
         }
@@ -531,8 +531,8 @@ namespace SQLStorage
                 ObSession obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
 
                 Guid queuingGuid = Guid.NewGuid();
-                string guidConstellation = obSession.ControlTagSaci.GuidDSL;
-                ProviderDictionary.canProcessProviderException(guidConstellation, ProviderProcess.SetReferenceProvider, queuingGuid.ToString(), ProviderADD.None, null);
+                string guidCompany = obSession.ControlTagSaci.GuidDSL;
+                ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.SetReferenceProvider, queuingGuid.ToString(), ProviderADD.None, null);
                 string szReferences = references.Count.ToString();
                 string szImportedRefs = "0";
                 string szPercentage = "0";
@@ -540,7 +540,7 @@ namespace SQLStorage
                 string szProcess = "ASOCIACION";
 
                 string statusValues = szReferences + "|" + szImportedRefs + "|" + szPercentage + "|" + szStatus + "|" + szProcess + "|";
-                ProviderDictionary.setValueDictionaryProcess(guidConstellation, statusValues, ProviderProcess.SetReferenceProvider, queuingGuid.ToString());
+                ProviderDictionary.setValueDictionaryProcess(guidCompany, statusValues, ProviderProcess.SetReferenceProvider, queuingGuid.ToString());
                 //Internal call
                 try
                 {
@@ -557,7 +557,7 @@ namespace SQLStorage
                 }
                 catch (Exception ex)
                 {
-                    ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid.ToString());
+                    ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||" + ex.Message, ProviderProcess.SetReferenceProvider, queuingGuid.ToString());
                     DSLErrorHandler.WriteError(ex, MethodBase.GetCurrentMethod().Name);
                     throw ex;
                 }
@@ -582,7 +582,7 @@ namespace SQLStorage
             if (!string.IsNullOrEmpty(guidSession))
             {
                 var obSession = this.SessionLoad(guidSession, MethodBase.GetCurrentMethod());
-                string guidConstellation = obSession.ControlTagSaci.GuidDSL;
+                string guidCompany = obSession.ControlTagSaci.GuidDSL;
                 string szReferences = references.Count.ToString();
                 string szImportedRefs = "0";
                 string szPercentage = "0";
@@ -591,12 +591,12 @@ namespace SQLStorage
                 //Internal call
                 try
                 {
-                    ProviderDictionary.canProcessProviderException(guidConstellation, ProviderProcess.SetReferenceProvider, guidSession, ProviderADD.None, null);
+                    ProviderDictionary.canProcessProviderException(guidCompany, ProviderProcess.SetReferenceProvider, guidSession, ProviderADD.None, null);
 
                     string statusValues = szReferences + "|" + szImportedRefs + "|" + szPercentage + "|" + szStatus + "|" + szProcess + "|";
 
                     int documentCount = 0;
-                    ProviderDictionary.setValueDictionaryProcess(guidConstellation, statusValues, ProviderProcess.SetReferenceProvider, guidSession);
+                    ProviderDictionary.setValueDictionaryProcess(guidCompany, statusValues, ProviderProcess.SetReferenceProvider, guidSession);
                     this._storedProcOps = new StoredProcOperations(obSession.ControlTagSaci.GuidDSL);
 
                     foreach (MetadataDocumentRefs document in references)
@@ -672,7 +672,7 @@ namespace SQLStorage
 
                             statusValues = szReferences + "|" + szImportedRefs + "|" + szPercentage + "|" + szStatus + "|" + szProcess + "|";
 
-                            ProviderDictionary.setValueDictionaryProcess(guidConstellation, statusValues, ProviderProcess.SetReferenceProvider, guidSession);
+                            ProviderDictionary.setValueDictionaryProcess(guidCompany, statusValues, ProviderProcess.SetReferenceProvider, guidSession);
                         }
                         catch (Exception ex)
                         {
@@ -685,16 +685,16 @@ namespace SQLStorage
                         }
                     }
 
-                    ProviderDictionary.setValueDictionaryProcess(guidConstellation, "0|0|0|||", ProviderProcess.SetReferenceProvider, guidSession);
+                    ProviderDictionary.setValueDictionaryProcess(guidCompany, "0|0|0|||", ProviderProcess.SetReferenceProvider, guidSession);
                 }
                 catch (Exception ex)
                 {
-                    var r = ex.Message;
-                    r = r.Replace('|', ' ');
-                    r = r.Replace(':', '.');
-                    r = r.Replace(';', ',');
+                    var errorInfo = ex.Message;
+                    errorInfo = errorInfo.Replace('|', ' ');
+                    errorInfo = errorInfo.Replace(':', '.');
+                    errorInfo = errorInfo.Replace(';', ',');
 
-                    ProviderDictionary.setValueDictionaryProcess(guidConstellation, "1|0|0|||" + r, ProviderProcess.SetReferenceProvider, guidSession);
+                    ProviderDictionary.setValueDictionaryProcess(guidCompany, "1|0|0|||" + errorInfo, ProviderProcess.SetReferenceProvider, guidSession);
                     DSLErrorHandler.HandleError(ex, MethodBase.GetCurrentMethod().Name);
                 }
 

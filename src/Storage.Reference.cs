@@ -41,7 +41,7 @@ namespace SQLStorage
             try
             {
                 string indexLocationPath =
-                    this._config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath") as string;
+                    this._config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
                   DSLCommon.semaphore.ProviderDictionary.canProcessProviderException(obSession.ControlTagSaci.GuidDSL, DSLCommon.semaphore.ProviderProcess.PROCESS_DATA, processGuid);
                
@@ -120,7 +120,7 @@ namespace SQLStorage
 
                             if (!string.IsNullOrEmpty(processGuid))
                             {
-                                string key = obSession.ControlTagSaci.GuidDSL + ":" + processGuid.ToString();
+                                string key = obSession.ControlTagSaci.GuidDSL + ":" + processGuid;
 
                                 limit = references.Count.ToString();
 
@@ -155,14 +155,14 @@ namespace SQLStorage
                 string key = obSession.ControlTagSaci.GuidDSL + ":" + processGuid;
 
 
-                string info1 = e.Message;
+                string errorInfo = e.Message;
 
-                info1 = info1.Replace('|', ' ');
-                info1 = info1.Replace(':', '.');
-                info1 = info1.Replace(';', ',');
+                errorInfo = errorInfo.Replace('|', ' ');
+                errorInfo = errorInfo.Replace(':', '.');
+                errorInfo = errorInfo.Replace(';', ',');
 
 
-                ProviderDictionary.setValueDictionaryProcess(obSession.ControlTagSaci.GuidDSL, "1|0|0|||" + info1, DSLCommon.semaphore.ProviderProcess.PROCESS_DATA, processGuid);
+                ProviderDictionary.setValueDictionaryProcess(obSession.ControlTagSaci.GuidDSL, "1|0|0|||" + errorInfo, DSLCommon.semaphore.ProviderProcess.PROCESS_DATA, processGuid);
 
                 DSLErrorHandler.HandleError(e, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }

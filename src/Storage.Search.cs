@@ -76,7 +76,7 @@ namespace SQLStorage
 
             try
             {
-                var indexName = "Guid_Exp:" + guidReference;
+                var keyword = "Guid_Exp:" + guidReference;
 
                 var session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
                 session.CompanyGuid = session.ControlTagSaci.GuidDSL;
@@ -84,7 +84,7 @@ namespace SQLStorage
                 var searchDocumentRefParam = new SearchDocumentRefParameter
                 {
                     IndexName = session.ControlTagSaci.GuidDSL,
-                    Keyword = indexName,
+                    Keyword = keyword,
                     PagingParam = paging,
                     MultipleValuesReturn = true
                 };
@@ -151,7 +151,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         public override void SearchDocument2()
         {
-            string jsonFilterPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
         }
 
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
@@ -398,7 +398,7 @@ namespace SQLStorage
         {
             var lRet = "";
             var pVResult = new PVResultHeader();
-            var lparam = new List<PVResult>();
+            var headers = new List<PVResult>();
 
             try
             {
@@ -414,7 +414,7 @@ namespace SQLStorage
                 _queryViewRowsRepository = new QueryViewerRowsRepository(session.ControlTagSaci.GuidDSL);
                 var qviewerRows = _queryViewRowsRepository.GetResult(searchDocumentParam);
 
-                lparam = new ViewerProvider(viewType).GetHeaderFromDocuments(qviewerRows.rows);
+                headers = new ViewerProvider(viewType).GetHeaderFromDocuments(qviewerRows.rows);
                 string fileName = string.Empty;
                 var path = Path.GetTempPath();
                 switch (documentType)
@@ -422,7 +422,7 @@ namespace SQLStorage
                     case DocumentType.XML:
 
                         var listaguid = new List<string>();
-                        foreach (var item in lparam)
+                        foreach (var item in headers)
                         {
                             listaguid.Add(item.GuidDocument);
                         }
@@ -438,18 +438,18 @@ namespace SQLStorage
 
                         if (viewType == ViewType.PolizaTxt)
                         {
-                            var jProcessed = new List<DSLCommon.PVOthers>();
-                            foreach (var doc in lparam)
+                            var jPVOthers = new List<DSLCommon.PVOthers>();
+                            foreach (var doc in headers)
                             {
-                                jProcessed.Add((DSLCommon.PVOthers)doc);
+                                jPVOthers.Add((DSLCommon.PVOthers)doc);
                             }
 
-                            dtable = converttoDataTable.ConvertToDataTable(jProcessed);
+                            dtable = converttoDataTable.ConvertToDataTable(jPVOthers);
                         }
                         else if (viewType == ViewType.HeaderReciboNomina)
                         {
                             var jPVReciboNomina = new List<DSLCommon.PVReciboNomina>();
-                            foreach (var doc in lparam)
+                            foreach (var doc in headers)
                             {
                                 jPVReciboNomina.Add((DSLCommon.PVReciboNomina)doc);
                             }
@@ -459,7 +459,7 @@ namespace SQLStorage
                         else if (viewType == ViewType.HeaderRetencionesEmitidas || viewType == ViewType.HeaderRetencionesRecibidas)
                         {
                             var jRetenciones = new List<DSLCommon.PVRetenciones>();
-                            foreach (var doc in lparam)
+                            foreach (var doc in headers)
                             {
                                 jRetenciones.Add((DSLCommon.PVRetenciones)doc);
                             }
@@ -468,7 +468,7 @@ namespace SQLStorage
                         else if (viewType == ViewType.HeaderDoctosContaBan)
                         {
                             var jPViewDoctosContaBan = new List<DSLCommon.PVDoctosContaBan>();
-                            foreach (var doc in lparam)
+                            foreach (var doc in headers)
                             {
                                 jPViewDoctosContaBan.Add((DSLCommon.PVDoctosContaBan)doc);
                             }
@@ -477,7 +477,7 @@ namespace SQLStorage
                         else if (viewType == ViewType.HeaderPagosEmitidos || viewType == ViewType.HeaderPagosRecibidos)
                         {
                             var jPagos = new List<DSLCommon.PVPayments>();
-                            foreach (var doc in lparam)
+                            foreach (var doc in headers)
                             {
                                 jPagos.Add((DSLCommon.PVPayments)doc);
                             }
@@ -487,7 +487,7 @@ namespace SQLStorage
                         {
                             /*PVAlmacenados*/
                             var jpvAlmacenados = new List<DSLCommon.PVAlmacenados>();
-                            foreach (var doc in lparam)
+                            foreach (var doc in headers)
                             {
                                 jpvAlmacenados.Add((DSLCommon.PVAlmacenados)doc);
                             }
@@ -621,7 +621,7 @@ namespace SQLStorage
         [FeatureAttribute("E6364B6C-56C2-4B24-8E62-74885E9F4550")]
         private QueryViewerRows SearchDocumentAll(string indexName, string keyword)
         {
-            string jsonFilterPath = (string)_config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
+            string indexLocationPath = _config.GetValue("DigitalStorage", "AppSettings", "indexLocationPath");
 
             return new QueryViewerRowsRepository(indexName, true).GetResult(new SearchDocumentParameter { IndexName = indexName, Keyword = keyword });
         }

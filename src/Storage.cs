@@ -82,7 +82,7 @@ namespace SQLStorage
         private DocumentStatusRepository _documentStatusRepository;
         private DocumentCFDIRepository _documentCFDIRepository;
         private DocumentCFDRepository _documentCFDRepository;
-        private AcuseCFDIRepository _acuseCFDRepository;
+        private AcuseCFDIRepository _acuseCFDIRepository;
         private DocumentActualStatusRepository _documentActualStatusRepository;
         private IndexInfoRepository _indexInfoRepository;
         private IndexTagRepository _indexTagRepository;
@@ -91,7 +91,7 @@ namespace SQLStorage
         private CRUDIndexRepository _crudIndexRepository;
         private DocumentRefRepository _documentRefRepository;
         private MetadataDocumentRefRepository _metadataDocumentRefRepository;
-        private DocumentStringRepository _documentObjRepository;
+        private DocumentStringRepository _documentStringRepository;
         private HeaderPublicCertRepository _hedaderPublicCertRepository;
 
         private StoredProcOperations _storedProcOps;
@@ -158,9 +158,9 @@ namespace SQLStorage
                         foreach (string errorResource in errorsList)                      
                           {                                                   
 
-                            DSLErrorDictionary local = DSLErrorHandler.DSLErrorConvert(errorResource);
+                            DSLErrorDictionary errorEntry = DSLErrorHandler.DSLErrorConvert(errorResource);
 
-                            string res = local.SaciMessage != string.Empty ? local.SaciMessage : errorResource;
+                            string res = errorEntry.SaciMessage != string.Empty ? errorEntry.SaciMessage : errorResource;
                             SB.Append("|" + res);
                         }
                            
@@ -188,7 +188,7 @@ namespace SQLStorage
             _documentStatusRepository = new DocumentStatusRepository("");
             _documentCFDIRepository = new DocumentCFDIRepository("");
             _documentCFDRepository = new DocumentCFDRepository("");
-            _acuseCFDRepository = new AcuseCFDIRepository();
+            _acuseCFDIRepository = new AcuseCFDIRepository();
             _documentActualStatusRepository = new DocumentActualStatusRepository("");
             _indexInfoRepository = new IndexInfoRepository("");
             _indexTagRepository = new IndexTagRepository();
@@ -197,7 +197,7 @@ namespace SQLStorage
             _crudIndexRepository = new CRUDIndexRepository("");
             _documentRefRepository = new DocumentRefRepository("");
             _metadataDocumentRefRepository = new MetadataDocumentRefRepository("");
-            _documentObjRepository = new DocumentStringRepository("");
+            _documentStringRepository = new DocumentStringRepository("");
             _hedaderPublicCertRepository = new HeaderPublicCertRepository("");
             _createIndexRepository = new CreateIndexRepository("");
             _reIndexRepository = new ReIndexRepository();
@@ -317,14 +317,14 @@ namespace SQLStorage
             {
                 Guid guidDoc = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
                 var Session = SessionLoad(guidSession, MethodInfo.GetCurrentMethod());
-                DocumentStatusRepository _documentStatusRepository = new DocumentStatusRepository(Session.ControlTagSaci.GuidDSL);
+                DocumentStatusRepository documentStatusRepository = new DocumentStatusRepository(Session.ControlTagSaci.GuidDSL);
                 DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter docParms = new DigitalStorageRepository.Parameters.Document.DocumentStatusDSParameter
                 {
                     GuidDoc = guidDoc,
                     Session = Session
                 };
 
-                status = (MetadataEstatus)_documentStatusRepository.GetResult(docParms).Status.Value;
+                status = (MetadataEstatus)documentStatusRepository.GetResult(docParms).Status.Value;
             }
             catch (Exception ex)
             {
@@ -429,13 +429,11 @@ namespace SQLStorage
             Stream XMLStream = null;
             try
             {
-                string guidDSLL = guidDSL;
-
                 ContentManager.ContentManager cm = new ContentManager.ContentManager();
                 List<ContentManager.Entities.DocumentSearch> docSearches = new List<ContentManager.Entities.DocumentSearch>();
 
                 new ConnectionRepository().initConnStrCompany(guidDSL);
-                OutPutParameter docType = new DocumentRepository(guidDSLL).GetDocumentType(guidDocument);
+                OutPutParameter docType = new DocumentRepository(guidDSL).GetDocumentType(guidDocument);
                 string strDocType = DSLCommon.SQLStorage.SqlConnector.getBDDocumentType(docType.Value.ToString());
 
                 if (docType.Value != null && !strDocType.Equals(""))
@@ -449,7 +447,7 @@ namespace SQLStorage
                         dbDocumentType = dBDocType
                     });
 
-                    var blobs = cm.getContentDocs(guidDSLL, docSearches);
+                    var blobs = cm.getContentDocs(guidDSL, docSearches);
                     if(blobs.Count() > 0)
                     {
                         XMLStream = blobs.FirstOrDefault().content;
@@ -502,13 +500,11 @@ namespace SQLStorage
             {
                 Guid guidDoc = DSLCommon.Utilities.GuidHandler.GetGuid(guidDocument);
 
-                string guidDSLL = guidDSL;
-
                 ContentManager.ContentManager cm = new ContentManager.ContentManager();
                 List<ContentManager.Entities.DocumentSearch> docSearches = new List<ContentManager.Entities.DocumentSearch>();
 
                 new ConnectionRepository().initConnStrCompany(guidDSL);
-                OutPutParameter docType = new DocumentRepository(guidDSLL).GetDocumentType(guidDocument);
+                OutPutParameter docType = new DocumentRepository(guidDSL).GetDocumentType(guidDocument);
                 string strDocType = DSLCommon.SQLStorage.SqlConnector.getBDDocumentType(docType.Value.ToString());
 
                 if (docType.Value != null && !strDocType.Equals(""))
@@ -521,7 +517,7 @@ namespace SQLStorage
                         dbDocumentType = dBDocType
                     });
 
-                    var blobs = cm.getContentDocs(guidDSLL, docSearches);
+                    var blobs = cm.getContentDocs(guidDSL, docSearches);
                     if (blobs.Count() > 0)
                     {
                         XMLStream = blobs.FirstOrDefault().content;
