@@ -34,11 +34,11 @@ namespace SQLStorage.Repository.Certificado
             {
                 case "DigitalStorageRepository.Parameters.Certificado.HeaderPublicCertParameter":
                     HeaderPublicCertParameter hdrCertParam = (HeaderPublicCertParameter)(object)parametros;
-                    string[] algorithmRowKey = hdrCertParam.Keyword.Split(':');
+                    string[] keywordParts = hdrCertParam.Keyword.Split(':');
 
                     jsonConfig = @"{'ATTR':['NumSerieCert','Fecha_InicialCert','Fecha_FinalCert',
                                   'EsCertificadoPrueba','LlavePublica','SubjectName','IssuerName'],
-                                  'COND':[" + (algorithmRowKey.Length > 1 ? "{'C':" + JsonConvert.ToString(algorithmRowKey[0], '\'') + ",'V':[" + JsonConvert.ToString(algorithmRowKey[1], '\'') + "],'O':0}" : "") + "]}";
+                                  'COND':[" + (keywordParts.Length > 1 ? "{'C':" + JsonConvert.ToString(keywordParts[0], '\'') + ",'V':[" + JsonConvert.ToString(keywordParts[1], '\'') + "],'O':0}" : "") + "]}";
                     System.Data.DataTable res = _dataContext.GetDataQuery(jsonConfig, "DB_Directory");
                     if (res.Rows.Count > 0)
                     {

@@ -32,22 +32,22 @@ namespace SQLStorage.Repository.Document
 
 
             List<DocumentRef> result = new List<DocumentRef>();
-            var testp = (parametros as DocumentRefParameter);
+            var refParam = (parametros as DocumentRefParameter);
             Guid guidRelacionado;
-            if (!Guid.TryParse(Convert.ToString(testp.GuidRelacionado), out guidRelacionado))
+            if (!Guid.TryParse(Convert.ToString(refParam.GuidRelacionado), out guidRelacionado))
                 return result;
             jsonConfig = @"{'ATTR':['Guid_Exp','Type_Exp'],
-                                  'COND':[{'C':'Guid_Rel','V':['"+testp.GuidRelacionado+"'],'O':0}]}";
+                                  'COND':[{'C':'Guid_Rel','V':['"+refParam.GuidRelacionado+"'],'O':0}]}";
             var dtTemp = _dataContext.GetDataQuery(jsonConfig,"");
             foreach (DataRow dr in dtTemp.Rows)
             {
-                var testobj = new DocumentRef()
+                var docRef = new DocumentRef()
                 {
                     DocumentType = (MetadataType)Enum.Parse(typeof(MetadataType), dr["Type_Exp"].ToString()),
                     GuidDocument = dr["Guid_Exp"].ToString()
                 };
 
-                result.Add(testobj);
+                result.Add(docRef);
             }
             return result;
         }

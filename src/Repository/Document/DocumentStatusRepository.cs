@@ -99,11 +99,11 @@ namespace SQLStorage.Repository.Document
         {
             int result = 0;
             DocumentStatus objModel = (parametros as DocumentStatus);
-            string spAddStatus = ConfigurationManager.AppSettings["spDelDocumentStatus"].ToString();
+            string spDelStatus = ConfigurationManager.AppSettings["spDelDocumentStatus"].ToString();
             List<IDataParameter> ListaParam = new List<IDataParameter>();
             ListaParam.Add(new SqlParameter("@GuidDocument", objModel.DocumentGuid));
 
-            DataTable dtb = _dataContext.ExecuteStoredProcWithResults(spAddStatus
+            DataTable dtb = _dataContext.ExecuteStoredProcWithResults(spDelStatus
                              , ListaParam);
 
             //Check if any results from SP

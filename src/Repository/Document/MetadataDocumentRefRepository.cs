@@ -34,16 +34,16 @@ namespace SQLStorage.Repository.Document
             
             if (pname == "DigitalStorageRepository.Parameters.Document.MetadataDocumentRefParameter")
             {
-                var testp = (parametros as MetadataDocumentRefParameter);
+                var refParam = (parametros as MetadataDocumentRefParameter);
                 Guid guidDocumento;
-                if (!Guid.TryParse(Convert.ToString(testp.GuidDocumento), out guidDocumento))
+                if (!Guid.TryParse(Convert.ToString(refParam.GuidDocumento), out guidDocumento))
                     return result;
                 jsonConfig = @"{'ATTR':['Guid_Rel','Guid_Exp','Type_Exp','ApplicationType_Exp', 'Comment_Exp'],
-                                  'COND':[{'C':'Guid_Exp','V':['"+testp.GuidDocumento+"'],'O':0}]}";
+                                  'COND':[{'C':'Guid_Exp','V':['"+refParam.GuidDocumento+"'],'O':0}]}";
                 var dtTemp = _dataContext.GetDataQuery(jsonConfig);
                 foreach (System.Data.DataRow dr in dtTemp.Rows)
                 {
-                    var testobj = new MetadataDocumentRef()
+                    var docRef = new MetadataDocumentRef()
                     {
                         Guid = dr["Guid_Rel"].ToString(),
                         AggregationType = MetadataDocumentRefAggregationType.aggregates,
@@ -51,7 +51,7 @@ namespace SQLStorage.Repository.Document
                         Comment = dr["Comment_Exp"].ToString()                        
                     };
 
-                    result.Add(testobj);
+                    result.Add(docRef);
                 }
             }
             return result;

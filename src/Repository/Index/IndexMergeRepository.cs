@@ -49,10 +49,10 @@ namespace SQLStorage.Repository.Index
                     }
                 case "System.String":
                     {
-                        string guidIndex = parametros as string;
+                        string spName = parametros as string;
                         List<IDataParameter> prms = new List<IDataParameter>();
 
-                        DataTable rs = _dataContext.ExecuteStoredProcWithResults(guidIndex, prms, "DB_Directory");
+                        DataTable rs = _dataContext.ExecuteStoredProcWithResults(spName, prms, "DB_Directory");
                         if (rs.Rows.Count > 0)
                         {
                             int.TryParse(rs.Rows[0]["result"].ToString(), out result);

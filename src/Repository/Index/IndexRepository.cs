@@ -68,16 +68,16 @@ namespace SQLStorage.Repository.Index
                                 Ise.member = new Member();
                                 Ise.member.guid = Row["GuidOwner"].ToString();
                                 Ise.member.type = (MemberType)Enum.Parse(typeof(MemberType), Row["MemberType"].ToString());
-                                var mt = new MemberTag();
-                                var mt2 = new MemberTag();
-                                mt.type = MemberTagType.Name;
-                                mt.text = row["Alias"].ToString();
-                                mt2.type = MemberTagType.RFC;
-                                mt2.text = row["RFC"].ToString();
+                                var mtName = new MemberTag();
+                                var mtRFC = new MemberTag();
+                                mtName.type = MemberTagType.Name;
+                                mtName.text = row["Alias"].ToString();
+                                mtRFC.type = MemberTagType.RFC;
+                                mtRFC.text = row["RFC"].ToString();
 
                                 Ise.member.MemberTags = new MemberTag[2];
-                                Ise.member.MemberTags[0] = mt;
-                                Ise.member.MemberTags[1] = mt2;
+                                Ise.member.MemberTags[0] = mtName;
+                                Ise.member.MemberTags[1] = mtRFC;
                                 Ise.read = Row["Read"].ToString() == "1" ? true : false;
                                 Ise.write = Row["Write"].ToString() == "1" ? true : false;
 
@@ -124,7 +124,7 @@ namespace SQLStorage.Repository.Index
                 string spName = ConfigurationManager.AppSettings["AllCompanyInfo"];
 
                 parameters.Add(new SqlParameter("@pGuid", guidEmpresa == "" ? (object)null : guidEmpresa));
-                parameters.Add(new SqlParameter("@ExistData ", (object)1));
+                parameters.Add(new SqlParameter("@ExistData ", 1));
                 rs = _dataContext.ExecuteStoredProcWithResults(spName, parameters, "DB_Directory");
 
                 if (rs.Rows.Count > 0)

@@ -87,7 +87,7 @@ namespace SQLStorage.Repository.Metadata
                     case MetadataAppType.DeclaracionInformativa:
                         Atributo = @"'FileNameDeclaracion','EmisionDateDec','PdfAcknowledgementGuidDeclaracion','XmlAcknowledgementGuidDeclaracion','PeriodDescDeclaracion'";
 
-                        jsonConfig = @"{'ATTR':[" + Atributo + @"],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(((MetadataAppParameter)metaParameters).GuidDocument, '\'') + @"],'O':0}]}";
+                        jsonConfig = @"{'ATTR':[" + Atributo + @"],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(metaParameters.GuidDocument, '\'') + @"],'O':0}]}";
 
                         var resultDA = _dataContext.GetDataQuery(jsonConfig, "");
 
@@ -110,7 +110,7 @@ namespace SQLStorage.Repository.Metadata
                         break;
 
                 }
-                jsonConfig = @"{'ATTR':['" + Atributo + @"'],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(((MetadataAppParameter)metaParameters).GuidDocument, '\'') + @"],'O':0}]}";
+                jsonConfig = @"{'ATTR':['" + Atributo + @"'],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(metaParameters.GuidDocument, '\'') + @"],'O':0}]}";
 
                 var result = _dataContext.GetDataQuery(jsonConfig, "");
 
@@ -143,7 +143,7 @@ namespace SQLStorage.Repository.Metadata
                         break;
                 }
 
-                jsonConfig = @"{'ATTR':[" + Atributo + @"],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(((MetadataAppParameter)metaParameters).GuidDocument, '\'') + @"],'O':0}]}";
+                jsonConfig = @"{'ATTR':[" + Atributo + @"],'COND':[{'C':'GuidDocument','V':[" + JsonConvert.ToString(metaParameters.GuidDocument, '\'') + @"],'O':0}]}";
 
                 var result = _dataContext.GetDataQuery(jsonConfig, "");
 

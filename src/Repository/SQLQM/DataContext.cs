@@ -131,8 +131,8 @@ namespace SQLStorage.Repository.SQLQM
 			List<string> databases = new List<string>();
 			List<IDataParameter> parameters = new List<IDataParameter>();
 			parameters.Add(new SqlParameter("@pGuid", _guidEmpresa));
-			string dbDirectory = ConfigurationManager.AppSettings["CompanyInfo"];
-			DataTable dtDatabases = ExecuteStoredProcWithResults(dbDirectory, parameters, "DB_Directory");
+			string spCompanyInfo = ConfigurationManager.AppSettings["CompanyInfo"];
+			DataTable dtDatabases = ExecuteStoredProcWithResults(spCompanyInfo, parameters, "DB_Directory");
 
 			string dbMetadata = (dtDatabases.Columns.Contains("DB_DocumentsMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_DocumentsMetadata"].ToString() : string.Empty;
 			string dbOtherMetadata = (dtDatabases.Columns.Contains("DB_OthersMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_OthersMetadata"].ToString() : string.Empty;
@@ -181,8 +181,8 @@ namespace SQLStorage.Repository.SQLQM
             string result = string.Empty;
             List<IDataParameter> paramsUtil = new List<IDataParameter>();
             paramsUtil.Add(new SqlParameter("@pGuid", _guidEmpresa));
-            string dbDirectory = ConfigurationManager.AppSettings["CompanyInfo"];
-            DataTable dtDatabases = ExecuteStoredProcWithResults(dbDirectory, paramsUtil, "DB_Directory");
+            string spCompanyInfo = ConfigurationManager.AppSettings["CompanyInfo"];
+            DataTable dtDatabases = ExecuteStoredProcWithResults(spCompanyInfo, paramsUtil, "DB_Directory");
             string dbMetadata = (dtDatabases.Columns.Contains("DB_DocumentsMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_DocumentsMetadata"].ToString() : string.Empty;
             string dbOtherMetadata = (dtDatabases.Columns.Contains("DB_OthersMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_OthersMetadata"].ToString() : string.Empty;
             string dbConnection = (dbType == DatabaseType.DOCUMENT) ? dbMetadata : dbOtherMetadata;
@@ -240,8 +240,8 @@ namespace SQLStorage.Repository.SQLQM
 			string result = string.Empty;
 			List<IDataParameter> paramsUtil = new List<IDataParameter>();
 			paramsUtil.Add(new SqlParameter("@pGuid", guidCompany));
-			string dbDirectory = ConfigurationManager.AppSettings["CompanyInfo"];
-			DataTable dtDatabases = ExecuteStoredProcWithResults(dbDirectory, paramsUtil, "DB_Directory");
+			string spCompanyInfo = ConfigurationManager.AppSettings["CompanyInfo"];
+			DataTable dtDatabases = ExecuteStoredProcWithResults(spCompanyInfo, paramsUtil, "DB_Directory");
 			string dbMetadata = (dtDatabases.Columns.Contains("DB_DocumentsMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_DocumentsMetadata"].ToString() : string.Empty;
 			string dbOtherMetadata = (dtDatabases.Columns.Contains("DB_OthersMetadata") && dtDatabases.Rows.Count > 0) ? dtDatabases.Rows[0]["DB_OthersMetadata"].ToString() : string.Empty;
 			try

@@ -23,7 +23,7 @@ namespace IWCSQLStorage.Repository.Schema
         {
             List<IDataParameter> parameters = new List<IDataParameter>();
             parameters.Add(new SqlParameter("@GuidCompany", guidCompany));
-            parameters.Add(new SqlParameter("@ValidateDB", (object)1));
+            parameters.Add(new SqlParameter("@ValidateDB", 1));
             DataTable table = _dataContext.ExecuteStoredProcWithResults(ConfigurationManager.AppSettings["ValidateDatabases"], parameters, "DB_Directory");
 
             int existing = 0;
