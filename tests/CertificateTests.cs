@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using DSLCommon;
 using Newtonsoft.Json.Linq;
+using StorageBaseEntities;
 using Xunit;
 
 namespace Tests
@@ -91,11 +92,11 @@ namespace Tests
             Assert.True(validated.isInDSLPublicCertificate);
             Assert.Equal(serial, validated.CertificadoPublico.CertificateInf.SerialNumber);
             Assert.Equal(csd.cer, storage.SearchPublicCertificateBySerie(serial).LlavePublica);
-            var all = storage.SearchPublicCertificateDSL(Session, "", 0, 1000, "", true, 0);
+            var all = storage.SearchPublicCertificateDSL(Session, "", 0, 1000, "", true, SortFieldType.Text);
             Assert.Contains(all.HeadersPublicCert, h => h.SerialNumber == serial);
-            Assert.Equal(all.TotalRows, storage.SearchPublicCertificateDSL(Session, "", 1, 2, "", true, 0).TotalRows);
-            Assert.Equal(serial, storage.SearchPublicCertificateDSL(Session, "NumSerieCert:" + serial, 0, 1000, "", true, 0).HeadersPublicCert.Single().SerialNumber);
-            Assert.Empty(storage.SearchPublicCertificateDSL(Session, "NumSerieCert:0000", 0, 1000, "", true, 0).HeadersPublicCert);
+            Assert.Equal(all.TotalRows, storage.SearchPublicCertificateDSL(Session, "", 1, 2, "", true, SortFieldType.Text).TotalRows);
+            Assert.Equal(serial, storage.SearchPublicCertificateDSL(Session, "NumSerieCert:" + serial, 0, 1000, "", true, SortFieldType.Text).HeadersPublicCert.Single().SerialNumber);
+            Assert.Empty(storage.SearchPublicCertificateDSL(Session, "NumSerieCert:0000", 0, 1000, "", true, SortFieldType.Text).HeadersPublicCert);
             RecordCSDStatus status = storage.GetFullCSDStatus(serial);
             Assert.Equal(CertificateInfoActualCSDStatus.Active, status.ActualCSDStatus);
             Assert.True(status.NotAfter > DateTime.Now);
